@@ -1,0 +1,10 @@
+namespace Lorrator.LPAStatus.MQTTCommsProcessor.Interfaces
+{
+	internal interface IClientSubscriberListener
+	{
+		/// <summary>
+		/// Receives the root followed by "#", e.g. "lpa/#".
+		/// </summary>
+		void Subscribe(string topic);
+	}
+}

@@ -1,0 +1,292 @@
+using System;
+using System.Collections.Generic;
+using Lorrator.Library.Hardware.HardwareLayout;
+using Lorrator.Library.DataEntities.Messages.MODBus;
+
+namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
+{
+	class MODPDU
+	{
+		internal static byte[] Create(object obj, DeviceProtocol.ProtocolType protocolType)
+		{
+			byte[] retVal = null;
+
+			if (obj is MODBusRequest)
+			{
+				MODBusRequest request = (MODBusRequest)obj;
+
+				byte? function = null;
+				if (request.Read)
+				{
+					switch (request.Type)
+					{
+						case Function.Coil:
+							function = (byte)(1);
+							break;
+						case Function.DiscreteInput:
+							function = (byte)(2);
+							break;
+						case Function.HoldingRegister:
+							function = (byte)(3);
+							break;
+						case Function.InputRegister:
+							function = (byte)(4);
+							break;
+					}
+					
+					if (function.HasValue)
+					{
+						if (protocolType == DeviceProtocol.ProtocolType.TCP)
+						{
+							retVal = new byte[6];
+						}
+						else
+						{
+							retVal = new byte[8];
+						}
+						retVal[0] = request.UnitID;
+						retVal[1] = function.Value;
+						retVal[2] = (byte)(request.Start >> 8);
+						retVal[3] = (byte)(request.Start & 0xFF);
+						retVal[4] = (byte)(request.Quantity >> 8);
+						retVal[5] = (byte)(request.Quantity & 0xFF);
+						
+						if (protocolType != DeviceProtocol.ProtocolType.TCP)
+						{
+							ushort crcValue = RTUCRC.Calculate(retVal, 0, retVal.Length - 2);
+							retVal[6] = (byte)(crcValue & 0xFF);
+							retVal[7] = (byte)(crcValue >> 8);
+						}
+					}
+				}
+				else
+				{
+					byte[] bodyBuffer = null;
+
+					switch (request.Type)
+					{
+						case Function.Coil:
+							if (request.Values != null && request.Values.Count == 1)
+							{
+								bodyBuffer = new byte[5];
+								bodyBuffer[0] = (byte)(5);
+								FillInBuffer(bodyBuffer, 1, request.Start, request.Values[0]);
+							}
+							else
+							{
+								bodyBuffer = new byte[6 + request.Values.Count];
+								bodyBuffer[0] = (byte)(15);
+								FillInBuffer(bodyBuffer, 1, request.Start, request.Values, true);
+							}
+							break;
+						case Function.InputRegister:
+							if (request.Values != null)
+							{
+								bodyBuffer = new byte[6 + (request.Values.Count * 2)];
+								bodyBuffer[0] = (byte)(16);
+								FillInBuffer(bodyBuffer, 1, request.Start, request.Values);
+							}
+							break;
+					}
+
+					if (bodyBuffer != null)
+					{
+						if (protocolType != DeviceProtocol.ProtocolType.TCP)
+						{
+							retVal = new byte[1 + bodyBuffer.Length + 2];
+						}
+						else
+						{
+							retVal = new byte[1 + bodyBuffer.Length];
+						}
+
+						retVal[0] = request.UnitID;
+
+						Array.Copy(bodyBuffer, 0, retVal, 1, bodyBuffer.Length);
+
+						if (protocolType != DeviceProtocol.ProtocolType.TCP)
+						{
+							ushort crcValue = RTUCRC.Calculate(retVal, 0, retVal.Length - 2);
+							retVal[retVal.Length - 2] = (byte)(crcValue & 0xFF);
+							retVal[retVal.Length - 1] = (byte)(crcValue >> 8);
+						}
+					}
+				}
+			}
+
+			return retVal;
+		}
+
+		private static void FillInBuffer(byte[] bodyBuffer, int index, ushort start, ushort value)
+		{
+			bodyBuffer[index++] = (byte)(start >> 8);
+			bodyBuffer[index++] = (byte)(start & 0xFF);
+			bodyBuffer[index++] = (byte)(value >> 8);
+			bodyBuffer[index++] = (byte)(value & 0xFF);
+		}
+
+		private static void FillInBuffer(byte[] bodyBuffer, int index, ushort start, List<ushort> values, bool bytes = false)
+		{
+			bodyBuffer[index++] = (byte)(start >> 8);
+			bodyBuffer[index++] = (byte)(start & 0xFF);
+			bodyBuffer[index++] = (byte)(values.Count >> 8);
+			bodyBuffer[index++] = (byte)(values.Count & 0xFF);
+			if (!bytes)
+			{
+				bodyBuffer[index++] = (byte)(2 * values.Count);
+				foreach (ushort value in values)
+				{
+					bodyBuffer[index++] = (byte)(value >> 8);
+					bodyBuffer[index++] = (byte)(value & 0xFF);
+				}
+			}
+			else
+			{
+				bodyBuffer[index++] = (byte)(values.Count);
+				foreach (ushort value in values)
+				{
+					bodyBuffer[index++] = (byte)(value & 0xFF);
+				}
+			}
+		}
+
+
+		public static MODBusResponse Create(byte[] byteArray, int startIndex, DeviceProtocol.ProtocolType protocolType, bool downloading = false)
+		{
+			MODBusResponse response = new MODBusResponse();
+
+			byte? function;
+			switch (protocolType)
+			{
+				case DeviceProtocol.ProtocolType.MODCP:
+					{
+						if (startIndex >= 0 && startIndex + 1 < byteArray.Length)
+						{
+							response.UnitID = byteArray[startIndex++];
+							function = byteArray[startIndex++];
+						}
+						else
+						{
+							function = null;
+							response.CRCError = true;
+							response.Type = Function.Exception;
+						}
+						break;
+					}
+				case DeviceProtocol.ProtocolType.TCP:
+					{
+						if (startIndex >= 0 && startIndex + 7 < byteArray.Length)
+						{
+							response.TransactionID = (ushort)((byteArray[startIndex] << 8) | (byteArray[startIndex + 1]));
+							function = byteArray[startIndex + 7];
+							// Skip over the MODTCP header part of the message
+							startIndex += 8;
+						}
+						else
+						{
+							function = null;
+							response.CRCError = true;
+							response.Type = Function.Exception;
+						}
+						break;
+					}
+				default: 
+					{
+						function = null;
+						response.CRCError = true;
+						response.Type = Function.Exception;
+						break;
+					}
+			}
+			
+			if (function.HasValue)
+			{
+				switch (function)
+				{
+					case (byte)(1):
+						response.Read = true;
+						response.Type = Function.Coil;
+						break;
+					case (byte)(2):
+						response.Read = true;
+						response.Type = Function.DiscreteInput;
+						break;
+					case (byte)(3):
+						response.Read = true;
+						response.Type = Function.HoldingRegister;
+						break;
+					case (byte)(4):
+						response.Read = true;
+						response.Type = Function.InputRegister;
+						break;
+					case (byte)(5):
+						response.Read = false;
+						response.Type = Function.Coil;
+						break;
+					case (byte)(15):
+						response.Read = false;
+						response.Type = Function.Coil;
+						break;
+					case (byte)(6):
+						response.Read = false;
+						response.Type = Function.HoldingRegister;
+						break;
+					case (byte)(16):
+						response.Read = true;
+						response.Type = Function.InputRegister;
+						break;
+					default:
+						if ((function.Value & 0x80) == 0x80 && startIndex < byteArray.Length)
+						{
+							response.Error = byteArray[startIndex];
+						}
+						else
+						{
+							response.Error = 0;
+						}
+						break;
+				}
+
+				if (response.Read)
+				{
+					int dataCount;
+					if (downloading)
+					{
+						dataCount = (byteArray.Length - 3 - 2) / 2;
+						++startIndex;
+						if (startIndex + 1 < byteArray.Length)
+						{
+							response.DownloadStructureSize = ((byteArray[startIndex++] << 8) | (byteArray[startIndex++])) / 2;
+						}
+						else
+						{
+							dataCount = 0;
+						}
+					}
+					else
+					{
+						// Number of bytes divided by 2
+						dataCount = startIndex < byteArray.Length ? byteArray[startIndex++] >> 1 : 0;
+					}
+					response.Values = new List<ushort>();
+					int idx = startIndex;
+					while (dataCount-- > 0 && idx + 1 < byteArray.Length)
+					{
+						response.Values.Add((ushort)((byteArray[idx++] << 8) | byteArray[idx++]));
+					}
+				}
+
+				if (protocolType != DeviceProtocol.ProtocolType.TCP)
+				{
+					response.CRCError = !RTUCRC.Check(byteArray, 0, byteArray.Length);
+				}
+				else
+				{
+					response.CRCError = false;
+				}
+			}
+
+			return response;
+		}
+	}
+}
