@@ -93,8 +93,8 @@ namespace ALRITRA.Library.Sockets.Connectionless
 			}
 		}
 
-		public delegate void UdpSocketDelegate(UdpClientSocket socket);
+		public delegate void UdpSocketDelegate(UdpServer socket);
 
-		public delegate void UdpSocketReasonDelegate(UdpClientSocket socket, string reason);
+		public delegate void UdpSocketReasonDelegate(UdpServer socket, string reason);
 	}
 }

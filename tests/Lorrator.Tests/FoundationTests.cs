@@ -1,0 +1,121 @@
+using System;
+using System.Net;
+using System.Threading;
+using ALRITRA.Library.ProtocolHandlers;
+using ALRITRA.Library.Sockets;
+using ALRITRA.Library.Sockets.Connection;
+using ALRITRA.Library.Threading;
+using Lorrator.LPParticles;
+using Xunit;
+
+namespace Lorrator.Tests
+{
+    public class FoundationTests
+    {
+        [Fact]
+        public void MessageThreadRunsTimerAndQueueCallbacks()
+        {
+            var thread = new MessageThread("test");
+            var queue = new ThreadQueue<string>("queue");
+            var timerFired = new CountdownEvent(2);
+            var received = new ManualResetEvent(false);
+            string item = null;
+            thread.AddTimer(50, 1, id => { if (timerFired.CurrentCount > 0) timerFired.Signal(); });
+            thread.AddEventCallback(queue.DataAvailableEvent, 2, id => { item = queue.Dequeue(); received.Set(); });
+            thread.Start();
+            try
+            {
+                queue.Enqueue("hello");
+                Assert.True(received.WaitOne(5000));
+                Assert.Equal("hello", item);
+                Assert.True(timerFired.Wait(5000), "timer fired repeatedly");
+            }
+            finally
+            {
+                thread.Stop();
+            }
+        }
+
+        public class Sample
+        {
+            public string Text { get; set; }
+            public int Number { get; set; }
+        }
+
+        private class Listener : IListenerSocketIF, IDataCallbackIF, ISocketIF
+        {
+            public ServerSocket Server;
+            public readonly ManualResetEvent Accepted = new ManualResetEvent(false);
+            public readonly ManualResetEvent Connected = new ManualResetEvent(false);
+            public readonly ManualResetEvent Received = new ManualResetEvent(false);
+            public object Data;
+
+            public void AcceptFailed(string reason) { }
+            public void NewServerSocket(ServerSocket serverSocket)
+            {
+                Server = serverSocket;
+                serverSocket.CallerIF = this;
+                serverSocket.DataProtocolHandler = new ASCIILengthPrefixXMLProtocolHandler(5);
+                serverSocket.ChangeState(BaseSocket.ConnectionState.Connected);
+                Accepted.Set();
+            }
+            public void DataReceived(BaseSocket socket, object receivedData, int receivedDataLength) { Data = receivedData; Received.Set(); }
+            public void ReceiveFailed(BaseSocket socket, string reason) { }
+            public void RemoteEndPointClosed(BaseSocket socket) { }
+            public void SendFailed(BaseSocket socket, string reason) { }
+            public void AddressResolutionFailed(BaseSocket socket, string reason) { }
+            public void ConnectFailed(BaseSocket socket, string reason) { }
+            public void ConnectComplete(BaseSocket socket) { socket.ChangeState(BaseSocket.ConnectionState.Connected); Connected.Set(); }
+        }
+
+        [Fact]
+        public void ObjectTravelsBetweenClientAndServerSockets()
+        {
+            var server = new Listener();
+            var listener = new ListenerSocket { Port = 0, IPAddressV4 = IPAddress.Loopback, CallerIF = server };
+            var port = TestPorts.Free();
+            listener.Port = port;
+            listener.StartListeningV4();
+            var client = new Listener();
+            var socket = new TcpClientSocket("test") { CallerIF = client, DataProtocolHandler = new ASCIILengthPrefixXMLProtocolHandler(5) };
+            try
+            {
+                socket.Connect("127.0.0.1", port);
+                Assert.True(client.Connected.WaitOne(5000));
+                Assert.True(server.Accepted.WaitOne(5000));
+                socket.Send(new Sample { Text = "a<b", Number = 7 });
+                Assert.True(server.Received.WaitOne(5000));
+                var back = (Sample)ALRITRA.Library.Helpers.XmlHelper.FromString((string)server.Data, typeof(Sample));
+                Assert.Equal("a<b", back.Text);
+                Assert.Equal(7, back.Number);
+
+                server.Server.Send(new Sample { Text = "reply", Number = 8 });
+                Assert.True(client.Received.WaitOne(5000));
+                Assert.Contains("reply", (string)client.Data);
+            }
+            finally
+            {
+                socket.Close();
+                listener.StopListeningV4();
+            }
+        }
+
+        [Fact]
+        public void CountsToCodesGivesEachStandardsCodes()
+        {
+            int[] counts = { 1500, 600, 100, 40, 10, 3, 1, 0 };
+            Assert.Equal(new[] { 11, 10, 7, 6, 4, 2, 0, 0 }, CountsToCodes.Convert(ParticleInfo.Format.ISO4406_1999, counts));
+
+            int[] nas = CountsToCodes.Convert(ParticleInfo.Format.NAS1638, counts);
+            Assert.Equal(CountsToCodes.NullValue, nas[1]);
+            Assert.Equal(CountsToCodes.NullValue, nas[7]);
+            Assert.Equal(nas[0], Math.Max(Math.Max(nas[2], nas[3]), Math.Max(Math.Max(nas[4], nas[5]), nas[6])));
+
+            int[] as4059 = CountsToCodes.Convert(ParticleInfo.Format.AS4059ETable2, counts);
+            Assert.Equal(CountsToCodes.NullValue, as4059[1]);
+            Assert.Equal(as4059[0], Math.Max(Math.Max(Math.Max(as4059[2], as4059[3]), Math.Max(as4059[4], as4059[5])), Math.Max(as4059[6], as4059[7])));
+
+            Assert.Null(CountsToCodes.Convert(ParticleInfo.Format.ISO4406_1999, new[] { 1, 2, 3 }));
+        }
+    }
+}

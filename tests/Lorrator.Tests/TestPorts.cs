@@ -1,0 +1,20 @@
+using System.Net;
+using System.Net.Sockets;
+
+namespace Lorrator.Tests
+{
+    /// <summary>
+    /// Finds a free TCP port on the loopback interface.
+    /// </summary>
+    internal static class TestPorts
+    {
+        public static int Free()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
