@@ -7,7 +7,7 @@ using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.MODTCPInterface.MessageBusIF;
 
 namespace Lorrator.MODTCPInterface {
-    public class Program : IMODTCPEventListener {
+    public class Program : IEventListener {
         /// <summary>
         /// Single queue shared by event callbacks and Ctrl+C: CmdInfoMessage items are printed, a
         /// bool ends the loop and becomes the result.
@@ -44,7 +44,7 @@ namespace Lorrator.MODTCPInterface {
 
                 // The solder routes bus events back into this object's Process* methods, which may
                 // run on other threads.
-                service.Start(MODTCPInterfaceService.RunType.interactive, startupParameters, new EventMessageSolder(this));
+                service.Start(MODTCPInterfaceService.RunType.FromConsole, startupParameters, new EventMessageSolder(this));
 
                 Console.CancelKeyPress +=
                   delegate (object sender, ConsoleCancelEventArgs eventArgs) {
@@ -87,7 +87,7 @@ namespace Lorrator.MODTCPInterface {
                 Console.WriteLine("{0} : {1,-5}", infoMessage.Time, infoMessage.Type);
             }
         }
-        #region IMODTCPEventListener Members
+        #region IEventListener Members
 
         public void ProcessDebug(EventDebugMessage message) {
           items.Add(new CmdInfoMessage(message));

@@ -128,15 +128,15 @@ namespace Lorrator.MODTCPLibrary.Network
         {
             switch (status)
             {
-                case StatusSocketMessage.SocketStatusType.SEND_FAILURE:
+                case StatusSocketMessage.SocketStatusType.SendFailed:
                     FailConnection(sendFailed, reason);
                     break;
 
-                case StatusSocketMessage.SocketStatusType.RECEIVE_FAILURE:
+                case StatusSocketMessage.SocketStatusType.ReceiveFailed:
                     FailConnection(receiveFailed, reason);
                     break;
 
-                case StatusSocketMessage.SocketStatusType.REMOTE_END_POINT_CLOSED:
+                case StatusSocketMessage.SocketStatusType.RemoteEndPointClosed:
                     FailConnection(remoteEndpointClosed);
                     break;
 

@@ -9,7 +9,7 @@ using System.ServiceProcess;
 
 namespace Lorrator.CMPService
 {
-    public class CMPService : ServiceBase, IMODTCPEventListener
+    public class CMPService : ServiceBase, IEventListener
     {
         private System.ComponentModel.IContainer components = null;
 
@@ -41,7 +41,7 @@ namespace Lorrator.CMPService
             var startParameters = Startup.FromConfig();
             // The solder routes bus events back to ProcessDebug, ProcessInfo and ProcessError on
             // this object.
-            service.Start(MODTCPInterfaceService.RunType.Service, startParameters, new EventMessageSolder(this));
+            service.Start(MODTCPInterfaceService.RunType.FromService, startParameters, new EventMessageSolder(this));
         }
 
         protected override void OnStop()

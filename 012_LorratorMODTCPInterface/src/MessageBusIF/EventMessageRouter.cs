@@ -5,9 +5,9 @@ using Lorrator.Library.DataEntities.Messages.Events;
 
 namespace Lorrator.MODTCPInterface.MessageBusIF {
   class EventMessageRouter {
-    IMODTCPEventListener listener;
+    IEventListener listener;
 
-    public EventMessageRouter(IMODTCPEventListener listener) {
+    public EventMessageRouter(IEventListener listener) {
       this.listener = listener;
     }
     /// <summary>

@@ -11,7 +11,7 @@ namespace Lorrator.MODTCPInterface.MessageBusIF {
 
     EventMessageRouter router;
 
-    internal EventMessageSolder(IMODTCPEventListener listener) {
+    internal EventMessageSolder(IEventListener listener) {
       router =  new EventMessageRouter(listener);
     }
 

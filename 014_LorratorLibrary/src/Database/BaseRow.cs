@@ -11,8 +11,9 @@ namespace Lorrator.Library.Database
         {
         }
 
-        public abstract string AddRowSQL(IDatabaseInterface db);
-        public abstract string DeleteRowSQL(IDatabaseInterface db);
-        public abstract string UpdateRowSQL(IDatabaseInterface db);
+        // A row that never builds a statement leaves it unimplemented.
+        public virtual string AddRowSQL(IDatabaseInterface db) { throw new System.NotSupportedException(); }
+        public virtual string DeleteRowSQL(IDatabaseInterface db) { throw new System.NotSupportedException(); }
+        public virtual string UpdateRowSQL(IDatabaseInterface db) { throw new System.NotSupportedException(); }
     }
 }

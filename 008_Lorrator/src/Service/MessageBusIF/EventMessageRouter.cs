@@ -6,9 +6,9 @@ namespace Lorrator.Service.MessageBusIF
 {
     internal class EventMessageRouter
     {
-        private IMODTCPEventListener listener;
+        private IEventListener listener;
 
-        public EventMessageRouter(IMODTCPEventListener listener)
+        public EventMessageRouter(IEventListener listener)
         {
             this.listener = listener;
         }

@@ -12,7 +12,7 @@ namespace Lorrator.Service.MessageBusIF
 
         EventMessageRouter router;
 
-        internal EventMessageSolder(IMODTCPEventListener listener)
+        internal EventMessageSolder(IEventListener listener)
         {
             router = new EventMessageRouter(listener);
         }

@@ -1,4 +1,4 @@
-using Lorrator.Library.DataEntities.Messages.MODBus.DeviceProtocol;
+using static Lorrator.Library.DataEntities.Messages.MODBus.DeviceProtocol;
 using System.Net;
 
 namespace Lorrator.Library.Interfaces.Devices

@@ -1,7 +1,7 @@
 using Lorrator.Library.DataEntities.Messages.Events;
 namespace Lorrator.MODTCPLibrary.Interfaces.Messages
 {
-    public interface IMODTCPEventListener
+    public interface IEventListener
     {
         /// <summary>
         /// One callback per event severity.
