@@ -3,7 +3,7 @@ using System.ServiceProcess;
 
 namespace Lorrator.MODTCPInterface {
     class ServiceHelper {
-        private const string ServiceName = "LPAService";
+        private const string ServiceName = "CMPService";
         /// <summary>
         /// Any failure querying services counts as not running, so the console host may start.
         /// </summary>

@@ -160,7 +160,7 @@ namespace Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor
                     string text = null;
                     switch (statusMessage.Type)
                     {
-                        case ALRITRA.Library.Threading.Sockets.StatusSocketMessage.SocketStatusType.Connect:
+                        case ALRITRA.Library.Threading.Sockets.StatusSocketMessage.SocketStatusType.ConnectComplete:
                             text = "Connected";
 
                             ServiceDiscoveryController.Instance.ProcessConnectionInfo(text);
@@ -203,7 +203,7 @@ namespace Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor
 
                             break;
 
-                        case ALRITRA.Library.Threading.Sockets.StatusSocketMessage.SocketStatusType.Closing:
+                        case ALRITRA.Library.Threading.Sockets.StatusSocketMessage.SocketStatusType.RemoteEndPointClosed:
                             text = "Remote end point closed";
 
                             ServiceDiscoveryController.Instance.ProcessConnectionInfo(text);

@@ -309,30 +309,12 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor
         {
             if (use == null)
             {
-                use = MqttSslProtocols.TLSv1_2;
+                string warning;
+                use = MQTTParameters.SSL(protocol, out warning);
 
-                if (!String.IsNullOrEmpty(protocol))
+                if (warning != null)
                 {
-                    string type = protocol;
-
-                    switch (type)
-                    {
-                        case "None":
-                            use = MqttSslProtocols.None;
-                            break;
-                        case "SSLv3":
-                            use = MqttSslProtocols.SSLv3;
-                            break;
-                        case "TLS1.0":
-                            use = MqttSslProtocols.TLSv1_0;
-                            break;
-                        case "TLS1.1":
-                            use = MqttSslProtocols.TLSv1_1;
-                            break;
-                        case "TLS1.2":
-                            use = MqttSslProtocols.TLSv1_2;
-                            break;
-                    }
+                    System.Diagnostics.Trace.WriteLine(String.Format("MQTT warning: {0}", warning));
                 }
             }
 

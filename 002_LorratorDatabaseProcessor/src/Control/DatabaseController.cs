@@ -238,7 +238,7 @@ namespace Lorrator.DatabaseProcessor.Control
                                 // Both bounds are inclusive, so rows at exactly the first or last
                                 // timestamp are found.
                                 string whereClause = lpaDatabase.Format("{0} >= {1} AND {0} <= {2} AND {3} = {4}",
-                                    new VerbatimString(LogRow.FullColumnName(LogRow.ColumnIndex.TestDateTime)),
+                                    new VerbatimString(LogRow.FullColumnName(LogRow.ColumnIndex.DateTime)),
                                     timeLow, timeHigh,
                                     new VerbatimString(LogRow.FullColumnName(LogRow.ColumnIndex.MachineID)),
                                     machine.MachineID);
@@ -408,7 +408,7 @@ namespace Lorrator.DatabaseProcessor.Control
                 {
                     CountID = Guid.NewGuid(),
                     LogID = logRow.LogID,
-                    CountType = CountRow.CountRowType.Details,
+                    CountType = CountRow.CountRowType.Total,
                     CountIndex = dataIndex,
                     CountValue = value
                 };
@@ -474,7 +474,7 @@ namespace Lorrator.DatabaseProcessor.Control
                                 // note - username and password defaults to null (null username, no password) which will work for a local server with windows security
                                 serverDatabaseName = new ServerDatabaseName(configuration.SQLServer, configuration.SQLDatabase)
                                 {
-                                    DatabaseType = ServerDatabaseName.DatabaseSupplier.SQLServer
+                                    DatabaseType = ServerDatabaseName.DatabaseSupplier.SqlServer
                                 };
                             }
 

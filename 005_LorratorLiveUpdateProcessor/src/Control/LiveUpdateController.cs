@@ -5,7 +5,6 @@ using ALRITRA.Library.Threading.Sockets;
 
 using Lorrator.Library.DataEntities.Messages.Database;
 using Lorrator.Library.DataEntities.Messages.Events;
-using Lorrator.Library.DataEntities.Messages.Events.Bus;
 using Lorrator.Library.DataEntities.Messages.Test;
 using Lorrator.MODTCPLibrary.DataEntites.Configuration;
 using Lorrator.MODTCPLibrary.Interfaces.Messages;

@@ -1,15 +1,10 @@
 using System;
 
-using ALRITRA.Library.Logging;
 
-using Lorrator.Library.ConfigurationProcessor;
 using Lorrator.Library.DataEntities.Messages.Bus;
 using Lorrator.Library.DataEntities.Messages.Database;
 using Lorrator.Library.DataEntities.Messages.Events;
-using Lorrator.Library.DataEntities.Messages.Operator;
-using Lorrator.Library.DataEntities.Messages.System;
 using Lorrator.Library.Interfaces.Bus;
-using Lorrator.Library.Xml;
 using Lorrator.MODTCPLibrary;
 using Lorrator.MODTCPLibrary.DataEntites.Configuration;
 

@@ -1,10 +1,7 @@
-using ALRITRA.Library.Logging;
 
 using Lorrator.Library.DataEntities.Messages.Bus;
 using Lorrator.Library.DataEntities.Messages.Database;
 using Lorrator.Library.DataEntities.Messages.Events;
-using Lorrator.Library.DataEntities.Messages.Operator;
-using Lorrator.Library.DataEntities.Messages.System;
 using Lorrator.Library.DataEntities.Messages.Test;
 using System.Diagnostics;
 using Lorrator.LiveUpdateProcessor.Control;

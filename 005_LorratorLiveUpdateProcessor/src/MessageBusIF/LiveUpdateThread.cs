@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using ALRITRA.Library.DataHandlers;
-using ALRITRA.Library.Logging;
 using ALRITRA.Library.Sockets;
 using ALRITRA.Library.Sockets.Connection;
 using ALRITRA.Library.ProtocolHandlers;
@@ -12,8 +10,6 @@ using ALRITRA.Library.Threading.Sockets;
 using Lorrator.LiveUpdateProcessor.Control;
 using Lorrator.Library.DataEntities.Messages.Bus;
 using Lorrator.Library.DataEntities.Messages.Events;
-using Lorrator.Library.DataEntities.Messages.Operator;
-using Lorrator.Library.DataEntities.Messages.System;
 using Lorrator.Library.Factories;
 using Lorrator.Library.Interfaces.Bus;
 using Lorrator.MODTCPLibrary;
@@ -210,7 +206,7 @@ namespace Lorrator.LiveUpdateProcessor.MessageBusIF
                 // connection's Remote endpoint.
                 connection.ProcessStatus(status.Type, status.Reason);
 
-                if (status.Type == StatusSocketMessage.SocketStatusType.Disconnected)
+                if (status.Type == StatusSocketMessage.SocketStatusType.RemoteEndPointClosed)
                 {
                     LiveUpdateController.Instance.DisconnectedFrom(connection.Remote);
                 }

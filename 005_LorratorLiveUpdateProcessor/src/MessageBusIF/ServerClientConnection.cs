@@ -2,11 +2,11 @@ using Lorrator.MODTCPLibrary;
 using Lorrator.MODTCPLibrary.Network;
 using Lorrator.LiveUpdateProcessor.Control;
 
-using ALRITRA.Library.DataHandlers;
 using ALRITRA.Library.ProtocolHandlers;
 using ALRITRA.Library.Sockets;
 using ALRITRA.Library.Sockets.Connection;
 using ALRITRA.Library.Threading;
+using ALRITRA.Library.Threading.Sockets;
 
 using System.Net;
 

@@ -9,7 +9,7 @@ using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.StatusLibrary;
 using Lorrator.Library.DataEntities.Messages.Database;
 using Lorrator.Library.Helpers;
-using Lorrator.StatusLibrary.HardwareAlarm;
+using static Lorrator.StatusLibrary.HardwareAlarm;
 using Lorrator.MODTCPLibrary.Interfaces.Messages;
 using Lorrator.MQTTProcessor.MessageBusIF;
 
@@ -185,11 +185,11 @@ namespace Lorrator.MQTTProcessor.Control
             char f;
             switch (alarmType)
             {
-                case AlarmType.High:
+                case AlarmType.Error:
                     f = 'H';
                     break;
 
-                case AlarmType.Low:
+                case AlarmType.Warning:
                     f = 'L';
                     break;
 
@@ -217,19 +217,19 @@ namespace Lorrator.MQTTProcessor.Control
                     int? offset = null;
                     switch (alarm.Hardware)
                     {
-                        case HardwareAlarm.HardwareType.ContactAngle:
+                        case HardwareAlarm.HardwareType.DataLoggerCount:
                             offset = 0;
                             break;
 
-                        case HardwareAlarm.HardwareType.WettingAngle:
+                        case HardwareAlarm.HardwareType.DataLoggerWater:
                             offset = 1;
                             break;
 
-                        case HardwareAlarm.HardwareType.TiltAngle:
+                        case HardwareAlarm.HardwareType.DataLoggerTemperature:
                             offset = 2;
                             break;
 
-                        case HardwareAlarm.HardwareType.InputPressure:
+                        case HardwareAlarm.HardwareType.Battery:
                             offset = 3;
                             break;
                     }

@@ -328,7 +328,7 @@ namespace Lorrator.MQTTProcessor.MessageBusIF
                             // info.Secure.
                             if (CACertificate == null && clientCertificate == null)
                             {
-                                nonConnectedClient = new MqttClient(info.Broker, info.Port, false, null, null, MqttSslProtocols.None);
+                                nonConnectedClient = new MqttClient(info.Broker, (int)info.Port, false, null, null, MqttSslProtocols.None);
                             }
                             else
                             {
@@ -343,7 +343,7 @@ namespace Lorrator.MQTTProcessor.MessageBusIF
                                         eventListener?.ProcessError(new EventErrorMessage() { Text = warningMessage });
                                 }
 
-                                nonConnectedClient = new MqttClient(info.Broker, info.Port, info.Secure, CACertificate, clientCertificate, use.Value);
+                                nonConnectedClient = new MqttClient(info.Broker, (int)info.Port, info.Secure, CACertificate, clientCertificate, use.Value);
                             }
                         }
                     }

@@ -8,7 +8,7 @@ using System.Reflection;
 
 using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.Library.DataEntities.Messages.MODBus;
-using Lorrator.Library.DataEntities.Messages.MODBus.DeviceProtocol;
+using static Lorrator.Library.DataEntities.Messages.MODBus.DeviceProtocol;
 using Lorrator.Library.DataEntities.Messages.Test;
 using Lorrator.Library.Hardware;
 using Lorrator.Library.Helpers;
@@ -329,9 +329,9 @@ namespace Lorrator.HardwareDiscoveryProcessor.Controller
                 {
                     switch (existing.DeviceType)
                     {
-                        case DeviceType.BCU_V3:
-                        case DeviceType.BCU_V5:
-                        case DeviceType.SafetyPack_V1:
+                        case DeviceType.LAN_RTU:
+                        case DeviceType.LAN_MODBus:
+                        case DeviceType.WIFI:
                             // Only these device types follow address changes; an empty reported
                             // address never overwrites the known one.
                             if (!string.IsNullOrEmpty(payload.Address) && existing.Address != payload.Address)
@@ -350,7 +350,7 @@ namespace Lorrator.HardwareDiscoveryProcessor.Controller
                             }
                             break;
                         
-                        case DeviceType.UNKNOWN:
+                        case DeviceType.Unknown:
                         default:
                             break;
                     }

@@ -1,10 +1,8 @@
 using Lorrator.Library.DataEntities.Messages.Bus;
 using Lorrator.Library.DataEntities.Messages.MODBus;
 using Lorrator.Library.DataEntities.Messages.Test;
-using Lorrator.Library.DataEntities.ObjectHierarchies;
 using Lorrator.Library.Factories;
 using Lorrator.Library.Interfaces.Bus;
-using Lorrator.Library.Util;
 using Lorrator.MODTCPLibrary.DataEntites.Configuration;
 using Lorrator.MODTCPLibrary.Factories;
 using System;
@@ -19,7 +17,7 @@ using ALRITRA.Library.Sockets.Connectionless;
 using ALRITRA.Library.Threading;
 using ALRITRA.Library.Threading.Sockets;
 using Lorrator.HardwareDiscoveryProcessor.Controller;
-using Lorrator.Library.DataEntities.Messages.MODBus.DeviceProtocol;
+using static Lorrator.Library.DataEntities.Messages.MODBus.DeviceProtocol;
 
 namespace Lorrator.HardwareDiscoveryProcessor.MessageBusIF
 {
@@ -122,14 +120,14 @@ namespace Lorrator.HardwareDiscoveryProcessor.MessageBusIF
                             Address = RemoteEndPoint.Address.ToString(),
                             DeviceID = DefaultDeviceID,
                             AutoDetected = true,
-                            DeviceType = DeviceType.Other
+                            DeviceType = DeviceType.LAN_RTU
                         };
 
                         switch (deviceType)
                         {
                             case "YM":
-                                hardwareDevice.Protocol = ProtocolType.Ascii;
-                                hardwareDevice.DeviceType = DeviceType.Other;
+                                hardwareDevice.Protocol = ProtocolType.RTU;
+                                hardwareDevice.DeviceType = DeviceType.LAN_RTU;
                                 hardwareDevicesFound.Add(hardwareDevice);
                                 break;
                             // PS
@@ -151,10 +149,10 @@ namespace Lorrator.HardwareDiscoveryProcessor.MessageBusIF
                                     {
                                         HardwareAddress = string.Format("00:00:00:00:00:{0:X2}", deviceId),
                                         Address = RemoteEndPoint.Address.ToString(),
-                                        Protocol = ProtocolType.English,
+                                        Protocol = ProtocolType.RTU,
                                         DeviceID = deviceId++,
                                         AutoDetected = true,
-                                        DeviceType = DeviceType.PowerSupply
+                                        DeviceType = DeviceType.LAN_RTU
                                     };
                                     hardwareDevicesFound.Add(hardwareDevice);
                                 }
@@ -162,15 +160,15 @@ namespace Lorrator.HardwareDiscoveryProcessor.MessageBusIF
                                 break;
                             // PW
                             case "PW":
-                                hardwareDevice.Protocol = ProtocolType.Binary;
-                                hardwareDevice.DeviceType = DeviceType.PressureWaterPumpUnit;
+                                hardwareDevice.Protocol = ProtocolType.RTU;
+                                hardwareDevice.DeviceType = DeviceType.LAN_RTU;
                                 hardwareDevicesFound.Add(hardwareDevice);
                                 break;
                             // Any unrecognised type code is still reported, as a generic
                             // binary-protocol device.
                             default:
-                                hardwareDevice.Protocol = ProtocolType.Binary;
-                                hardwareDevice.DeviceType = DeviceType.Generic;
+                                hardwareDevice.Protocol = ProtocolType.RTU;
+                                hardwareDevice.DeviceType = DeviceType.LAN_RTU;
                                 hardwareDevicesFound.Add(hardwareDevice);
                                 break;
                         }
@@ -373,15 +371,15 @@ namespace Lorrator.HardwareDiscoveryProcessor.MessageBusIF
                     string infoMessage = null;
                     switch (statusSocketMessage.Type)
                     {
-                        case StatusSocketMessage.SocketStatusType.Opened:
+                        case StatusSocketMessage.SocketStatusType.ConnectComplete:
                             infoMessage = "Connected";
                             HardwareDiscoveryController.Instance.ProcessConnectionInfo(infoMessage);
                             break;
-                        case StatusSocketMessage.SocketStatusType.ResolveFailed:
+                        case StatusSocketMessage.SocketStatusType.AddressResolutionFailed:
                             infoMessage = "Address resolution failed : " + statusSocketMessage.Reason;
                             HardwareDiscoveryController.Instance.ProcessConnectionWarning(infoMessage);
                             break;
-                        case StatusSocketMessage.SocketStatusType.OpenFailed:
+                        case StatusSocketMessage.SocketStatusType.ConnectFailed:
                             infoMessage = "Connect failed : " + statusSocketMessage.Reason;
                             HardwareDiscoveryController.Instance.ProcessConnectionWarning(infoMessage);
                             break;
@@ -411,7 +409,7 @@ namespace Lorrator.HardwareDiscoveryProcessor.MessageBusIF
                     // status message. Any state other than Connected counts as disconnected.
                     switch (statusSocketMessage.Socket.State)
                     {
-                        case BaseSocket.ConnectionState.Closed:
+                        case BaseSocket.ConnectionState.Disconnected:
                             // A closed socket starts a 5 second wait measured by
                             // connectionTimeout.
                             connectionTimeout.InitialiseFromSeconds(5);
@@ -455,7 +453,7 @@ namespace Lorrator.HardwareDiscoveryProcessor.MessageBusIF
         {
             if (connectionTimeout != null && udpServer != null)
             {
-                if (udpServer.State == BaseSocket.ConnectionState.Closed && connectionTimeout.HasElapsed)
+                if (udpServer.State == BaseSocket.ConnectionState.Disconnected && connectionTimeout.HasElapsed)
                 {
                     try
                     {

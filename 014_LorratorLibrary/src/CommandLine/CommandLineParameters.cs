@@ -75,6 +75,10 @@ namespace Lorrator.Library.CommandLine
 
 		private static void ProcessHelpLines(List<string> lines)
 		{
+			foreach (string line in lines)
+			{
+				System.Console.WriteLine(line);
+			}
 		}
 	}
 }

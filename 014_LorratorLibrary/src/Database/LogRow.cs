@@ -74,6 +74,14 @@ namespace Lorrator.Library.Database
             CustomerID,
             TestPoint
         }
+        /// <summary>
+        /// Values of the [Type] column: the standard the log's counts are coded in (0 as
+        /// ParticleInfo.Format.ISO4406_1999).
+        /// </summary>
+        public enum LogType
+        {
+            ISO4406 = 0
+        }
         public static string AllColumns
         {
             get { return LogRow.allColumns; }

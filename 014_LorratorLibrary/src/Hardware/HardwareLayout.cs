@@ -11,6 +11,24 @@ namespace Lorrator.Library.Hardware
         /// Oldest supported firmware version, compared with the value at FirmwareVersion.
         /// </summary>
         public const ushort MinimumVersion = 0x0BC8;
+        /// <summary>
+        /// Counts from ParticleCounts on, two registers (high word first) each.
+        /// </summary>
+        public const int CountCount = 8;
+        /// <summary>
+        /// Registers of the test reference text (two characters each), TestReference up to
+        /// TestDuration.
+        /// </summary>
+        public const int TestReferenceWords = 8;
+
+        /// <summary>
+        /// Register 0 reads as the hardware model; a Command value written to it is carried out.
+        /// </summary>
+        public static class HODBannerSensorRegister
+        {
+            public const ushort HardwareModelCommand = 0;
+        }
+
         public enum Function
         {
             Coils = 0,
@@ -27,6 +45,10 @@ namespace Lorrator.Library.Hardware
             TestNumber = 8,
             TestReference = 10,
             TestDuration = 18,
+            /// <summary>
+            /// Result code format, a ParticleInfo.Format value.
+            /// </summary>
+            Format = 19,
             TestInterval = 22,
             CurrentDateTime = 24,
             AlarmMode = 26,

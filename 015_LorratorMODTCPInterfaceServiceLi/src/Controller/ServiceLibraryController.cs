@@ -1,6 +1,5 @@
 using Lorrator.Library.DataEntities.Configuration;
 using Lorrator.Library.DataEntities.Messages.Events;
-using Lorrator.Library.Utilities.ExtensionMethods;
 using System;
 using System.Diagnostics;
 

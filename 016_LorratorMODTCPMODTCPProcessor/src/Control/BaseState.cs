@@ -2,11 +2,9 @@ using System;
 using System.Text;
 using Lorrator.Library.DataEntities.Messages.MODBus;
 using Lorrator.Library.Hardware;
-using Lorrator.Library.Interfaces.Messages.Events;
 using Lorrator.Library.Interfaces.Messages.Status;
 using Lorrator.StatusLibrary.DataEntities;
 using ALRITRA.Library.Threading;
-using Lorrator.MODTCP.MODTCPProcessor.Messages.MODBus.FunctionWrapper;
 namespace Lorrator.MODTCP.MODTCPProcessor.Control
 {
     /// <summary>

@@ -1,5 +1,3 @@
-using Lorrator.Library.Interfaces.Messages.Events;
-using Lorrator.MODTCP.MODTCPProcessor.Messages.MODBus.FunctionWrapper;
 using System;
 
 namespace Lorrator.MODTCP.MODTCPProcessor.Control

@@ -1,7 +1,6 @@
 using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.Library.DataEntities.Messages.MODBus;
 using Lorrator.Library.Helpers;
-using Lorrator.Library.Interfaces.Messages.Events;
 using Lorrator.StatusLibrary.DataEntities;
 using System;
 

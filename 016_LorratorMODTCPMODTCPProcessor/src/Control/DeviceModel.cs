@@ -60,10 +60,10 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
 		public StatusResult CurrentInfo { get; set; } = new StatusResult
 		{
-			Status = Library.Hardware.HardwareLayout.Status.Test,
+			Status = Library.Hardware.HardwareLayout.Status.Testing,
 			PercentageCompletex10 = 1000,
 			ResultAvailable = StatusResult.NewResultState.None,
-			StatusFlags = Library.Hardware.HardwareLayout.StatusFlags.ResultVaild,
+			StatusFlags = Library.Hardware.HardwareLayout.StatusFlags.ResultValid,
 		};
 
 		private DeviceModel deviceModel = new DeviceModel();
@@ -250,7 +250,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 		public int[] Result()
 		{
 			int[] results = new int[Library.Hardware.HardwareLayout.CountCount];
-			int rpos = (int)Library.Hardware.HardwareLayout.RegisterOffset.Counts;
+			int rpos = (int)Library.Hardware.HardwareLayout.RegisterOffset.ParticleCounts;
 			for (int pos = 0; pos < Library.Hardware.HardwareLayout.CountCount; pos++)
 			{
 				// Each count is built from two registers, high word first, taken from the local
@@ -327,9 +327,9 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
 		private void CheckTestStatus()
 		{
-			CurrentInfo.Status = (Library.Hardware.HardwareLayout.Status)HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.Status].Local;
+			CurrentInfo.Status = (Library.Hardware.HardwareLayout.Status)HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.StatusRegister].Local;
 			CurrentInfo.StatusFlags = (Library.Hardware.HardwareLayout.StatusFlags)HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.StatusFlags].Local;
-			CurrentInfo.PercentageCompletex10 = HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.TestComplete].Local;
+			CurrentInfo.PercentageCompletex10 = HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.TestCompletionx10].Local;
 			if( CurrentInfo.CanReadResult)
 			{
 				// A result moves None to CanProcess while the device reports it readable;
@@ -358,7 +358,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 			// version.
 			switch( CurrentInfo.Status)
 			{
-				case Library.Hardware.HardwareLayout.Status.Idle:
+				case Library.Hardware.HardwareLayout.Status.Ready:
 				{
 					UpdateIntFromDevice16(Library.Hardware.HardwareLayout.RegisterOffset.TestDuration,x => deviceModel.TestDuration = x);
 					UpdateTestIntervalFromDevice(deviceModel.TestDuration);
@@ -366,8 +366,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 					break;
 				}
 
-				case Library.Hardware.HardwareLayout.Status.Pausing:
-				case Library.Hardware.HardwareLayout.Status.Test:
+				case Library.Hardware.HardwareLayout.Status.Waiting:
+				case Library.Hardware.HardwareLayout.Status.Testing:
 				{
 					UpdateIntFromDevice16(Library.Hardware.HardwareLayout.RegisterOffset.TestDuration,
 						x => deviceModel.TestDuration = x);
@@ -396,11 +396,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 		private void UpdateFromDeviceReadTestComplete()
 		{
 			UpdateCountsFromDevice();
-			UpdateIntFromDevice16(Library.Hardware.HardwareLayout.RegisterOffset.Temperature,x => deviceModel.Temperaturex100 = x);
-			UpdateIntFromDevice16(Library.Hardware.HardwareLayout.RegisterOffset.RH,x => deviceModel.RHx100 = x);
-			UpdateIntFromDeviceU16(Library.Hardware.HardwareLayout.RegisterOffset.PositionCount,x => deviceModel.FlowIndication = x);
-			UpdateIntFromDeviceU16(Library.Hardware.HardwareLayout.RegisterOffset.Position,x => deviceModel.LEDLevel = x);
-			UpdateIntFromDeviceU16(Library.Hardware.HardwareLayout.RegisterOffset.TestComplete, x => deviceModel.TestCompletionx10 = x);
+			UpdateIntFromDevice16(Library.Hardware.HardwareLayout.RegisterOffset.Temperaturex100,x => deviceModel.Temperaturex100 = x);
+			UpdateIntFromDevice16(Library.Hardware.HardwareLayout.RegisterOffset.RHx100,x => deviceModel.RHx100 = x);
+			UpdateIntFromDeviceU16(Library.Hardware.HardwareLayout.RegisterOffset.FlowIndication,x => deviceModel.FlowIndication = x);
+			UpdateIntFromDeviceU16(Library.Hardware.HardwareLayout.RegisterOffset.LEDLevel,x => deviceModel.LEDLevel = x);
+			UpdateIntFromDeviceU16(Library.Hardware.HardwareLayout.RegisterOffset.TestCompletionx10, x => deviceModel.TestCompletionx10 = x);
 		}
 
 		private void UpdateIntFromDevice16(Library.Hardware.HardwareLayout.RegisterOffset offset, Action<int> setter, int? defaultValue = null)
@@ -554,10 +554,10 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 		private uint? SerialNumberFromDevice()
 		{
 			uint? serial = null;
-			var start = HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.Serial].ReadRegister();
+			var start = HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.SerialNumber].ReadRegister();
 			if ( start != null)
 			{
-				serial = (uint)((start.Value << 16) | (HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.Serial + 1].ReadRegister().Value));
+				serial = (uint)((start.Value << 16) | (HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.SerialNumber + 1].ReadRegister().Value));
 			}
 			
 			return serial;
@@ -577,10 +577,10 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 		private int TestIntervalFromDevice()
 		{
 			int interval;
-			var start = HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.Interval].ReadRegister();
+			var start = HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.TestInterval].ReadRegister();
 			if ( start != null)
 			{
-				interval = (start.Value << 16) | (HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.Interval + 1].ReadRegister().Value);
+				interval = (start.Value << 16) | (HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.TestInterval + 1].ReadRegister().Value);
 			}
 			else
 			{
@@ -638,7 +638,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
 		private void UpdateTestDateTimeFromDevice()
 		{
-			var start = HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.TestDateTime].ReadRegister();
+			var start = HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.CurrentDateTime].ReadRegister();
 			if (start == null)
 			{
 				TestDateTimeStamp = 0;
@@ -646,7 +646,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 			}
 			else
 			{
-				var stamp = (uint)((start.Value << 16) | (HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.TestDateTime + 1].ReadRegister().Value));
+				var stamp = (uint)((start.Value << 16) | (HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.CurrentDateTime + 1].ReadRegister().Value));
 				if (stamp != 0)
 				{
 					// TestDateTime is set only on the read where the stamp changes; on later reads
@@ -684,7 +684,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
 		private void UpdateCountsFromDevice()
 		{
-			var hasData = HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.Counts].ReadRegister();
+			var hasData = HWRegisters[(int)Library.Hardware.HardwareLayout.RegisterOffset.ParticleCounts].ReadRegister();
 			if ( hasData == null)
 			{
 				CurrentCounts = null;
@@ -700,7 +700,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 				int pos = 0;
 				// Each count takes two registers, so the loop steps by two over CountCount * 2
 				// registers.
-				for(int rpos = (int)Library.Hardware.HardwareLayout.RegisterOffset.Counts; rpos < ((int)Library.Hardware.HardwareLayout.RegisterOffset.Counts + (Library.Hardware.HardwareLayout.CountCount * 2)); rpos += 2)
+				for(int rpos = (int)Library.Hardware.HardwareLayout.RegisterOffset.ParticleCounts; rpos < ((int)Library.Hardware.HardwareLayout.RegisterOffset.ParticleCounts + (Library.Hardware.HardwareLayout.CountCount * 2)); rpos += 2)
 				{
 					CurrentCounts[pos++] = (HWRegisters[rpos].ReadRegister().Value << 16) | (HWRegisters[rpos + 1].ReadRegister().Value ); 
 				}
@@ -719,17 +719,17 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 			else
 			{
 				var statusFlags = (Library.Hardware.HardwareLayout.StatusFlags)deviceStatus.Value;
-				deviceModel.ResultVaild = ((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.ResultVaild) == (int)Library.Hardware.HardwareLayout.StatusFlags.ResultVaild;
-				deviceModel.ResultNew = ((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.ResultUpToDate) == (int)Library.Hardware.HardwareLayout.StatusFlags.ResultUpToDate;
-				deviceModel.ResultLog = ((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.StoredOnFlash) == (int)Library.Hardware.HardwareLayout.StatusFlags.StoredOnFlash;
+				deviceModel.ResultVaild = ((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.ResultValid) == (int)Library.Hardware.HardwareLayout.StatusFlags.ResultValid;
+				deviceModel.ResultNew = ((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.ResultNew) == (int)Library.Hardware.HardwareLayout.StatusFlags.ResultNew;
+				deviceModel.ResultLog = ((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.ResultLog) == (int)Library.Hardware.HardwareLayout.StatusFlags.ResultLog;
 
 				// count alarm error
-				if (((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.CountError) == (int)Library.Hardware.HardwareLayout.StatusFlags.CountError)
+				if (((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.AlarmHighCount) == (int)Library.Hardware.HardwareLayout.StatusFlags.AlarmHighCount)
 				{
 					deviceModel.CountAlarm = HardwareAlarm.AlarmType.Error;
 				}
 				// count warning
-				else if (((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.CountWarning) == (int)Library.Hardware.HardwareLayout.StatusFlags.CountWarning)
+				else if (((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.AlarmLowCount) == (int)Library.Hardware.HardwareLayout.StatusFlags.AlarmLowCount)
 				{
 					deviceModel.CountAlarm = HardwareAlarm.AlarmType.Warning;
 				}
@@ -739,11 +739,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 				}
 
 				// water status
-				if (((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.WaterError) == (int)Library.Hardware.HardwareLayout.StatusFlags.WaterError)
+				if (((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.AlarmHighWater) == (int)Library.Hardware.HardwareLayout.StatusFlags.AlarmHighWater)
 				{
 					deviceModel.WaterAlarm = HardwareAlarm.AlarmType.Error;
 				}
-				else if (((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.WaterWarning) == (int)Library.Hardware.HardwareLayout.StatusFlags.WaterWarning)
+				else if (((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.AlarmLowWater) == (int)Library.Hardware.HardwareLayout.StatusFlags.AlarmLowWater)
 				{
 					deviceModel.WaterAlarm = HardwareAlarm.AlarmType.Warning;
 				}
@@ -753,11 +753,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 				}
 
 				// temperature status
-				if (((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.TemperatureError) == (int)Library.Hardware.HardwareLayout.StatusFlags.TemperatureError)
+				if (((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.AlarmHighTemperature) == (int)Library.Hardware.HardwareLayout.StatusFlags.AlarmHighTemperature)
 				{
 					deviceModel.TemperatureAlarm = HardwareAlarm.AlarmType.Error;
 				}
-				else if (((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.TemperatureWarning) == (int)Library.Hardware.HardwareLayout.StatusFlags.TemperatureWarning)
+				else if (((int)statusFlags & (int)Library.Hardware.HardwareLayout.StatusFlags.AlarmLowTemperature) == (int)Library.Hardware.HardwareLayout.StatusFlags.AlarmLowTemperature)
 				{
 					deviceModel.TemperatureAlarm = HardwareAlarm.AlarmType.Warning;
 				}
@@ -789,7 +789,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 					int regEndPos = regPos;
 					// The scan for the last changed register stops at TestCommandArgument, so a
 					// change above that offset is never sent even if it was the first one found.
-					while( regPos <= (int)Library.Hardware.HardwareLayout.RegisterOffset.TestCommandArgument)
+					while( regPos <= (int)Library.Hardware.HardwareLayout.RegisterOffset.LastWriteRegister)
 					{
 						if ( HWRegisters[regPos].Reference != HWRegisters[regPos].Local)
 						{
@@ -874,7 +874,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 		private void ProcessWrite(TestInterval payload)
 		{
 			uint val = payload.Interval;
-			BindUInt((int)Library.Hardware.HardwareLayout.RegisterOffset.Interval, val);
+			BindUInt((int)Library.Hardware.HardwareLayout.RegisterOffset.TestInterval, val);
 		}
 		
 		private void ProcessWrite(UpdateTime payload)
@@ -892,7 +892,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
 			// With no time requested, the current UTC time is written.
 			var val = TimestampHelper.Convert(requiredTime);
-			BindUInt((int)Library.Hardware.HardwareLayout.RegisterOffset.TestDateTime, val);
+			BindUInt((int)Library.Hardware.HardwareLayout.RegisterOffset.CurrentDateTime, val);
 		}
 
 		private void BindUInt(int index, uint val)

@@ -8,26 +8,21 @@ using Lorrator.MODTCP.MODTCPProcessor.MessageBusIF;
 using Lorrator.MODTCPLibrary.Interfaces.Messages;
 using Lorrator.MODTCPLibrary.DataEntites.Configuration;
 using Lorrator.Library.Interfaces.Messages.Test;
-using Lorrator.MODTCPLibrary.DataEntites.DeviceID;
 using Lorrator.Library.DataEntities.Messages.Database;
 using Lorrator.Library.DataEntities.Messages.MODBus;
 
 using Lorrator.Library.DataEntities.Messages.Test;
 using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.Library.Interfaces.Messages.Status;
-using Lorrator.Library.DataEntities.Messages.DataLogs;
 
-using Lorrator.MODTCP.MODTCPProcessor.QueueDevice;
 using System.Runtime.Remoting.Messaging;
 using Lorrator.MODTCPLibrary.DataEntites.Messages.LP;
-using Lorrator.StatusLibrary.DataEntities.DeviceID;
+using static Lorrator.StatusLibrary.DataEntities.DeviceID;
 using Lorrator.Library.DataEntities.Configuration;
-using Lorrator.Library.Configuration;
 using Lorrator.Library.Interfaces.Devices;
 using Lorrator.Library.Helpers;
 using Lorrator.LPACommandLibrary;
 
-using Lorrator.MODTCP.MODTCPProcessor.QueueDevice.PLC;
 using static Lorrator.Library.DataEntities.Messages.MODBus.DeviceProtocol;
 
 namespace Lorrator.MODTCP.MODTCPProcessor.Control
@@ -247,7 +242,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                             int readTimeout;
                             // TCP always uses a fixed 10000 ms read timeout. RTU takes its timeout
                             // from configuration.
-                            if (message.Protocol == DeviceProtocol.ProtocolType.Modbus_TCP)
+                            if (message.Protocol == DeviceProtocol.ProtocolType.MODBus)
                             {
                                 readTimeout = 10000;
 
@@ -341,12 +336,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             {
                 var info = control.StateParams.ConnectionInfo;
                 var compareResult = DeviceHelper.Compare(info, connectionInfo);
-                if (compareResult == DeviceHelper.CompareResult.EXACT)
+                if (compareResult == DeviceHelper.CompareResult.Same)
                 {
                     rv = control;
                     break;
                 }
-                else if (compareResult == DeviceHelper.CompareResult.ADDRESS_CHANGE)
+                else if (compareResult == DeviceHelper.CompareResult.Changed)
                 {
                     //this is a RTU change the address, but all other stuff the same for now - updated address
                     info.Address = connectionInfo.Address;

@@ -1,7 +1,6 @@
 using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.Library.DataEntities.Messages.MODBus;
-using Lorrator.Library.Hardware.HardwareLayout;
-using Lorrator.Library.Interfaces.Messages.Events;
+using static Lorrator.Library.Hardware.HardwareLayout;
 using Lorrator.Library.Interfaces.Messages.Status;
 using Lorrator.MODTCP.MODTCPProcessor.Control.WriteMessages;
 using Lorrator.StatusLibrary.DataEntities;
@@ -37,7 +36,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             request = new MODBusRequest()
             {
                 Read = true,
-                Type = Library.Hardware.HardwareLayout.Function.ReadHoldingRegisters,
+                Type = Library.Hardware.HardwareLayout.Function.Registers,
                 UnitID = (byte)StateParams.DeviceInfo.DeviceID,
                 Start = StartRegister,
                 Quantity = ReadCount,
@@ -144,7 +143,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 MODBusRequest write = new MODBusRequest()
                 {
                     Read = false,
-                    Type = Function.ReadHoldingRegisters,
+                    Type = Function.Registers,
                     UnitID = (byte)StateParams.DeviceInfo.DeviceID,
                     Start = (ushort)start,
                     Quantity = (ushort)count,

@@ -25,7 +25,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         public enum DownloadType
         {
             Latest,
-            All
+            All,
+            /// <summary>
+            /// Reads back to the first result already downloaded, with no need of a known latest
+            /// result as Latest has.
+            /// </summary>
+            Partial
         };
 
         private DownloadType downloadType;                                      // Type of download
@@ -365,7 +370,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         public MODBusRequest CreateSeekEnd()
         {
             // Seek-end is written into the command register as a single value.
-            return CreateCommand(Hardware.HardwareLayout.Command.SeekEnd);
+            return CreateCommand(Hardware.HardwareLayout.Command.SeekEndCmd);
         }
 
         private MODBusRequest CreateCommand(Hardware.HardwareLayout.Command command)
@@ -373,7 +378,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             MODBusRequest request = new MODBusRequest()
             {
                 Read = false,
-                Type = Hardware.HardwareLayout.Function.ReadHoldingRegisters,
+                Type = Hardware.HardwareLayout.Function.Registers,
                 UnitID = StateParams.DeviceInfo.DeviceID,
                 Start = Hardware.HardwareLayout.HODBannerSensorRegister.HardwareModelCommand,
                 Quantity = 1,
@@ -390,7 +395,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             MODBusRequest request = new MODBusRequest()
             {
                 Read = true,
-                Type = Hardware.HardwareLayout.Function.ReadHoldingRegisters,
+                Type = Hardware.HardwareLayout.Function.Registers,
                 UnitID = StateParams.DeviceInfo.DeviceID,
                 Start = 125,
                 Quantity = 512,

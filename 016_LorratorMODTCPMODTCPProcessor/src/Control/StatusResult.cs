@@ -1,4 +1,4 @@
-using Lorrator.Library.Hardware.HardwareLayout;
+using static Lorrator.Library.Hardware.HardwareLayout;
 using System.Linq;
 
 namespace Lorrator.MODTCP.MODTCPProcessor.Control
@@ -49,7 +49,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         {
             get
             {
-                return (this.StatusFlags & StatusFlags.ResultAvailable) == StatusFlags.ResultAvailable;
+                return (this.StatusFlags & StatusFlags.Complete) == StatusFlags.Complete;
             }
         }
         /// <summary>

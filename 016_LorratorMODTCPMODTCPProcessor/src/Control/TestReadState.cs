@@ -231,7 +231,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                                 TestNumber = this.StateParams.DeviceInfo.CurrentTestNumber ?? int.MinValue,
                                 TemperatureValue = this.StateParams.DeviceInfo.Temperaturex100 == -32768 ? (double?)null :
                                             this.StateParams.DeviceInfo.Temperaturex100 / 100.0,
-                                LEDLevel = (uint)this.StateParams.DeviceInfo.LEDLevel,
+                                LEDLevel = this.StateParams.DeviceInfo.LEDLevel,
                                 RHValue = this.StateParams.DeviceInfo.RHx100 == -32768 ? (double?)null :
                                             this.StateParams.DeviceInfo.RHx100 / 100.0,
                                 TestTime = this.StateParams.DeviceInfo.TestDuration,

@@ -69,7 +69,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 request = new MODBusRequest
                 {
                     Read = true,
-                    Type = Library.Hardware.HardwareLayout.Function.ReadAnalogOut,
+                    Type = Library.Hardware.HardwareLayout.Function.Registers,
                     UnitID = this.StateParams.DeviceInfo.DeviceID,
                     Start = 0x00,
                     Quantity = 123,

@@ -34,7 +34,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 				{
 					return false;
 				}
-				return client.State == ALRITRA.Library.Sockets.BaseSocket.ConnectionState.NotConnected;
+				return client.State == ALRITRA.Library.Sockets.BaseSocket.ConnectionState.Disconnected;
 			}
 		}
 
@@ -55,7 +55,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 			{
 				switch (DeviceInfo.Connection.Protocol)
 				{
-					case DeviceProtocol.ProtocolType.TCP: 
+					case DeviceProtocol.ProtocolType.MODBus: 
 						{
 							client.DataProtocolHandler = new MODBusDataProtocolHandler();
 							break;

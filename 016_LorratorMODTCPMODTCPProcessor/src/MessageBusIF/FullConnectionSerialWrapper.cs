@@ -1,6 +1,5 @@
 using Lorrator.Library.DataEntities.Configuration;
 using Lorrator.Library.DataEntities.Messages.MODBus;
-using Lorrator.Library.Logger;
 using Lorrator.Library.Serial;
 using Lorrator.MODTCP.MODTCPProcessor.Control;
 using ALRITRA.Library.Threading;
@@ -35,7 +34,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 				{
 					return false;
 				}
-				return serialComms.CurrentState == SerialComms.ConnectionState.NotConnected;
+				return serialComms.CurrentState == SerialComms.ConnectionState.Disconnected;
 			}
 		}
 

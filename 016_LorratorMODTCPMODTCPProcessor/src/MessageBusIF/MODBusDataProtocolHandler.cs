@@ -51,7 +51,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     pdu.AddRange(this.HeaderBytes);
                     pdu.AddRange((byte[])base.ReceivedData);
                     var data = pdu.ToArray();
-                    var response = MODPDU.Create(data, 0, DeviceProtocol.ProtocolType.ModbusTcp, false);
+                    var response = MODPDU.Create(data, 0, DeviceProtocol.ProtocolType.MODBus, false);
                     this.receivedData = response;
                     this.receivedDataLength = data.Length;
                 }
@@ -94,16 +94,16 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                 {
                     switch (mod.Type)
                     {
-                        case HardwareLayout.Function.IndividualInputBits:
+                        case HardwareLayout.Function.DiscreteInputs:
                             functionCode = 2;
                             break;
-                        case HardwareLayout.Function.IndividualBit:
+                        case HardwareLayout.Function.Coils:
                             functionCode = 1;
                             break;
-                        case HardwareLayout.Function.Register:
+                        case HardwareLayout.Function.HoldingRegisters:
                             functionCode = 3;
                             break;
-                        case HardwareLayout.Function.InputRegister:
+                        case HardwareLayout.Function.Registers:
                             functionCode = 4;
                             break;
                     }
@@ -113,7 +113,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                 if (functionCode.HasValue)
                 {                              
                     // create the full message
-                    var data = MODPDU.Create(obj, DeviceProtocol.ProtocolType.ModbusTcp);
+                    var data = MODPDU.Create(obj, DeviceProtocol.ProtocolType.MODBus);
                     // The length field is the length of the MODPDU output. For example, 6 bytes
                     // gives header bytes 0x00 and 0x06.
                     var bytesLow = (UInt16)data.Length;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Lorrator.Library.Hardware.HardwareLayout;
+using static Lorrator.Library.Hardware.HardwareLayout;
 using Lorrator.Library.DataEntities.Messages.MODBus;
 
 namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
@@ -20,23 +20,23 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 				{
 					switch (request.Type)
 					{
-						case Function.Coil:
+						case Function.Coils:
 							function = (byte)(1);
 							break;
-						case Function.DiscreteInput:
+						case Function.DiscreteInputs:
 							function = (byte)(2);
 							break;
-						case Function.HoldingRegister:
+						case Function.HoldingRegisters:
 							function = (byte)(3);
 							break;
-						case Function.InputRegister:
+						case Function.Registers:
 							function = (byte)(4);
 							break;
 					}
 					
 					if (function.HasValue)
 					{
-						if (protocolType == DeviceProtocol.ProtocolType.TCP)
+						if (protocolType == DeviceProtocol.ProtocolType.MODBus)
 						{
 							retVal = new byte[6];
 						}
@@ -51,7 +51,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 						retVal[4] = (byte)(request.Quantity >> 8);
 						retVal[5] = (byte)(request.Quantity & 0xFF);
 						
-						if (protocolType != DeviceProtocol.ProtocolType.TCP)
+						if (protocolType != DeviceProtocol.ProtocolType.MODBus)
 						{
 							ushort crcValue = RTUCRC.Calculate(retVal, 0, retVal.Length - 2);
 							retVal[6] = (byte)(crcValue & 0xFF);
@@ -65,7 +65,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 
 					switch (request.Type)
 					{
-						case Function.Coil:
+						case Function.Coils:
 							if (request.Values != null && request.Values.Count == 1)
 							{
 								bodyBuffer = new byte[5];
@@ -79,7 +79,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 								FillInBuffer(bodyBuffer, 1, request.Start, request.Values, true);
 							}
 							break;
-						case Function.InputRegister:
+						case Function.Registers:
 							if (request.Values != null)
 							{
 								bodyBuffer = new byte[6 + (request.Values.Count * 2)];
@@ -91,7 +91,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 
 					if (bodyBuffer != null)
 					{
-						if (protocolType != DeviceProtocol.ProtocolType.TCP)
+						if (protocolType != DeviceProtocol.ProtocolType.MODBus)
 						{
 							retVal = new byte[1 + bodyBuffer.Length + 2];
 						}
@@ -104,7 +104,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 
 						Array.Copy(bodyBuffer, 0, retVal, 1, bodyBuffer.Length);
 
-						if (protocolType != DeviceProtocol.ProtocolType.TCP)
+						if (protocolType != DeviceProtocol.ProtocolType.MODBus)
 						{
 							ushort crcValue = RTUCRC.Calculate(retVal, 0, retVal.Length - 2);
 							retVal[retVal.Length - 2] = (byte)(crcValue & 0xFF);
@@ -158,7 +158,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 			byte? function;
 			switch (protocolType)
 			{
-				case DeviceProtocol.ProtocolType.MODCP:
+				case DeviceProtocol.ProtocolType.RTU:
 					{
 						if (startIndex >= 0 && startIndex + 1 < byteArray.Length)
 						{
@@ -169,11 +169,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 						{
 							function = null;
 							response.CRCError = true;
-							response.Type = Function.Exception;
+							response.Type = Function.Unknown;
 						}
 						break;
 					}
-				case DeviceProtocol.ProtocolType.TCP:
+				case DeviceProtocol.ProtocolType.MODBus:
 					{
 						if (startIndex >= 0 && startIndex + 7 < byteArray.Length)
 						{
@@ -186,7 +186,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 						{
 							function = null;
 							response.CRCError = true;
-							response.Type = Function.Exception;
+							response.Type = Function.Unknown;
 						}
 						break;
 					}
@@ -194,7 +194,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 					{
 						function = null;
 						response.CRCError = true;
-						response.Type = Function.Exception;
+						response.Type = Function.Unknown;
 						break;
 					}
 			}
@@ -205,35 +205,35 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 				{
 					case (byte)(1):
 						response.Read = true;
-						response.Type = Function.Coil;
+						response.Type = Function.Coils;
 						break;
 					case (byte)(2):
 						response.Read = true;
-						response.Type = Function.DiscreteInput;
+						response.Type = Function.DiscreteInputs;
 						break;
 					case (byte)(3):
 						response.Read = true;
-						response.Type = Function.HoldingRegister;
+						response.Type = Function.HoldingRegisters;
 						break;
 					case (byte)(4):
 						response.Read = true;
-						response.Type = Function.InputRegister;
+						response.Type = Function.Registers;
 						break;
 					case (byte)(5):
 						response.Read = false;
-						response.Type = Function.Coil;
+						response.Type = Function.Coils;
 						break;
 					case (byte)(15):
 						response.Read = false;
-						response.Type = Function.Coil;
+						response.Type = Function.Coils;
 						break;
 					case (byte)(6):
 						response.Read = false;
-						response.Type = Function.HoldingRegister;
+						response.Type = Function.HoldingRegisters;
 						break;
 					case (byte)(16):
 						response.Read = true;
-						response.Type = Function.InputRegister;
+						response.Type = Function.Registers;
 						break;
 					default:
 						if ((function.Value & 0x80) == 0x80 && startIndex < byteArray.Length)
@@ -276,7 +276,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 					}
 				}
 
-				if (protocolType != DeviceProtocol.ProtocolType.TCP)
+				if (protocolType != DeviceProtocol.ProtocolType.MODBus)
 				{
 					response.CRCError = !RTUCRC.Check(byteArray, 0, byteArray.Length);
 				}

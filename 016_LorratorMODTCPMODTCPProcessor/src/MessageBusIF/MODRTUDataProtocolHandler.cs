@@ -1,7 +1,7 @@
 using System;
 using ALRITRA.Library.ProtocolHandlers;
 using Lorrator.Library.DataEntities.Messages.MODBus;
-using Lorrator.Library.Hardware.HardwareLayout;
+using static Lorrator.Library.Hardware.HardwareLayout;
 
 namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 {
@@ -33,12 +33,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 			}
 			else
 			{
-				buffer = MODPDU.Create(obj, DeviceProtocol.ProtocolType.MODCP);
+				buffer = MODPDU.Create(obj, DeviceProtocol.ProtocolType.RTU);
 				if (obj is MODBusRequest)
 				{
 					MODBusRequest request = obj as MODBusRequest;
 					rtuPDU.TransactionID = request.TransactionID;
-					if (request.Read && request.Type == Function.InputRegister && request.Quantity == 512)
+					if (request.Read && request.Type == Function.Registers && request.Quantity == 512)
 					{
 						rtuPDU.DownloadRequest = true;
 					}

@@ -151,8 +151,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                         Address = device.Port,
                         AutoDetected = false,
                         DeviceID = 204u,
-                        Protocol = DeviceProtocol.ProtocolType.ModbusRtu,
-                        DeviceType = DeviceProtocol.DeviceType.Device
+                        Protocol = DeviceProtocol.ProtocolType.RTUOverSerial,
+                        DeviceType = DeviceProtocol.DeviceType.Serial
                     };
                     Enqueue(new GenericMessage { Destination = null, Payload = type });
                 }
@@ -255,7 +255,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 
                     switch (statusMessage.Type)
                     {
-                        case StatusSocketMessage.SocketStatusType.Connected:
+                        case StatusSocketMessage.SocketStatusType.ConnectComplete:
                             userMessage = String.Format("Connected to {0}/{1} ({2})", connection.Connection.Address, connection.Connection.DeviceID, connection.Connection.Protocol);
                             MODTCPController.Instance.ProcessConnected(connection.UserData, true, userMessage);
                             break;
@@ -279,7 +279,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                             socket.Close();
                             MODTCPController.Instance.ProcessConnectionClosed(disconnectionTime, connection.UserData, statusMessage.Reason);
                             break;
-                        case StatusSocketMessage.SocketStatusType.Closed:
+                        case StatusSocketMessage.SocketStatusType.RemoteEndPointClosed:
                             userMessage = "Remote end point closed";
                             socket.Close();
                             MODTCPController.Instance.ProcessConnectionClosed(disconnectionTime, connection.UserData, statusMessage.Reason);
@@ -321,22 +321,22 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     DateTime disconnectionTime = DateTime.UtcNow;
                     switch (statusMessage.Type)
                     {
-                        case StatusSerialMessage.SerialStatusType.Connected:
+                        case StatusSerialMessage.SerialStatusType.ConnectComplete:
                             userMessage = String.Format("Connected to serial port {0}", serialStream.ComPort);
                             MODTCPController.Instance.ProcessConnected(connection.UserData, true, userMessage);
                             break;
-                        case StatusSerialMessage.SerialStatusType.ReceiveFailed:
+                        case StatusSerialMessage.SerialStatusType.ReadFailed:
                             userMessage = "Receive failed : " + statusMessage.Reason;
                             MODTCPController.Instance.ProcessConnectionFailure(userMessage);
                             serialStream.Close();
                             MODTCPController.Instance.ProcessConnectionClosed(disconnectionTime, connection.UserData, statusMessage.Reason);
                             break;
-                        case StatusSerialMessage.SerialStatusType.SendFailed:
+                        case StatusSerialMessage.SerialStatusType.WriteFailed:
                             userMessage = "Send failed : " + statusMessage.Reason;
                             serialStream.Close();
                             MODTCPController.Instance.ProcessConnectionClosed(disconnectionTime, connection.UserData, statusMessage.Reason);
                             break;
-                        case StatusSerialMessage.SerialStatusType.Closed:
+                        case StatusSerialMessage.SerialStatusType.ConnectFailed:
                             serialStream.Close();
                             MODTCPController.Instance.ProcessConnectionClosed(disconnectionTime, connection.UserData, statusMessage.Reason);
                             break;
@@ -498,7 +498,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                 else
                 {
                     // Create new connection
-                    if (connectionInfo.Protocol == DeviceProtocol.ProtocolType.ModbusRtu)
+                    if (connectionInfo.Protocol == DeviceProtocol.ProtocolType.RTUOverSerial)
                     {
                         // The RTU protocol reports on the serial queue. Every other protocol
                         // reports on the socket queue.
@@ -537,12 +537,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             foreach (var kvp in allConnections)
             {
                 DeviceHelper.CompareResult result = DeviceHelper.Compare(kvp.Key, connectionInfo);
-                if (result == DeviceHelper.CompareResult.Exact)
+                if (result == DeviceHelper.CompareResult.Same)
                 {
                     target = kvp;
                     break;
                 }
-                else if (result == DeviceHelper.CompareResult.DifferentAddress)
+                else if (result == DeviceHelper.CompareResult.Changed)
                 {
                     // Update the address of the original one
                     kvp.Key.Address = connectionInfo.Address;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Lorrator.Library.DataEntities.Messages.MODBus;
-using Lorrator.Library.Hardware.HardwareLayout;
+using static Lorrator.Library.Hardware.HardwareLayout;
 using Lorrator.Library.ReadWriteProtocolHandlers;
 
 namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
@@ -133,7 +133,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 					break;
 				case ReadState.CRC: 
 					{
-						retVal = MODPDU.Create(fullPacket.ToArray(), 0, Lorrator.Library.DataEntities.Messages.MODBus.DeviceProtocol.ProtocolType.MODCP, DownloadRequest);
+						retVal = MODPDU.Create(fullPacket.ToArray(), 0, Lorrator.Library.DataEntities.Messages.MODBus.DeviceProtocol.ProtocolType.RTU, DownloadRequest);
 						if (retVal is MODBusResponse)
 						{
 							MODBusResponse response = (MODBusResponse)retVal;

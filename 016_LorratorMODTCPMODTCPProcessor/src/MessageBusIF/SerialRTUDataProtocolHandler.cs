@@ -67,12 +67,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 			}
 			else
 			{
-				buffer = MODPDU.Create(obj, Lorrator.Library.DataEntities.Messages.MODBus.DeviceProtocol.ProtocolType.MODCP);
+				buffer = MODPDU.Create(obj, Lorrator.Library.DataEntities.Messages.MODBus.DeviceProtocol.ProtocolType.RTU);
 				if (obj is MODBusRequest)
 				{
 					MODBusRequest request = (MODBusRequest)obj;
 					rtuPDU.TransactionID = request.TransactionID;
-					if (request.Read && request.Type == Library.Hardware.HardwareLayout.Function.InputRegister && request.Quantity == 512)
+					if (request.Read && request.Type == Library.Hardware.HardwareLayout.Function.Registers && request.Quantity == 512)
 					{
 						rtuPDU.DownloadRequest = true;
 					}

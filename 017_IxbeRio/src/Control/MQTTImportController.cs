@@ -2,7 +2,6 @@ using Lorrator.Library.Helpers;
 using Lorrator.Library.Interfaces.Messages;
 using Lorrator.Library.MQTT;
 using Lorrator.MODTCPLibrary.DataEntites.Configuration;
-using Lorrator.MODTCPLibrary.Helpers;
 using Lorrator.MODTCPLibrary.Interfaces.Messages;
 using System;
 using System.Collections.Generic;
@@ -11,29 +10,11 @@ using System.Text;
 using uPLibrary.Networking.M2Mqtt.Messages;
 using System.IO;
 using Lorrator.StatusLibrary;
-using Lorrator.Library.MQTT.HomeAssistant;
 using Lorrator.Library.DataEntities.Messages.Database;
 using Lorrator.StatusLibrary.DataEntities;
 
 namespace IxbeRio.Control
 {
-    /// <summary>
-    /// Per-device state used to estimate the progress of the running test between timer ticks.
-    /// </summary>
-    class TestInformation
-    {
-        internal int Duration { get; set; }
-        internal int Interval { get; set; }
-        internal double PercentagePerSecond { get; set; }
-        internal double CurrentPercentage { get; set; }
-
-        internal TestInformation()
-        {
-            Duration = 0;
-            Interval = 0;
-        }
-    }
-
     class MQTTImportController
     {
         Dictionary<int, TestInformation> deviceTestInfo = new Dictionary<int, TestInformation>();
@@ -203,10 +184,10 @@ namespace IxbeRio.Control
                     {
                         AlarmList = new List<HardwareAlarm>
                         {
-                            new HardwareAlarm(HardwareAlarm.HardwareType.Count, HardwareAlarm.AlarmType.None),
-                            new HardwareAlarm(HardwareAlarm.HardwareType.RH, HardwareAlarm.AlarmType.None),
-                            new HardwareAlarm(HardwareAlarm.HardwareType.Temperature, HardwareAlarm.AlarmType.None),
-                            new HardwareAlarm(HardwareAlarm.HardwareType.BatteryFailure, HardwareAlarm.AlarmType.None)
+                            new HardwareAlarm(HardwareAlarm.HardwareType.DataLoggerCount, HardwareAlarm.AlarmType.None),
+                            new HardwareAlarm(HardwareAlarm.HardwareType.DataLoggerWater, HardwareAlarm.AlarmType.None),
+                            new HardwareAlarm(HardwareAlarm.HardwareType.DataLoggerTemperature, HardwareAlarm.AlarmType.None),
+                            new HardwareAlarm(HardwareAlarm.HardwareType.Battery, HardwareAlarm.AlarmType.None)
                         },
                         Identifier = (uint)json.SerialNumber,
 
@@ -332,12 +313,12 @@ namespace IxbeRio.Control
 
                 Counts = result.LogInfo.Count,
                 LastResultTime = testTime,
-                CountAlarm = result.AlarmList[(int)HardwareAlarm.HardwareType.Count].Alarm,
-                WaterAlarm = result.AlarmList[(int)HardwareAlarm.HardwareType.RH].Alarm,
-                TemperatureAlarm = result.AlarmList[(int)HardwareAlarm.HardwareType.Temperature].Alarm,
+                CountAlarm = result.AlarmList[(int)HardwareAlarm.HardwareType.DataLoggerCount].Alarm,
+                WaterAlarm = result.AlarmList[(int)HardwareAlarm.HardwareType.DataLoggerWater].Alarm,
+                TemperatureAlarm = result.AlarmList[(int)HardwareAlarm.HardwareType.DataLoggerTemperature].Alarm,
                 Temperature = result.LogInfo.TemperatureValue ?? -327.68,
                 RH = result.LogInfo.RHValue ?? -327.68,
-                BatteryFailure = (result.AlarmList[(int)HardwareAlarm.HardwareType.BatteryFailure].Alarm != HardwareAlarm.AlarmType.None) ? true : false,
+                BatteryFailure = (result.AlarmList[(int)HardwareAlarm.HardwareType.Battery].Alarm != HardwareAlarm.AlarmType.None) ? true : false,
                 CreateNewDevice = true,
                 TestDuration = testDuration
             };

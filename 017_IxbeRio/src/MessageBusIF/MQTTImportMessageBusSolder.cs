@@ -1,6 +1,5 @@
 using Lorrator.Library.DataEntities.Messages.Bus;
 using Lorrator.Library.Interfaces.Bus;
-using Lorrator.MODTCPLibrary.Messages.Configuration;
 using System;
 
 namespace IxbeRio.MessageBusIF

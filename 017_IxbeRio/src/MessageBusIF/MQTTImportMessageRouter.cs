@@ -1,6 +1,4 @@
 using Lorrator.Library.DataEntities.Messages.BusAddresses;
-using Lorrator.Library.DataEntities.Messages.Configuration.SCADA;
-using Lorrator.Library.DataEntities.Messages.TagExport;
 using Lorrator.Library.DataEntities.Messages.Test;
 using IxbeRio.Control;
 using System;

@@ -1,10 +1,7 @@
 using Lorrator.Library.DataEntities.Messages.BusAddresses;
-using Lorrator.Library.DataEntities.Messages.Configuration.SCADA;
 using Lorrator.Library.DataEntities.Messages.Events;
-using Lorrator.Library.DataEntities.Messages.TagExport;
 using Lorrator.Library.Factories;
 using Lorrator.Library.Interfaces.Bus;
-using Lorrator.MODTCPLibrary.Messages.Configuration;
 using IxbeRio.Control;
 using System;
 using System.Diagnostics;

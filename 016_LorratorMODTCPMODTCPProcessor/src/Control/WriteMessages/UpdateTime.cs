@@ -1,6 +1,5 @@
 using Lorrator.MODTCP.MODTCPProcessor.Control;
 using Lorrator.Library.DataEntities.Messages.MODBus;
-using Lorrator.Library.DataEntities.Messages.UI;
 using System;
 
 namespace Lorrator.MODTCP.MODTCPProcessor.Control.WriteMessages

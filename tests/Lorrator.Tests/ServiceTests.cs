@@ -1,0 +1,28 @@
+using Lorrator.MODTCPInterfaceServiceLibrary;
+using Xunit;
+
+namespace Lorrator.Tests
+{
+    public class ServiceTests
+    {
+        [Fact]
+        public void ServiceStartsEveryProcessorAndStops()
+        {
+            var events = new EventCollector();
+            var service = new MODTCPInterfaceService();
+            service.Start(MODTCPInterfaceService.RunType.FromConsole, Startup.FromConfig(), events);
+            try
+            {
+                foreach (string processor in new[] { "MODTCP processor", "Database processor", "Status Controller", "LiveUpdate processor", "Network Discovery processor", "LP processor" })
+                {
+                    Assert.True(events.WaitFor(processor + " received test message: I'm alive"), processor + " answered");
+                }
+                Assert.True(events.WaitFor("Using NIC 'lo'"));
+            }
+            finally
+            {
+                service.Stop();
+            }
+        }
+    }
+}
