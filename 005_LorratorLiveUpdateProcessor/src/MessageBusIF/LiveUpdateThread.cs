@@ -270,7 +270,7 @@ namespace Lorrator.LiveUpdateProcessor.MessageBusIF
                 catch (Exception ex)
                 {
                     LiveUpdateController.Instance.StartListener(ex);
-                    Stop();
+                    StopListening();
                 }
             }
         }

@@ -208,10 +208,10 @@ namespace Lorrator.StatusProcessor.MessageBusIF
                 }
                 catch (Exception ex)
                 {
-                    // A listener failure is reported to the controller and then stops the whole
-                    // thread.
+                    // A listener failure is reported to the controller; the thread keeps running
+                    // (stopping it from here would join the thread from itself).
                     StatusController.Instance.StartListener(ex);
-                    Stop();
+                    StopListening();
                 }
             }
         }
