@@ -188,12 +188,12 @@ namespace Lorrator.DatabaseProcessor.Control
 
         private void ProcessForSQL(DatabaseNewResults message)
         {
-            // serverDatabaseName is assigned on the first open attempt, even one that fails. So
-            // this only shows an attempt was made, not that lpaDatabase is open.
-            if (serverDatabaseName != null)
+            // lpaDatabase is set only once an open succeeded. Before that the machine and test
+            // reference lookups would cache ids that were never stored.
+            if (lpaDatabase != null)
             {
-                // Any exception ends the rest of this message silently. Uploads already executed
-                // stay stored, later ones are not inserted, and no event is raised.
+                // Any exception ends the rest of this message and is reported. Uploads already
+                // executed stay stored, later ones are not inserted.
                 try
                 {
                     List<LogInfoUpload> uploadsToProcess;
@@ -306,9 +306,9 @@ namespace Lorrator.DatabaseProcessor.Control
 
                             LogInfo logInfo = upload.LogInfo;
 
-                            // The machine is looked up from each upload's Identifier here, while
-                            // the duplicate filter above uses the message SerialNumber.
-                            MachineRow machine = MachineRow.Lookup(upload.Identifier.ToString(), lpaDatabase);
+                            // The machine is the message SerialNumber, as in the duplicate filter
+                            // above.
+                            MachineRow machine = MachineRow.Lookup(message.SerialNumber.ToString(), lpaDatabase);
 
                             TestReferenceRow testReferenceRow = TestReferenceRow.Lookup(upload.Reference, lpaDatabase);
 
@@ -354,7 +354,7 @@ namespace Lorrator.DatabaseProcessor.Control
                             // codes. Reordering breaks every configured statement.
                             string insertStatement = lpaDatabase.Format(configuration.ThirdPartyInsert,
                                 logID,           // %s - LogID
-                                upload.Identifier.ToString(), // %s - Machine ID
+                                message.SerialNumber.ToString(), // %s - Machine ID
                                 logInfo.TestNumber,    // %d
                                 TimestampHelper.Convert(upload.TimeStamp),  // %s 
                                 (int)LogRow.LogType.ISO4406, // %d 
@@ -383,8 +383,12 @@ namespace Lorrator.DatabaseProcessor.Control
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    if (EventListener != null)
+                    {
+                        EventListener.ProcessError(new EventErrorMessage { Text = string.Format("Failed to store results from {0}: {1}", message.SerialNumber, ex.Message) });
+                    }
                 }
             }
         }
@@ -422,18 +426,14 @@ namespace Lorrator.DatabaseProcessor.Control
         }
 
         /// <summary>
-        /// This never clears openDatabase or resets timeOut. An empty SQLServer leaves the flag as
-        /// it was.
+        /// The controller outlives a stop and start of the bus, so every start opens the database
+        /// again, or announces that none is configured. This never resets timeOut.
         /// </summary>
         public void Initialise(DatabaseConfiguration configuration)
         {
             this.configuration = configuration;
 
-            // if there's a database then we'll need to attempt to open it
-            if (!string.IsNullOrEmpty(configuration.SQLServer))
-            {
-                openDatabase = true;
-            }
+            openDatabase = true;
         }
 
         public void Stop()
@@ -501,13 +501,13 @@ namespace Lorrator.DatabaseProcessor.Control
                             // tell'em
                             if (EventListener != null)
                             {
-                                EventListener.ProcessError(new EventErrorMessage { Text = string.Format("Failed to open {0}", serverDatabaseName) });
+                                EventListener.ProcessError(new EventErrorMessage { Text = string.Format("Failed to open {0} on {1}", serverDatabaseName.DatabaseName, serverDatabaseName.ServerName) });
                             }
                         }
                     }
 
-                    // Once set false, no further open attempts are made unless Initialise is
-                    // called with a SQL server.
+                    // Once set false, no further open attempts are made until Initialise is
+                    // called again.
                     if (done)
                     {
                         // yes, we're done!

@@ -110,11 +110,9 @@ namespace Lorrator.Library.Database
                 throw new Exception("DeleteRowSQL in CountRow primary key has not been initialised.");
             }
 
-            // tableName is passed as a plain string here, not wrapped in VerbatimString as in the
-            // other statements.
             return db.Format(
-                "DELETE FROM {0} WHERE [ID]={1};",
-                tableName,
+                "DELETE FROM {0} WHERE [CountID]={1};",
+                new VerbatimString(tableName),
                 CountID);
         }
 
@@ -128,13 +126,13 @@ namespace Lorrator.Library.Database
             }
 
             return db.Format(
-                "UPDATE {0} SET [ForeignID] = {1} ,[CountType] = {2} ,[CountIndex] = {3} ,[CountValue] = {4} WHERE [ID] = {5};\n",
+                "UPDATE {0} SET [LogID] = {1} ,[CountType] = {2} ,[CountIndex] = {3} ,[CountValue] = {4} WHERE [CountID] = {5};\n",
                 new VerbatimString(tableName),
-                LogID,          //ForeignID
+                LogID,
                 (byte)CountType,
                 CountIndex,
                 CountValue,
-                CountID);       //ID
+                CountID);
         }
 
         public string AllColumns
@@ -157,7 +155,7 @@ namespace Lorrator.Library.Database
             // Selects four columns without the key, which is why ReadRow below is called with a
             // start index of -1.
             string s = db.Format(
-                "SELECT [ForeignID],[CountType],[CountIndex],[CountValue] FROM {0} WHERE [ID]={1}",
+                "SELECT [LogID],[CountType],[CountIndex],[CountValue] FROM {0} WHERE [CountID]={1}",
                 new VerbatimString(tableName),
                 this.CountID);
 

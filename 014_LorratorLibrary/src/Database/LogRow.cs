@@ -229,31 +229,24 @@ namespace Lorrator.Library.Database
         {
             List<LogRow> logRows = null;
 
-            // Every exception is swallowed. The result is null if the failure comes before the
-            // list exists, and otherwise holds the rows read so far.
-            try
+            // An error goes to the caller, so a batch is never checked against a partial list.
+            IDataReader reader = db.ExecuteReader(commandText);
+
+            if (reader != null)
             {
-                IDataReader reader = db.ExecuteReader(commandText);
-
-                if (reader != null)
+                logRows = new List<LogRow>();
+                while (reader.Read())
                 {
-                    logRows = new List<LogRow>();
-                    while (reader.Read())
-                    {
-                        LogRow logRow = new LogRow();
+                    LogRow logRow = new LogRow();
 
-                        if (reader.IsDBNull(0)) logRow.TestDateTime = null;
-                        else logRow.TestDateTime = reader.GetDateTime(0);
-                        if (reader.IsDBNull(1)) logRow.TestNumber = null;
-                        else logRow.TestNumber = reader.GetInt32(1);
+                    if (reader.IsDBNull(0)) logRow.TestDateTime = null;
+                    else logRow.TestDateTime = reader.GetDateTime(0);
+                    if (reader.IsDBNull(1)) logRow.TestNumber = null;
+                    else logRow.TestNumber = reader.GetInt32(1);
 
-                        logRows.Add(logRow);
-                    }
-                    reader.Dispose();
+                    logRows.Add(logRow);
                 }
-            }
-            catch(Exception)
-            { 
+                reader.Dispose();
             }
 
             return logRows;

@@ -49,7 +49,7 @@ namespace ALRITRA.Library.Database.Sql
         }
 
         /// <summary>
-        /// Same as Format, except that DateTime arguments are written with nine fractional digits,
+        /// Same as Format, except that DateTime arguments are written with seven fractional digits,
         /// matching datetime2 precision.
         /// </summary>
         public static string FormatDateTime2(string format, params object[] args)
@@ -117,7 +117,7 @@ namespace ALRITRA.Library.Database.Sql
             else if (input is double)
             {
                 // NaN cannot be stored in SQL Server, so it is written as NULL.
-                output = input.ToString();
+                output = ((double)input).ToString(CultureInfo.InvariantCulture);
                 if (output == "NaN")
                     output = "NULL";
             }

@@ -133,20 +133,20 @@ namespace ALRITRA.Library.Database.Sql
                 universalTime = input;
             }
 
-            // Truncating to whole seconds leaves the remainder in ticks: 1234567 ticks times 100
-            // gives 123456700 ns, written as .123456700.
+            // Truncating to whole seconds leaves the remainder in ticks (100 ns), the seven
+            // fractional digits datetime2 takes: 1234567 ticks is written as .1234567.
             DateTime fullSeconds = new DateTime(universalTime.Year, universalTime.Month, universalTime.Day,
                 universalTime.Hour, universalTime.Minute, universalTime.Second);
-            long nanoSeconds = (universalTime.Ticks - fullSeconds.Ticks) * 100;
+            long ticks = universalTime.Ticks - fullSeconds.Ticks;
 
-            return string.Format(CultureInfo.InvariantCulture, "'{0:D4}-{1:D2}-{2:D2}T{3:D2}:{4:D2}:{5:D2}.{6:D9}'",
+            return string.Format(CultureInfo.InvariantCulture, "'{0:D4}-{1:D2}-{2:D2}T{3:D2}:{4:D2}:{5:D2}.{6:D7}'",
                     universalTime.Year,
                     universalTime.Month,
                     universalTime.Day,
                     universalTime.Hour,
                     universalTime.Minute,
                     universalTime.Second,
-                    nanoSeconds);
+                    ticks);
         }
 
         internal static string Boolean(Boolean input)
