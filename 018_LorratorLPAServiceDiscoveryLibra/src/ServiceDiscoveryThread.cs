@@ -273,6 +273,7 @@ namespace Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor
                 // A new client is made for each send and closed in the completion callback, so
                 // sends never share a socket.
                 UdpClient client = new UdpClient();
+                client.EnableBroadcast = true;
 
                 // The request carries the listen port so the server knows where to send its
                 // answer.

@@ -83,17 +83,3 @@ namespace Lorrator.MODTCP.LPProcessor.MessageBusIF
         }
     }
 }
-
-namespace Lorrator.NetworkDiscoveryProcessor.MessageBusIF
-{
-    /// <summary>
-    /// The network discovery responder's place on the bus.
-    /// </summary>
-    public class NetworkDiscoveryMessageBusSolder : BusPackage
-    {
-        public NetworkDiscoveryMessageBusSolder(NetworkDiscoveryConfiguration configuration)
-            : base(new BusPackageRouter("Network Discovery"))
-        {
-        }
-    }
-}

@@ -124,6 +124,7 @@ namespace Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor.Controll
 
         internal void Disconnected()
         {
+            this.connected = false;
         }
 
         internal void ProcessTimer(int id, int timeout)

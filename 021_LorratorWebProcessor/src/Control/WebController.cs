@@ -1,6 +1,7 @@
 using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.Library.DataEntities.Messages.Test;
 using Lorrator.MODTCPLibrary.DataEntites.Configuration;
+using Lorrator.MODTCPLibrary.Interfaces.Messages;
 using System;
 using System.Collections.Generic;
 
@@ -22,6 +23,8 @@ namespace Lorrator.WebProcessor.Control
             get { return history; }
         }
 
+        internal IEventListener EventListener { get; set; }
+
         public static WebController Instance
         {
             get { if (instance == null) { instance = new WebController(); } return instance; }
@@ -37,11 +40,14 @@ namespace Lorrator.WebProcessor.Control
         }
 
         /// <summary>
-        /// Test messages are accepted but leave the history unchanged.
+        /// Test messages are answered with a debug event and leave the history unchanged.
         /// </summary>
         internal void ProcessTestMessage(TestMessage message)
         {
-         
+            if (EventListener != null)
+            {
+                EventListener.ProcessDebug(new EventDebugMessage { Text = string.Format("Web processor received test message: {0}", message.Message) });
+            }
         }
 
         internal void ProcessEventInfoMessage(EventInfoMessage payload)

@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using ALRITRA.Library.Threading;
 using Lorrator.MODTCPLibrary.DataEntites.Configuration;
 using Lorrator.Library.DataEntities.Messages.Bus;
+using Lorrator.Library.DataEntities.Messages.Events;
+using Lorrator.Library.Factories;
 using Lorrator.Library.Interfaces.Bus;
 using Lorrator.WebProcessor.Control;
 using System.Collections.Generic;
@@ -43,6 +45,7 @@ namespace Lorrator.WebProcessor.MessageBusIF
             messageSwitch = messageContextSwitch;
             // Controller is initialised before the thread starts so queued messages find it ready.
             WebController.Instance.Initialise(configuration);
+            WebController.Instance.EventListener = EventFactory.Listener(messageContextSwitch);
             thread = new MessageThread("Web Interface");
             thread.StartDelegate = ThreadStart;
             thread.StopDelegate = ThreadStop;
@@ -57,7 +60,7 @@ namespace Lorrator.WebProcessor.MessageBusIF
             var item = actionQueue.Dequeue();
             while (item != null)
             {
-                // Contexts queued by ListenerCallback are answered on this thread rather than
+                // Contexts queued by the listener loop are answered on this thread rather than
                 // routed.
                 if (item.Payload is HttpListenerContext) ProcessConnection(item.Payload as HttpListenerContext);
                 else
@@ -137,16 +140,17 @@ namespace Lorrator.WebProcessor.MessageBusIF
                         // Wait for a new incoming client, AWAITING
                         var context = await listener.GetContextAsync().ConfigureAwait(false);
 
-                        // Process this request
-                        ProcessConnection(context);
+                        // Queued so the request is answered on the message thread, which owns the history
+                        actionQueue.Enqueue(new GenericMessage { Payload = context });
                     }
                     catch (Exception)
                     {
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                WebController.Instance.EventListener.ProcessError(new EventErrorMessage { Text = "Web interface failed to start: " + e.Message });
             }
         }
 
@@ -197,15 +201,18 @@ namespace Lorrator.WebProcessor.MessageBusIF
         {
             // get the request and response
             HttpListenerRequest request = context.Request;
-            // Non-GET requests get no body written and the response is never closed here.
-            if (request.HttpMethod == "GET")
             {
                 HttpListenerResponse response = context.Response;
 
                 // construct the response based on the URL
                 byte[] encoded;
-                // RawUrl includes any query string, so "/?x" gets the 404 reply.
-                if (request.RawUrl == "/")
+                if (request.HttpMethod != "GET")
+                {
+                    response.StatusCode = 405;
+                    encoded = System.Text.Encoding.UTF8.GetBytes("Method not allowed");
+                }
+                // The root is the path of a configured prefix (the part after the host).
+                else if (configuration.Prefixes.Any(p => p.Substring(p.IndexOf('/', p.IndexOf("://") + 3)) == request.Url.AbsolutePath))
                 {
                     // it's a request for the root of the site
                     string responseString = GetResponse();

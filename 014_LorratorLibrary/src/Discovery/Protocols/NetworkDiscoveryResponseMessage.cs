@@ -184,8 +184,9 @@ namespace Lorrator.Library.Discovery.Protocols
             }
             else if (obj is NetworkDiscoveryResponseMessage)
             {
-                // Only builds the packet; its result is not used and nothing is sent here.
-                ResponsePacket(obj as NetworkDiscoveryResponseMessage);
+                // A response with no destination goes back to where the last datagram came from.
+                ConnectionLessInfo socketStateInfo = new ConnectionLessInfo { EndPoint = RemoteEndPoint, SocketState = socketState };
+                base.Send(ResponsePacket(obj as NetworkDiscoveryResponseMessage), socket, callback, socketStateInfo);
             }
             else
             {
