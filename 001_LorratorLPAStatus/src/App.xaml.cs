@@ -17,14 +17,8 @@ using Lorrator.LPAUI  ;
 using Lorrator.LPAUI.ViewModels  ;
 
 using Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor;
-using Lorrator.LPAServiceDiscoveryLibrary.ServicesDiscovery;
-using Lorrator.LPAServiceDiscoveryLibrary.ServiceMessages;
 using Lorrator.StatusLibrary;
 using Lorrator.StatusLibrary.DataEntities ;
-using Lorrator.StatusLibrary.Information ;
-using Lorrator.StatusLibrary.Messages ;
-using Lorrator.StatusLibrary.Messages.XML ;
-using Lorrator.StatusLibrary.Status ;
 using System.Diagnostics;
 
 namespace Lorrator.LPAStatus

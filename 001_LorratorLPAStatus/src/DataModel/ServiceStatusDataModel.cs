@@ -80,6 +80,15 @@ namespace Lorrator.LPAStatus.DataModel
 			}
 		}
 
+		/// <summary>
+		/// Forgets every device. Called on the comms thread when a link is made, just before the
+		/// view is told and empties its list.
+		/// </summary>
+		internal void Clear()
+		{
+			allDevices.Clear();
+		}
+
 		private static TimeSpan percentageDelta = new TimeSpan(0, 0, 1);
 
 		/// <summary>
@@ -104,9 +113,9 @@ namespace Lorrator.LPAStatus.DataModel
 			}
 			else
 			{
-				// A null Address with a non-null ID throws here; the JSON path sets no Address on
-				// FullDeviceInfo.
-				if (this.allDevices.TryGetValue(status.FullInfo.Address, out var oldstatus))
+				// Address must be non-null here too. A device whose Address is its ID (MQTT devices)
+				// is already keyed by its ID, so it is updated below.
+				if (status.FullInfo.Address != status.FullInfo.ID && this.allDevices.TryGetValue(status.FullInfo.Address, out var oldstatus))
 				{
 					allDevices.Remove(status.FullInfo.Address);
 

@@ -3,8 +3,6 @@ using uPLibrary.Networking.M2Mqtt;
 using uPLibrary.Networking.M2Mqtt.Exceptions;
 using uPLibrary.Networking.M2Mqtt.Messages;
 using ALRITRA.Library.Threading;
-using ALRITRA.Library.Interfaces;
-using ALRITRA.Library.Actions;
 using Lorrator.Library;
 using Lorrator.Library.MQTT;
 using Lorrator.Library.ViewModel;

@@ -5,8 +5,6 @@ using ALRITRA.Library.Sockets.Connection;
 using ALRITRA.Library.Sockets;
 using ALRITRA.Library.Threading.Sockets;
 using ALRITRA.Library.Threading;
-using ALRITRA.Library.Interfaces;
-using ALRITRA.Library.Actions;
 using Lorrator.LPAStatus.StatusCommsProcessor.Controller;
 using Lorrator.LPAStatus.StatusCommsProcessor.Interfaces;
 using Lorrator.LPAStatus.StatusCommsProcessor.Messages;
@@ -147,7 +145,7 @@ namespace Lorrator.LPAStatus.StatusCommsProcessor
                     switch (statusMessage.Type)
                     {
 
-                        case StatusSocketMessage.SocketStatusType.Connected:
+                        case StatusSocketMessage.SocketStatusType.ConnectComplete:
                             {
                                 reason = "Connected";
                                 StatusCommsController.Instance.ProcessConnectionInfo(reason);
@@ -155,7 +153,7 @@ namespace Lorrator.LPAStatus.StatusCommsProcessor
 
                             break;
 
-                        case StatusSocketMessage.SocketStatusType.ResolveFailure:
+                        case StatusSocketMessage.SocketStatusType.AddressResolutionFailed:
                             {
                                 reason = "Address resolution failed : " + statusMessage.Reason;
                                 StatusCommsController.Instance.ProcessConnectionWarning(reason);
@@ -163,7 +161,7 @@ namespace Lorrator.LPAStatus.StatusCommsProcessor
 
                             break;
 
-                        case StatusSocketMessage.SocketStatusType.ConnectFailure:
+                        case StatusSocketMessage.SocketStatusType.ConnectFailed:
                             {
                                 reason = "Connect failed : " + statusMessage.Reason;
                                 StatusCommsController.Instance.ProcessConnectionWarning(reason);
@@ -172,7 +170,7 @@ namespace Lorrator.LPAStatus.StatusCommsProcessor
                                 statusClient.Close();
                             }
                             break;
-                        case StatusSocketMessage.SocketStatusType.ReceiveFailure:
+                        case StatusSocketMessage.SocketStatusType.ReceiveFailed:
                             {
                                 reason = "Receive failed : " + statusMessage.Reason;
                                 StatusCommsController.Instance.ProcessConnectionFailure(reason);
@@ -180,7 +178,7 @@ namespace Lorrator.LPAStatus.StatusCommsProcessor
                                 StatusCommsController.Instance.ProcessConnectionClosed();
                             }
                             break;
-                        case StatusSocketMessage.SocketStatusType.SendFailure:
+                        case StatusSocketMessage.SocketStatusType.SendFailed:
                             {
                                 reason = "Send failed : " + statusMessage.Reason;
                                 StatusCommsController.Instance.ProcessConnectionFailure(reason);
@@ -188,7 +186,7 @@ namespace Lorrator.LPAStatus.StatusCommsProcessor
                                 StatusCommsController.Instance.ProcessConnectionClosed();
                             }
                             break;
-                        case StatusSocketMessage.SocketStatusType.Closed:
+                        case StatusSocketMessage.SocketStatusType.RemoteEndPointClosed:
                             {
                                 reason = "Remote end point closed";
                                 StatusCommsController.Instance.ProcessConnectionInfo(reason);
@@ -202,7 +200,7 @@ namespace Lorrator.LPAStatus.StatusCommsProcessor
                     // result: Connected reports Connected, and every other state tears the link
                     // down.
                     BaseSocket.ConnectionState state = statusMessage.Socket.State;
-                    if (state == BaseSocket.ConnectionState.Idle)
+                    if (state == BaseSocket.ConnectionState.Disconnected)
                     {
                         Disconnect();
                     }

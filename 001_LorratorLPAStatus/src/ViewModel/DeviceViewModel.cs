@@ -2,7 +2,6 @@ using Lorrator.LPAUI.Controls;
 using Lorrator.LPAUI.ViewModels;
 using Lorrator.StatusLibrary;
 using Lorrator.StatusLibrary.DataEntities;
-using Lorrator.StatusLibrary.Status;
 using System.Windows;
 using System.Windows.Media;
 using Colors = System.Windows.Media.Colors;
@@ -36,7 +35,7 @@ namespace Lorrator.LPAStatus.ViewModel
 
     string identifier = null;
 
-    HardwareAlarm countAlarmType = new HardwareAlarm ( HardwareAlarm.HardwareType.Device , HardwareAlarm.AlarmType.CountException );
+    HardwareAlarm countAlarmType = new HardwareAlarm ( HardwareAlarm.HardwareType.DataLoggerCount , HardwareAlarm.AlarmType.Error );
 
     internal DeviceViewModel ( string hardwareAddress , string address )
     {

@@ -16,7 +16,7 @@ using Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor.Interfaces;
 using Lorrator.StatusLibrary.DataEntities;
 using Lorrator.Library.Helpers;
 using Lorrator.LPAStatus.DataModel;
-using Lorrator.LPParticles.ParticleInfo;
+using static Lorrator.LPParticles.ParticleInfo;
 
 namespace Lorrator.LPAStatus.ViewModel
 {
@@ -614,6 +614,7 @@ namespace Lorrator.LPAStatus.ViewModel
                 // hardwareDevices is dropped, so the list is rebuilt from reports received after
                 // this point.
                 case ServerConnectionState.Connected:
+                case ServerConnectionState.ConnectedToMQTT:
                     {
                         // Clear the list of ip/ID
                         while (devices.Count > 0)
@@ -632,6 +633,13 @@ namespace Lorrator.LPAStatus.ViewModel
                     {
                         // discovered a service, but not connected yet
                         DataModelLocator.ServiceStatusDataModel.Discovered();
+                    }
+                    break;
+                case ServerConnectionState.Starting:
+                case ServerConnectionState.ServerOK:
+                    {
+                        // The MQTT publisher is running and sending results
+                        DataModelLocator.ServiceStatusDataModel.Connected();
                     }
                     break;
                 default:

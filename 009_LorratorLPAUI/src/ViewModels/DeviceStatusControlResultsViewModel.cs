@@ -118,7 +118,7 @@ namespace Lorrator.LPAUI.ViewModels
         {
             switch(container)
             {
-                case DeviceStatusTextInfo.ContainerType.Device: DeviceInfoContainerMinWidth = minWidth; break;
+                case DeviceStatusTextInfo.ContainerType.DeviceInfo: DeviceInfoContainerMinWidth = minWidth; break;
                 case DeviceStatusTextInfo.ContainerType.Contamination: ContaminationInfoContainerMinWidth = minWidth; break;
                 case DeviceStatusTextInfo.ContainerType.Temperature: TemperatureInfoContainerMinWidth = minWidth; break;
                 case DeviceStatusTextInfo.ContainerType.Water: WaterInfoContainerMinWidth = minWidth; break;               
@@ -127,8 +127,8 @@ namespace Lorrator.LPAUI.ViewModels
 
         public double DeviceInfoContainerMinWidth
         {
-            get { return (containerMinWidths[(int)DeviceStatusTextInfo.ContainerType.Device]); }
-            set { if (containerMinWidths[(int)DeviceStatusTextInfo.ContainerType.Device] != value) { containerMinWidths[(int)DeviceStatusTextInfo.ContainerType.Device] = value; NotifyPropertyChanged(); } }
+            get { return (containerMinWidths[(int)DeviceStatusTextInfo.ContainerType.DeviceInfo]); }
+            set { if (containerMinWidths[(int)DeviceStatusTextInfo.ContainerType.DeviceInfo] != value) { containerMinWidths[(int)DeviceStatusTextInfo.ContainerType.DeviceInfo] = value; NotifyPropertyChanged(); } }
         }
 
         public double ContaminationInfoContainerMinWidth

@@ -27,9 +27,9 @@ namespace Lorrator.LPAUI.ViewModels
         /// false means connected, true means disconnected, and null means the state is undefined.
         /// </summary>
         private bool? connectionAlarm = false;
-        private HardwareAlarm contaminationAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Contamination, HardwareAlarm.AlarmType.None);
-        private HardwareAlarm waterAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Water, HardwareAlarm.AlarmType.None);
-        private HardwareAlarm temperatureAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Temperature, HardwareAlarm.AlarmType.None);
+        private HardwareAlarm contaminationAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.DataLoggerCount, HardwareAlarm.AlarmType.None);
+        private HardwareAlarm waterAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.DataLoggerWater, HardwareAlarm.AlarmType.None);
+        private HardwareAlarm temperatureAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.DataLoggerTemperature, HardwareAlarm.AlarmType.None);
         private HardwareAlarm batteryAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Battery, HardwareAlarm.AlarmType.None);
         private DeviceAlarms deviceAlarms = DeviceAlarms.None;
 
@@ -39,8 +39,8 @@ namespace Lorrator.LPAUI.ViewModels
         }
         
         /// <summary>
-        /// Any alarm level other than None sets its bit, including Invalid, so a disconnected
-        /// device is never Working. No notification is raised for this property.
+        /// Any alarm level other than None or Normal sets its bit, including InvalidTimeStamp, so a
+        /// disconnected device is never Working. No notification is raised for this property.
         /// </summary>
         public bool Working { get { return deviceAlarms == DeviceAlarms.None; }}
         public bool? ConnectionAlarm { get { return connectionAlarm; } set { if (connectionAlarm != value) { connectionAlarm = value; NotifyPropertyChanged(); } } }
@@ -49,10 +49,10 @@ namespace Lorrator.LPAUI.ViewModels
         /// Alarm into the existing instance, so the getter always returns the same object, and they
         /// keep the deviceAlarms bit in step with it.
         /// </summary>
-        public HardwareAlarm BatteryAlarm { get { return batteryAlarm; } set { if (value.Hardware == HardwareAlarm.HardwareType.Battery && batteryAlarm.Alarm != value.Alarm) { batteryAlarm.Alarm = value.Alarm; deviceAlarms = batteryAlarm.Alarm == HardwareAlarm.AlarmType.None ? deviceAlarms & ~DeviceAlarms.Battery : deviceAlarms | DeviceAlarms.Battery; NotifyPropertyChanged(); } } }
-        public HardwareAlarm ContaminationAlarm { get { return contaminationAlarm; } set { if (value.Hardware == HardwareAlarm.HardwareType.Contamination && contaminationAlarm.Alarm != value.Alarm) { contaminationAlarm.Alarm = value.Alarm; deviceAlarms = contaminationAlarm.Alarm == HardwareAlarm.AlarmType.None ? deviceAlarms & ~DeviceAlarms.Contamination : deviceAlarms | DeviceAlarms.Contamination; NotifyPropertyChanged(); } } }
-        public HardwareAlarm WaterAlarm { get { return waterAlarm; } set { if (value.Hardware == HardwareAlarm.HardwareType.Water && waterAlarm.Alarm != value.Alarm) { waterAlarm.Alarm = value.Alarm; deviceAlarms = waterAlarm.Alarm == HardwareAlarm.AlarmType.None ? deviceAlarms & ~DeviceAlarms.Water : deviceAlarms | DeviceAlarms.Water; NotifyPropertyChanged(); } } }
-        public HardwareAlarm TemperatureAlarm { get { return temperatureAlarm; } set { if (value.Hardware == HardwareAlarm.HardwareType.Temperature && temperatureAlarm.Alarm != value.Alarm) { temperatureAlarm.Alarm = value.Alarm; deviceAlarms = temperatureAlarm.Alarm == HardwareAlarm.AlarmType.None ? deviceAlarms & ~DeviceAlarms.Temperature : deviceAlarms | DeviceAlarms.Temperature; NotifyPropertyChanged(); } } }
+        public HardwareAlarm BatteryAlarm { get { return batteryAlarm; } set { if (value.Hardware == HardwareAlarm.HardwareType.Battery && batteryAlarm.Alarm != value.Alarm) { batteryAlarm.Alarm = value.Alarm; deviceAlarms = (batteryAlarm.Alarm == HardwareAlarm.AlarmType.None || batteryAlarm.Alarm == HardwareAlarm.AlarmType.Normal) ? deviceAlarms & ~DeviceAlarms.Battery : deviceAlarms | DeviceAlarms.Battery; NotifyPropertyChanged(); } } }
+        public HardwareAlarm ContaminationAlarm { get { return contaminationAlarm; } set { if (value.Hardware == HardwareAlarm.HardwareType.DataLoggerCount && contaminationAlarm.Alarm != value.Alarm) { contaminationAlarm.Alarm = value.Alarm; deviceAlarms = (contaminationAlarm.Alarm == HardwareAlarm.AlarmType.None || contaminationAlarm.Alarm == HardwareAlarm.AlarmType.Normal) ? deviceAlarms & ~DeviceAlarms.Contamination : deviceAlarms | DeviceAlarms.Contamination; NotifyPropertyChanged(); } } }
+        public HardwareAlarm WaterAlarm { get { return waterAlarm; } set { if (value.Hardware == HardwareAlarm.HardwareType.DataLoggerWater && waterAlarm.Alarm != value.Alarm) { waterAlarm.Alarm = value.Alarm; deviceAlarms = (waterAlarm.Alarm == HardwareAlarm.AlarmType.None || waterAlarm.Alarm == HardwareAlarm.AlarmType.Normal) ? deviceAlarms & ~DeviceAlarms.Water : deviceAlarms | DeviceAlarms.Water; NotifyPropertyChanged(); } } }
+        public HardwareAlarm TemperatureAlarm { get { return temperatureAlarm; } set { if (value.Hardware == HardwareAlarm.HardwareType.DataLoggerTemperature && temperatureAlarm.Alarm != value.Alarm) { temperatureAlarm.Alarm = value.Alarm; deviceAlarms = (temperatureAlarm.Alarm == HardwareAlarm.AlarmType.None || temperatureAlarm.Alarm == HardwareAlarm.AlarmType.Normal) ? deviceAlarms & ~DeviceAlarms.Temperature : deviceAlarms | DeviceAlarms.Temperature; NotifyPropertyChanged(); } } }
 
         public Visibility DescriptionVisibility { get { return descriptionVisibility; } set { if (descriptionVisibility != value) { descriptionVisibility = value; NotifyPropertyChanged(); } } }
         public Visibility ReasonVisibility { get { return reasonVisibility; } set { if (reasonVisibility != value) { reasonVisibility = value; NotifyPropertyChanged(); } } }
@@ -106,9 +106,9 @@ namespace Lorrator.LPAUI.ViewModels
                 
                 // Each check is done before allocating; the setter would also ignore an unchanged
                 // level.
-                if(ContaminationAlarm.Alarm != status.FullInfo.ContaminationAlarm) { ContaminationAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Contamination, status.FullInfo.ContaminationAlarm); }
-                if (WaterAlarm.Alarm != status.FullInfo.WatertAlarm) { WaterAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Water, status.FullInfo.WatertAlarm); }
-                if (temperatureAlarm.Alarm != status.FullInfo.TemperatureAlarm) { TemperatureAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Temperature, status.FullInfo.TemperatureAlarm); }
+                if(ContaminationAlarm.Alarm != status.FullInfo.ContaminationAlarm) { ContaminationAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.DataLoggerCount, status.FullInfo.ContaminationAlarm); }
+                if (WaterAlarm.Alarm != status.FullInfo.WatertAlarm) { WaterAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.DataLoggerWater, status.FullInfo.WatertAlarm); }
+                if (temperatureAlarm.Alarm != status.FullInfo.TemperatureAlarm) { TemperatureAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.DataLoggerTemperature, status.FullInfo.TemperatureAlarm); }
                 // Every type other than C30 always has its battery alarm cleared here.
                 if (deviceType != DeviceProtocol.DeviceType.C30)
                 {
@@ -116,7 +116,7 @@ namespace Lorrator.LPAUI.ViewModels
                 }
                 else
                 {
-                    BatteryAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Battery, status.FullInfo.BatteryFailure ? HardwareAlarm.AlarmType.Alarm : HardwareAlarm.AlarmType.None);       //c30 only has battery                   
+                    BatteryAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Battery, status.FullInfo.BatteryFailure ? HardwareAlarm.AlarmType.Error : HardwareAlarm.AlarmType.None);       //c30 only has battery                   
                 }
 
                 UpdateDeviceInfo(status.FullInfo);
@@ -124,10 +124,10 @@ namespace Lorrator.LPAUI.ViewModels
             else
             {
                 //disconnected
-                ContaminationAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Contamination, HardwareAlarm.AlarmType.Invalid);
-                WaterAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Water, HardwareAlarm.AlarmType.Invalid);
-                TemperatureAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Temperature, HardwareAlarm.AlarmType.Invalid);
-                BatteryAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Battery, HardwareAlarm.AlarmType.Invalid);
+                ContaminationAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.DataLoggerCount, HardwareAlarm.AlarmType.InvalidTimeStamp);
+                WaterAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.DataLoggerWater, HardwareAlarm.AlarmType.InvalidTimeStamp);
+                TemperatureAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.DataLoggerTemperature, HardwareAlarm.AlarmType.InvalidTimeStamp);
+                BatteryAlarm = new HardwareAlarm(HardwareAlarm.HardwareType.Battery, HardwareAlarm.AlarmType.InvalidTimeStamp);
             }
 
             // Results are merged whatever the connection state.

@@ -38,6 +38,19 @@ namespace Lorrator.LPAUI.Window
         }
     }
 
+    // WINDOWPLACEMENT structure of GetWindowPlacement/SetWindowPlacement
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential)]
+    public struct WINDOWPLACEMENT
+    {
+        public int length;
+        public int flags;
+        public int showCmd;
+        public POINT minPosition;
+        public POINT maxPosition;
+        public RECT normalPosition;
+    }
+
     /// <summary>
     /// Saves and restores a window's position as a WINDOWPLACEMENT serialised to an XML string.
     /// </summary>

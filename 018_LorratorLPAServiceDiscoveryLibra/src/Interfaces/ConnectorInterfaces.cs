@@ -18,7 +18,12 @@ namespace Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor.Interfac
         ConnectedToMQTT,
         ServerOK,
         ServerOff,
-        ServerFault
+        ServerFault,
+        // The status window's link to the status server, and MQTT publisher starting.
+        Connected,
+        Inactive,
+        Discovered,
+        Starting
     }
 
     public interface IConnectionListener

@@ -3,7 +3,7 @@ using Lorrator.LPAStatus.DataModel;
 using Lorrator.LPAStatus.MQTTCommsProcessor.Interfaces;
 using Lorrator.Library.MQTT;
 using Lorrator.StatusLibrary.DataEntities;
-using Lorrator.StatusLibrary.HardwareAlarm;
+using Lorrator.StatusLibrary;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -34,7 +34,7 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Controller
 
 		private MQTTStatusClientConfiguration configuration;
 
-        private ServerConnectionState currentState = ServerConnectionState.Disconnected;
+        private ServerConnectionState currentState = ServerConnectionState.DisconnectFromMQTT;
 
 		internal IClientSubscriberListener ClientSubscriberListener { get; set; }
 
@@ -63,7 +63,8 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Controller
 				if (connectionStatus != true)
 				{
 					connectionStatus = true;
-					ChangeState(ServerConnectionState.Connected);
+					DataModelLocator.ServiceStatusDataModel.Clear();
+					ChangeState(ServerConnectionState.ConnectedToMQTT);
 					ConnectionListener.DiscoveredServiceName(configuration.ConnectionInformation.Broker);
 				}
 			}
@@ -96,7 +97,7 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Controller
 				if (connectionStatus != false)
 				{
 					connectionStatus = false;
-					ChangeState(ServerConnectionState.Disconnected);
+					ChangeState(ServerConnectionState.DisconnectFromMQTT);
 				}
 			}
 
@@ -148,8 +149,8 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Controller
 		}
 
 		/// <summary>
-		/// A single byte '0' or '1' sets Stopped or Starting; any other single byte moves to
-		/// Receiving only from Starting. Longer payloads report Receiving without changing
+		/// A single byte '0' or '1' sets ServerOff or Starting; any other single byte moves to
+		/// ServerOK only from Starting. Longer payloads report ServerOK without changing
 		/// currentState.
 		/// </summary>
 		private void ProcessStateMessage(byte[] message)
@@ -161,7 +162,7 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Controller
 					switch((char)message[0])
 					{
 						case '0':
-							ChangeState(ServerConnectionState.Stopped);
+							ChangeState(ServerConnectionState.ServerOff);
 							break;
 						case '1':
 							ChangeState(ServerConnectionState.Starting);
@@ -169,7 +170,7 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Controller
 						default:
 							if (currentState== ServerConnectionState.Starting)
 							{
-								ChangeState(ServerConnectionState.Receiving);
+								ChangeState(ServerConnectionState.ServerOK);
 							}
 
 							break;
@@ -177,14 +178,14 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Controller
 				}
 				else
 				{
-					ConnectionListener.ConnectedToService(ServerConnectionState.Receiving);
+					ConnectionListener.ConnectedToService(ServerConnectionState.ServerOK);
 				}
 			}
 
 		}
 
 		/// <summary>
-		/// Any letter other than N, H or L maps to Unknown.
+		/// Any letter other than N, H or L maps to None.
 		/// </summary>
 		private HardwareAlarm.AlarmType LetterToAlarmType(char letter)
 		{
@@ -193,17 +194,17 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Controller
 				case 'N':
 					return HardwareAlarm.AlarmType.Normal;
 				case 'H':
-					return HardwareAlarm.AlarmType.High;
+					return HardwareAlarm.AlarmType.Error;
 				case 'L':
-					return HardwareAlarm.AlarmType.Low;
+					return HardwareAlarm.AlarmType.Warning;
 				default:
-					return HardwareAlarm.AlarmType.Unknown;
+					return HardwareAlarm.AlarmType.None;
 			}
 		}
 
 		/// <summary>
 		/// Any result message forces the state to Starting, so a following single-byte State
-		/// message other than '0' or '1' can move it on to Receiving.
+		/// message other than '0' or '1' can move it on to ServerOK.
 		/// </summary>
 		private void ProcessNewResultMessage(string fullPath, string topic, byte[] message)
 		{
@@ -389,6 +390,7 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Controller
 
 					FullDeviceInfo fullDeviceInfo = new FullDeviceInfo()
 					{
+						Address = topic,
 						ID = ID,
 						LastResultTime = statusResult.TestDateTime,
 						PercentageComplete = 100,

@@ -6,8 +6,11 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Interfaces
     /// Lets the MQTT controller ask the comms thread to subscribe without holding the client
     /// itself.
     /// </summary>
-    interface IClientSubscriberListener
+    internal interface IClientSubscriberListener
     {
+        /// <summary>
+        /// Receives the root followed by "#", e.g. "lpa/#".
+        /// </summary>
         void Subscribe(string topic);
     }
 }

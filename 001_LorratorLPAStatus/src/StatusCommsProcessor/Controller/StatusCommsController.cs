@@ -1,9 +1,6 @@
 using System;
 using ALRITRA.Library;
-using ALRITRA.Library.Actions;
 using ALRITRA.Library.MultiLingual;
-using ALRITRA.Library.Utilities;
-using ALRITRA.Library.Constraints;
 using Lorrator.LPAStatus.StatusCommsProcessor.Messages;
 using Lorrator.LPAStatus.StatusCommsProcessor.Interfaces;
 using Lorrator.StatusLibrary.DataEntities;
@@ -72,6 +69,10 @@ namespace Lorrator.LPAStatus.StatusCommsProcessor.Controller
 
         internal void Connected()
         {
+            // The view empties its device list on this news, so the data model forgets its
+            // devices too and adds the ones the server sends again.
+            Lorrator.LPAStatus.DataModel.DataModelLocator.ServiceStatusDataModel.Clear();
+
             // External Module
             if (ConnectionListener != null)
             {

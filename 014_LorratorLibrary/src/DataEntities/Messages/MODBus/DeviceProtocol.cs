@@ -14,7 +14,11 @@ namespace Lorrator.Library.DataEntities.Messages.MODBus
             LAN_RTU,
             LAN_MODBus,
             Simulated,
-            WIFI
+            WIFI,
+            // A device with its own web page (the status window offers to browse to it).
+            LPAIR,
+            // A device with a battery alarm.
+            C30
         }
 
         public enum ProtocolType
