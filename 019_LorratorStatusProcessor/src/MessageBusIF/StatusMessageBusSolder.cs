@@ -94,7 +94,7 @@ namespace Lorrator.StatusProcessor.MessageBusIF
         const int TimerID = 1;
 
         /// <summary>
-        /// Shared by the listener and send paths; connections are added but never removed here.
+        /// Shared by the listener and send paths; failed connections are dropped on each timer tick.
         /// </summary>
         List<ServerClientConnection> clientConnections = new List<ServerClientConnection>();
         ThreadQueue<SocketMessage> serverQueue = new ThreadQueue<SocketMessage>();
@@ -139,6 +139,7 @@ namespace Lorrator.StatusProcessor.MessageBusIF
             // Passes the configured interval, not measured elapsed time, so a late tick still
             // counts as 1000 ms.
             StatusController.Instance.ProcessTimer(TimerIntervalInMilliseconds);
+            clientConnections.RemoveAll(connection => connection.HasFailed);
         }
         private void ThreadProcessMessage(int id)
         {
