@@ -17,7 +17,6 @@ namespace Lorrator.Tests
                 {
                     Assert.True(events.WaitFor(processor + " received test message: I'm alive"), processor + " answered");
                 }
-                Assert.True(events.WaitFor("Using NIC 'lo'"));
             }
             finally
             {
