@@ -94,7 +94,7 @@ namespace Lorrator.HardwareDiscoveryProcessor.MessageBusIF
                     // A packet is accepted only if it is exactly 30 bytes and its first four bytes
                     // combine to DiscoveryMagic. For example, bytes 00 00 00 F7 give 0xF7. Any
                     // other packet passes through with ReceivedData left as the raw bytes.
-                    uint magic = (uint)((receivedData[0] << 24) | (receivedData[1] << 16) | (receivedData[2] << 16) | receivedData[3]);
+                    uint magic = (uint)((receivedData[0] << 24) | (receivedData[1] << 16) | (receivedData[2] << 8) | receivedData[3]);
 
                     if (magic == DiscoveryMagic)
                     {
@@ -134,7 +134,7 @@ namespace Lorrator.HardwareDiscoveryProcessor.MessageBusIF
                             case "PS":
                                 // Bytes 10 and 11 give how many power supplies sit behind this one
                                 // reply. For example, 00 03 gives a count of 3.
-                                ushort powerSupplyCount = (ushort)((receivedData[10] << 16) | receivedData[11]);
+                                ushort powerSupplyCount = (ushort)((receivedData[10] << 8) | receivedData[11]);
 
                                 // Power supplies are numbered from 1. A count of 3 yields device
                                 // IDs 1, 2 and 3, with hardware addresses ending :01, :02 and :03.
@@ -441,6 +441,9 @@ namespace Lorrator.HardwareDiscoveryProcessor.MessageBusIF
 
         void ThreadProcessTimer(int id)
         {
+            // Reopens the server once its retry time is up after a failure closed it.
+            TryConnecting();
+
             // The controller only gets timer ticks while the socket is connected. Each tick
             // reports the 20 ms interval as elapsed time.
             if (udpServer != null && udpServer.State == BaseSocket.ConnectionState.Connected)
@@ -458,6 +461,8 @@ namespace Lorrator.HardwareDiscoveryProcessor.MessageBusIF
                     try
                     {
                         udpServer.Open(DiscoveryPort);
+                        // The discovery packets go to broadcast addresses.
+                        udpServer.Socket.EnableBroadcast = true;
                     }
                     catch (Exception)
                     {

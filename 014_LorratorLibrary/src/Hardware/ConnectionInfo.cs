@@ -36,6 +36,11 @@ namespace Lorrator.Library.Hardware
 
         public string HardwareAddress { get; set; }
 
+        /// <summary>
+        /// Follows Address, so not kept in XML (Mono's XmlSerializer also reflects properties
+        /// with a private setter, and IPAddress cannot be serialised).
+        /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
         public IPAddress EquipmentIPAddress { get; private set; }
         public uint DeviceID { get; set; }
         public DeviceProtocol.ProtocolType Protocol { get; set; }

@@ -4,6 +4,7 @@ namespace Lorrator.Library.Serial
 	using System.Diagnostics;
 	using System.IO.Ports;
 	using System.Linq;
+	using System.Runtime.Remoting.Messaging;
 	using System.Threading;
 	using ReadWriteProtocolHandlers;
 	using ALRITRA.Library.Threading;
@@ -369,7 +370,7 @@ namespace Lorrator.Library.Serial
 			{
 				// EndWrite runs before taking the mutex; if it throws, the mutex is not held and
 				// WriteFailed is raised.
-				serialPort.BaseStream.EndWrite(ar);
+				streamWrapper.EndWrite(ar);
 
 				sendMutex.WaitOne();
 				sendMutexLocked = true;
@@ -424,7 +425,7 @@ namespace Lorrator.Library.Serial
 			{
 				try
 				{
-					int bytesRead = serialPort.BaseStream.EndRead(ar);
+					int bytesRead = streamWrapper.EndRead(ar);
 
 					// Data is reported only when the handler says a complete message has arrived.
 					if (ProtocolHandler.ReadComplete(bytesRead, streamWrapper, readCallback, streamState))
@@ -452,18 +453,35 @@ namespace Lorrator.Library.Serial
 		public bool ShuttingDown { get; set; }
 	}
 
+	/// <summary>
+	/// Reads and writes run as asynchronous calls of the stream's blocking Read and Write, so a
+	/// pending read never holds up a write (Mono's serial stream has no overlapped I/O, and the
+	/// base Stream lets only one BeginRead/BeginWrite run at a time).
+	/// </summary>
 	internal class SerialWrapper : IProtocolHandlerWrite, IProtocolHandlerRead, IProtocolWaiting
 	{
 		internal SerialPort Port { get; set; }
 	
 		public IAsyncResult BeginWrite(byte[] buffer, int offset, int size, AsyncCallback callback, object state)
 		{
-			return Port.BaseStream.BeginWrite(buffer, offset, size, callback, state);
+			Action<byte[], int, int> write = Port.BaseStream.Write;
+			return write.BeginInvoke(buffer, offset, size, callback, state);
+		}
+
+		public void EndWrite(IAsyncResult ar)
+		{
+			((Action<byte[], int, int>)((AsyncResult)ar).AsyncDelegate).EndInvoke(ar);
 		}
 
 		public IAsyncResult BeginRead(byte[] buffer, int offset, int size, AsyncCallback callback, object state)
 		{
-			return Port.BaseStream.BeginRead(buffer, offset, size, callback, state);
+			Func<byte[], int, int, int> read = Port.BaseStream.Read;
+			return read.BeginInvoke(buffer, offset, size, callback, state);
+		}
+
+		public int EndRead(IAsyncResult ar)
+		{
+			return ((Func<byte[], int, int, int>)((AsyncResult)ar).AsyncDelegate).EndInvoke(ar);
 		}
 
 		/// <summary>

@@ -334,7 +334,9 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 			{
 				// A result moves None to CanProcess while the device reports it readable;
 				// Processed returns to None only after the device stops reporting it, so a result
-				// is not picked up twice.
+				// is not picked up twice. A result not taken while it was reported (a state that
+				// does not take results saw it; it is in the log) is dropped then too, so it is not
+				// taken later from the registers of the next test.
 				if ( CurrentInfo.ResultAvailable == StatusResult.NewResultState.None)
 				{
 					CurrentInfo.ResultAvailable = StatusResult.NewResultState.CanProcess;
@@ -342,7 +344,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 			}
 			else
 			{
-				 if (CurrentInfo.ResultAvailable == StatusResult.NewResultState.Processed)
+				 if (CurrentInfo.ResultAvailable != StatusResult.NewResultState.None)
 				{
 					CurrentInfo.ResultAvailable = StatusResult.NewResultState.None;
 				}

@@ -110,6 +110,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             var control = GetControl(userData);
             if (control != null)
             {
+                ProcessConnectionInfo(reason, null);
                 control.Connect(DateTime.UtcNow, success, reason);
             }
         }

@@ -67,14 +67,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 						}
 					case DeviceProtocol.ProtocolType.RTU: 
 						{
-							if (DeviceInfo != null)
-							{
-								RTUSerialComms comms = DeviceInfo.UserData as RTUSerialComms;
-								if (comms != null)
-								{
-									comms.ProtocolHandler = new SerialRTUDataProtocolHandler();
-								}
-							}
+							// RTU frames over the TCP connection
+							client.DataProtocolHandler = new MODRTUDataProtocolHandler();
 						}
 						break;
 					default: 

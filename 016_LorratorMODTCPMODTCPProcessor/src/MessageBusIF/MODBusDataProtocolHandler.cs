@@ -22,6 +22,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
         private const Int32 ModBusHeaderTxLength = 6;
         private const Int32 ModBusHeaderRxLength = 6;
 
+        /// <summary>
+        /// Set when the request sent last is a log download (512 registers), whose reply has its
+        /// own layout.
+        /// </summary>
+        private bool downloading;
         private Object receivedData;
         private Int32 receivedDataLength;
         public override object ReceivedData { get { return receivedData; } protected set { receivedData = value; } }
@@ -51,7 +56,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     pdu.AddRange(this.HeaderBytes);
                     pdu.AddRange((byte[])base.ReceivedData);
                     var data = pdu.ToArray();
-                    var response = MODPDU.Create(data, 0, DeviceProtocol.ProtocolType.MODBus, false);
+                    var response = MODPDU.Create(data, 0, DeviceProtocol.ProtocolType.MODBus, downloading);
                     this.receivedData = response;
                     this.receivedDataLength = data.Length;
                 }
@@ -86,6 +91,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             if (obj is MODBusRequest)
             {
                 var mod = (MODBusRequest)obj;
+                downloading = mod.Read && mod.Type == HardwareLayout.Function.Registers && mod.Quantity == 512;
 
                 Byte? functionCode = null;
                 // Look for specific supported commands we need
@@ -109,8 +115,9 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     }
                 }
                 
-                // If not supported, we will just exit
-                if (functionCode.HasValue)
+                // If not supported, we will just exit; writes take their function code from
+                // MODPDU.
+                if (functionCode.HasValue || !mod.Read)
                 {                              
                     // create the full message
                     var data = MODPDU.Create(obj, DeviceProtocol.ProtocolType.MODBus);

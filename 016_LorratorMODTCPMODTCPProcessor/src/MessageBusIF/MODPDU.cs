@@ -232,7 +232,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 						response.Type = Function.HoldingRegisters;
 						break;
 					case (byte)(16):
-						response.Read = true;
+						response.Read = false;
 						response.Type = Function.Registers;
 						break;
 					default:
@@ -252,7 +252,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 					int dataCount;
 					if (downloading)
 					{
-						dataCount = (byteArray.Length - 3 - 2) / 2;
+						// After the byte count and the size word; RTU ends with two CRC bytes.
+						dataCount = (byteArray.Length - startIndex - 3 - (protocolType == DeviceProtocol.ProtocolType.MODBus ? 0 : 2)) / 2;
 						++startIndex;
 						if (startIndex + 1 < byteArray.Length)
 						{

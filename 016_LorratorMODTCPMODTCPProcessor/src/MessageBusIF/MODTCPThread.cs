@@ -129,11 +129,17 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             {
                 foreach (NetworkDeviceInfo device in configuration.DeviceList)
                 {
-                    TcpClientSocket newSocket = new TcpClientSocket();
-                    newSocket.DataProtocolHandler = new MODBusDataProtocolHandler();
-                    newSocket.CallerIF = new ClientSocketAdapter(this.socketQueue);
-                    newSocket.UserData = device;
-                    this.clientSocketList.Add(newSocket);
+                    // Configured devices go through the same connect request path as the serial
+                    // ports below.
+                    var request = new MODBusConnectRequest
+                    {
+                        Address = device.Connection.Address,
+                        DeviceID = device.Connection.DeviceID,
+                        Protocol = device.Connection.Protocol,
+                        DeviceType = device.Connection.DeviceType,
+                        HardwareAddress = device.Connection.HardwareAddress
+                    };
+                    Enqueue(new GenericMessage { Destination = null, Payload = request });
                 }
             }
             // Default serial port devices

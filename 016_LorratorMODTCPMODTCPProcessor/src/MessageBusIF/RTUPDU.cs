@@ -47,10 +47,10 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 						// Function code
 						if ((receiveBuffer[1] & 0x80) != 0)
 						{
-							// Just the exception code
-							readState = ReadState.LastBlock;
+							// Just the exception code, which came with the header
+							readState = ReadState.CRC;
 							// Plus CRC
-							AmountRequired = 0;
+							AmountRequired = 2;
 						}
 						else
 						{

@@ -30,8 +30,8 @@ namespace ALRITRA.Library.Sockets.Connectionless
 		}
 
 		/// <summary>
-		/// The socket always comes from the UdpClient; the setter ignores its value, so Socket
-		/// cannot replace it.
+		/// The socket always comes from the UdpClient; the setter cannot replace it, and only a
+		/// null (the socket was closed) drops the UdpClient so that Open can open it again.
 		/// </summary>
 		protected override Socket ActualSocket
 		{
@@ -41,6 +41,7 @@ namespace ALRITRA.Library.Sockets.Connectionless
 			}
 			set
 			{
+				if (value == null) udp = null;
 			}
 		}
 
@@ -69,7 +70,8 @@ namespace ALRITRA.Library.Sockets.Connectionless
 			// Port is set even when Open then throws because the server is already open.
 			Port = port;
 
-			if (udp != null)
+			// A closed UdpClient has no Client and does not count as open.
+			if (udp != null && udp.Client != null)
 			{
 				throw new Exception(AlreadyConnected);
 			}
