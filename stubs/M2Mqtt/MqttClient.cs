@@ -78,8 +78,8 @@ namespace uPLibrary.Networking.M2Mqtt
         /// <summary>
         /// Opens the link and sends CONNECT. Returns the CONNACK return code (0 = accepted; otherwise
         /// the link is closed and IsConnected stays false). Throws MqttConnectionException when the
-        /// broker cannot be reached or does not answer. The will is sent only when willFlag is set
-        /// and willTopic is not null.
+        /// broker cannot be reached or does not answer. The will (topic, message, QoS, retain) is
+        /// sent when willFlag is set, as given.
         /// </summary>
         public byte Connect(string clientId, string username, string password, bool willRetain, byte willQosLevel, bool willFlag, string willTopic, string willMessage, bool cleanSession, ushort keepAlivePeriod)
         {
@@ -101,7 +101,7 @@ namespace uPLibrary.Networking.M2Mqtt
                 }
                 stream = s;
 
-                bool will = willFlag && willTopic != null;
+                bool will = willFlag;
                 int flags = cleanSession ? 0x02 : 0;
                 if (will)
                     flags |= 0x04 | ((willQosLevel & 3) << 3) | (willRetain ? 0x20 : 0);

@@ -387,10 +387,10 @@ namespace Lorrator.MQTTProcessor.MessageBusIF
 
                     if (nonConnectedClient != null)
                     {
-                        // Arguments are will retain true, will QoS from the configuration, will
-                        // flag true, LWT topic and content, clean session true, then keep-alive
-                        // seconds. A null info throws here and is handled as a disconnect.
-                        nonConnectedClient.Connect(clientId, user, password, true, (byte)info.QoS, true, topic, content, true, info.KeepAlivePeriod);
+                        // Will retain and will flag are set only with an LWT topic; will QoS from
+                        // the configuration, LWT topic and content, clean session true, then
+                        // keep-alive seconds. A null info throws here and is handled as a disconnect.
+                        nonConnectedClient.Connect(clientId, user, password, topic != null, (byte)info.QoS, topic != null, topic, content, true, info.KeepAlivePeriod);
                         if (nonConnectedClient.IsConnected)
                         {
                             client = nonConnectedClient;

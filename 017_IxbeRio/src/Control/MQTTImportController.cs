@@ -157,8 +157,8 @@ namespace IxbeRio.Control
             // progress updates.
             if (DatabaseListener != null)
             {
-                // Any failure in parsing, conversion or a listener call drops this message
-                // silently. Nothing is stored and no status is raised.
+                // Any failure in parsing, conversion or a listener call drops this message and
+                // is reported as an error event. Nothing is stored and no status is raised.
                 try
                 {
                     MQTTJSON json;
@@ -291,8 +291,9 @@ namespace IxbeRio.Control
                     }
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    EventListener?.ProcessError(new Lorrator.Library.DataEntities.Messages.Events.EventErrorMessage() { Text = string.Format("MQTT Import could not read the message on {0}: {1}", message.Topic, ex.Message) });
                 }
             }
         }

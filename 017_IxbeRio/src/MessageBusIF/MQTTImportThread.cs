@@ -108,7 +108,6 @@ namespace IxbeRio.MessageBusIF
             // Listeners are wired into the controller before Initialise so it can report and
             // subscribe from the start.
             eventListener = EventFactory.Listener(messageSwitch);
-            MQTTImportController.Instance.ClientSubscriberListener = this;
             MQTTImportController.Instance.SubscriberListener = this;
             MQTTImportController.Instance.EventListener = eventListener;
             MQTTImportController.Instance.ConnectListener = this;

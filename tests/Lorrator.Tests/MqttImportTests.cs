@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using IxbeRio.MessageBusIF;
+using Lorrator.Library.DataEntities.Messages.Bus;
+using Lorrator.Library.DataEntities.Messages.BusAddresses;
+using Lorrator.Library.DataEntities.Messages.Database;
+using Lorrator.Library.Helpers;
+using Lorrator.Library.Interfaces.Bus;
+using Lorrator.Library.MessageBus;
+using Lorrator.Library.MQTT;
+using Lorrator.MODTCPLibrary.DataEntites.Configuration;
+using Lorrator.MODTCPLibrary.DataEntites.Messages.BusAddresses;
+using Lorrator.MODTCPLibrary.MessageBus;
+using Lorrator.StatusLibrary.DataEntities;
+using Xunit;
+
+namespace Lorrator.Tests
+{
+    /// <summary>
+    /// The MQTT import processor (017) against the broker on 127.0.0.1:1883.
+    /// </summary>
+    public class MqttImportTests
+    {
+        private class Package : IMessagePackage
+        {
+            public readonly List<DatabaseNewResults> Results = new List<DatabaseNewResults>();
+            public void ProcessMessage(GenericMessage message) { lock (Results) Results.Add((DatabaseNewResults)message.Payload); }
+            public void Start(IMessageContextSwitch messageContextSwitch) { }
+            public void Stop() { }
+            public int StopPriority { get { return 0; } }
+            public int Count { get { lock (Results) return Results.Count; } }
+        }
+
+        private const string Json = "{\"SerialNumber\":4711,\"TestDateTime\":\"2024-05-01T12:00:00\",\"TestNumber\":5,\"TestReference\":\"REF\",\"RH\":40.5,\"Temperature\":22.25,"
+            + "\"count4\":1,\"count6\":2,\"count14\":3,\"count21\":4,\"count25\":5,\"count38\":6,\"count50\":7,\"count70\":8,\"TestInterval\":600,\"TestDuration\":120}";
+
+        private readonly string root = "lorrator-test/" + Guid.NewGuid().ToString("N") + "/";
+        private readonly MessageContextSwitch bus = new MessageContextSwitch(new MessageBusRouter());
+        private readonly EventCollector events = new EventCollector();
+        private readonly Package database = new Package();
+
+        private void StartProcessor()
+        {
+            var info = new MQTTConnectionInformation { Broker = "127.0.0.1", Port = 1883, Root = root };
+            bus.Add(EvtAddress.Identifier, events);
+            bus.Add(DatabaseAddress.Identifier, database);
+            bus.Add(MQTTImportAddress.Identifier, new MQTTImportMessageBusSolder(new MQTTImportConfiguration { ConnectionInformation = info }));
+            bus.Start();
+            Assert.True(events.WaitFor("MQTT Import connection established"), "connected");
+        }
+
+        /// <summary>
+        /// Publishes with mosquitto_pub under the test's root; a null payload clears the retained
+        /// message.
+        /// </summary>
+        private void Publish(string payload, bool retain = false)
+        {
+            string arguments = "-h 127.0.0.1 -t " + root + "4711" + (payload == null ? " -n" : " -s") + (retain ? " -r" : "");
+            using (var process = Process.Start(new ProcessStartInfo("mosquitto_pub", arguments) { UseShellExecute = false, RedirectStandardInput = true }))
+            {
+                process.StandardInput.Write(payload ?? "");
+                process.StandardInput.Close();
+                process.WaitForExit();
+            }
+        }
+
+        private void WaitForResults(int count)
+        {
+            for (int i = 0; i < 100 && database.Count < count; i++)
+            {
+                Thread.Sleep(50);
+            }
+        }
+
+        [Fact]
+        public void JsonResultIsRoutedToTheDatabaseAndAMalformedOneReported()
+        {
+            StartProcessor();
+            try
+            {
+                Publish("not json");
+                Publish(Json);
+                WaitForResults(1);
+
+                Assert.True(events.WaitFor("MQTT Import could not read"), "malformed payload reported");
+                var batch = Assert.Single(database.Results);
+                Assert.True(batch.AllResults);
+                Assert.Equal(4711u, batch.SerialNumber);
+                Assert.Equal(DeviceID.ConnectionType.MQTT, batch.Connection);
+                Assert.Equal(600, batch.TestInterval);
+                var result = Assert.Single(batch.Results);
+                Assert.Equal("REF", result.Reference);
+                Assert.Equal(TimestampHelper.Convert(new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc)), result.TimeStamp);
+                Assert.Equal(5, result.LogInfo.TestNumber);
+                Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 7, 8 }, result.LogInfo.Count);
+                Assert.Equal(40.5, result.LogInfo.RHValue);
+                Assert.Equal(22.25, result.LogInfo.TemperatureValue);
+            }
+            finally
+            {
+                bus.Stop();
+            }
+        }
+
+        [Fact]
+        public void RetainedResultIsRoutedOnce()
+        {
+            Publish(Json, true);
+            try
+            {
+                StartProcessor();
+                WaitForResults(1);
+                Thread.Sleep(1000);
+                Assert.Equal(1, database.Count);
+            }
+            finally
+            {
+                bus.Stop();
+                Publish(null, true);
+            }
+        }
+    }
+}
