@@ -29,26 +29,6 @@ namespace Lorrator.Tests
     /// </summary>
     public class DevicePollingTests
     {
-        internal class Package : IMessagePackage
-        {
-            private readonly List<object> received = new List<object>();
-            public void ProcessMessage(GenericMessage message) { lock (received) received.Add(message.Payload); }
-            public void Start(IMessageContextSwitch messageContextSwitch) { }
-            public void Stop() { }
-            public int StopPriority { get { return 0; } }
-            public T[] All<T>() { lock (received) return received.OfType<T>().ToArray(); }
-
-            public bool WaitFor<T>(Func<T[], bool> done, int milliseconds = 10000)
-            {
-                DateTime end = DateTime.UtcNow.AddMilliseconds(milliseconds);
-                while (!done(All<T>()) && DateTime.UtcNow < end)
-                {
-                    Thread.Sleep(50);
-                }
-                return done(All<T>());
-            }
-        }
-
         private static NetworkDeviceInfo Device(DeviceProtocol.ProtocolType protocol, uint deviceID = 204)
         {
             return new NetworkDeviceInfo { Connection = new ConnectionInfo { Address = "127.0.0.1", Protocol = protocol, DeviceID = deviceID } };
@@ -58,12 +38,12 @@ namespace Lorrator.Tests
         /// Runs 016 with the configuration, started startAfter ms after the stand-in, until check
         /// returns, with the events at the event address and what 016 sends to the database address.
         /// </summary>
-        private static void Poll(StandIn standIn, MODTCPConfiguration configuration, Action<EventCollector, Package> check, int startAfter = 0)
+        private static void Poll(StandIn standIn, MODTCPConfiguration configuration, Action<EventCollector, RecordingPackage> check, int startAfter = 0)
         {
             typeof(MODTCPMessageBusSolder).Assembly.GetType("Lorrator.MODTCP.MODTCPProcessor.Control.MODTCPController")
                 .GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             var events = new EventCollector();
-            var database = new Package();
+            var database = new RecordingPackage();
             var bus = new MessageContextSwitch(new MessageBusRouter(), "DevicePollingTests");
             bus.Add(EvtAddress.Identifier, events);
             bus.Add(DatabaseAddress.Identifier, database);

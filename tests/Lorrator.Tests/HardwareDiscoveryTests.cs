@@ -21,12 +21,12 @@ namespace Lorrator.Tests
     /// </summary>
     public class HardwareDiscoveryTests
     {
-        private static void Discover(Action<EventCollector, DevicePollingTests.Package> check)
+        private static void Discover(Action<EventCollector, RecordingPackage> check)
         {
             typeof(HardwareDiscoveryMessageBusSolder).Assembly.GetType("Lorrator.HardwareDiscoveryProcessor.Controller.HardwareDiscoveryController")
                 .GetProperty("Instance").SetValue(null, null);
             var events = new EventCollector();
-            var modtcp = new DevicePollingTests.Package();
+            var modtcp = new RecordingPackage();
             var bus = new MessageContextSwitch(new MessageBusRouter(), "HardwareDiscoveryTests");
             bus.Add(EvtAddress.Identifier, events);
             bus.Add(MODTCPAddress.Identifier, modtcp);

@@ -17,40 +17,29 @@ namespace Lorrator.Tests
 {
     public class LibraryTests
     {
-        private class Package : IMessagePackage
-        {
-            public readonly List<GenericMessage> Received = new List<GenericMessage>();
-            public void ProcessMessage(GenericMessage message) { Received.Add(message); }
-            public void Start(IMessageContextSwitch messageContextSwitch) { }
-            public void Stop() { }
-            public int StopPriority { get { return 0; } }
-        }
-
         [Fact]
         public void ContextSwitchDeliversToTheRegisteredAddressOnly()
         {
             var bus = new MessageContextSwitch(new MessageBusRouter());
-            var database = new Package();
+            var database = new RecordingPackage();
             bus.Add(DatabaseAddress.Identifier, database);
 
             bus.RouteMessage(new GenericMessage { Destination = new DatabaseAddress(), Payload = "stored" });
             bus.RouteMessage(new GenericMessage { Destination = new StatusAddress(), Payload = "nobody" });
 
-            Assert.Single(database.Received);
-            Assert.Equal("stored", database.Received[0].Payload);
+            Assert.Equal(new object[] { "stored" }, database.All<object>());
         }
 
         [Fact]
         public void EventListenerRoutesEventsToTheEventAddress()
         {
             var bus = new MessageContextSwitch(new MessageBusRouter());
-            var events = new Package();
+            var events = new RecordingPackage();
             bus.Add(EvtAddress.Identifier, events);
 
             EventFactory.Listener(bus).ProcessError(new EventErrorMessage { Text = "boom" });
 
-            var message = Assert.Single(events.Received);
-            Assert.Equal("boom", ((EventErrorMessage)message.Payload).Text);
+            Assert.Equal("boom", Assert.Single(events.All<EventErrorMessage>()).Text);
         }
 
         [Fact]

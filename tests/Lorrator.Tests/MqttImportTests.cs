@@ -23,23 +23,13 @@ namespace Lorrator.Tests
     /// </summary>
     public class MqttImportTests
     {
-        private class Package : IMessagePackage
-        {
-            public readonly List<DatabaseNewResults> Results = new List<DatabaseNewResults>();
-            public void ProcessMessage(GenericMessage message) { lock (Results) Results.Add((DatabaseNewResults)message.Payload); }
-            public void Start(IMessageContextSwitch messageContextSwitch) { }
-            public void Stop() { }
-            public int StopPriority { get { return 0; } }
-            public int Count { get { lock (Results) return Results.Count; } }
-        }
-
         private const string Json = "{\"SerialNumber\":4711,\"TestDateTime\":\"2024-05-01T12:00:00\",\"TestNumber\":5,\"TestReference\":\"REF\",\"RH\":40.5,\"Temperature\":22.25,"
             + "\"count4\":1,\"count6\":2,\"count14\":3,\"count21\":4,\"count25\":5,\"count38\":6,\"count50\":7,\"count70\":8,\"TestInterval\":600,\"TestDuration\":120}";
 
         private readonly string root = "lorrator-test/" + Guid.NewGuid().ToString("N") + "/";
         private readonly MessageContextSwitch bus = new MessageContextSwitch(new MessageBusRouter());
         private readonly EventCollector events = new EventCollector();
-        private readonly Package database = new Package();
+        private readonly RecordingPackage database = new RecordingPackage();
 
         private void StartProcessor()
         {
@@ -66,14 +56,6 @@ namespace Lorrator.Tests
             }
         }
 
-        private void WaitForResults(int count)
-        {
-            for (int i = 0; i < 100 && database.Count < count; i++)
-            {
-                Thread.Sleep(50);
-            }
-        }
-
         [Fact]
         public void JsonResultIsRoutedToTheDatabaseAndAMalformedOneReported()
         {
@@ -82,10 +64,10 @@ namespace Lorrator.Tests
             {
                 Publish("not json");
                 Publish(Json);
-                WaitForResults(1);
+                database.WaitFor<DatabaseNewResults>(r => r.Length >= 1);
 
                 Assert.True(events.WaitFor("MQTT Import could not read"), "malformed payload reported");
-                var batch = Assert.Single(database.Results);
+                var batch = Assert.Single(database.All<DatabaseNewResults>());
                 Assert.True(batch.AllResults);
                 Assert.Equal(4711u, batch.SerialNumber);
                 Assert.Equal(DeviceID.ConnectionType.MQTT, batch.Connection);
@@ -111,9 +93,9 @@ namespace Lorrator.Tests
             try
             {
                 StartProcessor();
-                WaitForResults(1);
+                database.WaitFor<DatabaseNewResults>(r => r.Length >= 1);
                 Thread.Sleep(1000);
-                Assert.Equal(1, database.Count);
+                Assert.Single(database.All<DatabaseNewResults>());
             }
             finally
             {

@@ -25,15 +25,6 @@ namespace Lorrator.Tests
     /// </summary>
     public class MqttPublishTests
     {
-        private class Package : IMessagePackage
-        {
-            public readonly List<object> Payloads = new List<object>();
-            public void ProcessMessage(GenericMessage message) { lock (Payloads) Payloads.Add(message.Payload); }
-            public void Start(IMessageContextSwitch messageContextSwitch) { }
-            public void Stop() { }
-            public int StopPriority { get { return 0; } }
-        }
-
         private readonly string root = "lorrator-test/" + Guid.NewGuid().ToString("N") + "/";
         private readonly MessageContextSwitch bus = new MessageContextSwitch(new MessageBusRouter());
         private readonly EventCollector events = new EventCollector();
@@ -95,7 +86,7 @@ namespace Lorrator.Tests
         [Fact]
         public void CommandTopicReachesTheMODTCPAddress()
         {
-            var modtcp = new Package();
+            var modtcp = new RecordingPackage();
             bus.Add(MODTCPAddress.Identifier, modtcp);
             StartProcessor();
             try
@@ -105,12 +96,8 @@ namespace Lorrator.Tests
                 client.Publish(root + "17/TestInterval", Encoding.UTF8.GetBytes("600"));
                 client.Disconnect();
 
-                for (int i = 0; i < 100 && modtcp.Payloads.Count == 0; i++)
-                {
-                    Thread.Sleep(50);
-                }
-                TestInterval command;
-                lock (modtcp.Payloads) command = Assert.IsType<TestInterval>(Assert.Single(modtcp.Payloads));
+                Assert.True(modtcp.WaitFor<object>(p => p.Length > 0));
+                TestInterval command = Assert.IsType<TestInterval>(Assert.Single(modtcp.All<object>()));
                 Assert.Equal(17, command.MachineSerialNumber);
                 Assert.Equal(600u, command.Interval);
             }

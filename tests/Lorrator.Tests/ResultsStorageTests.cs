@@ -31,16 +31,6 @@ namespace Lorrator.Tests
     {
         private static readonly ServerDatabaseName Name = CreateDatabase();
 
-        private class Package : IMessagePackage
-        {
-            public readonly List<object> Received = new List<object>();
-            public void ProcessMessage(GenericMessage message) { lock (Received) Received.Add(message.Payload); }
-            public void Start(IMessageContextSwitch messageContextSwitch) { }
-            public void Stop() { }
-            public int StopPriority { get { return 0; } }
-            public int Count<T>() { lock (Received) return Received.OfType<T>().Count(); }
-        }
-
         private static ServerDatabaseName CreateDatabase()
         {
             ServerDatabaseName name = SqlStandIn.NewName("LPAResults");
@@ -80,8 +70,8 @@ namespace Lorrator.Tests
         {
             var bus = new MessageContextSwitch(new MessageBusRouter());
             var events = new EventCollector();
-            var modtcp = new Package();
-            var status = new Package();
+            var modtcp = new RecordingPackage();
+            var status = new RecordingPackage();
             bus.Add(EvtAddress.Identifier, events);
             bus.Add(MODTCPAddress.Identifier, modtcp);
             bus.Add(StatusAddress.Identifier, status);
@@ -89,28 +79,18 @@ namespace Lorrator.Tests
             bus.Start();
             try
             {
-                Assert.True(Wait(() => modtcp.Count<MODBusDatabaseAvailable>() == 1), "database available");
+                Assert.True(modtcp.WaitFor<MODBusDatabaseAvailable>(a => a.Length == 1, 20000), "database available");
                 foreach (DatabaseNewResults batch in batches)
                 {
                     bus.RouteMessage(new GenericMessage { Destination = new DatabaseAddress(), Payload = batch });
                 }
-                Assert.True(Wait(() => status.Count<StatusCollection>() == batches.Length), "batches handled");
+                Assert.True(status.WaitFor<StatusCollection>(c => c.Length == batches.Length, 20000), "batches handled");
             }
             finally
             {
                 bus.Stop();
             }
             return events;
-        }
-
-        private static bool Wait(Func<bool> condition)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(20);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                Thread.Sleep(50);
-            }
-            return condition();
         }
 
         private static List<LogRow> Logs(IDatabaseInterface db, uint serial)
