@@ -216,6 +216,10 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             if (CommandListener != null)
             {
                 var existing = allConnections.FirstOrDefault(x => x.StateParams.ConnectionInfo.Address == message.Address);
+                if (existing != null)
+                {
+                    CommandListener.Send(existing.StateParams.ConnectionInfo, message);
+                }
             }
         }
 
