@@ -136,6 +136,12 @@ namespace Lorrator.Tests
                 // The server stops and comes back on a new port; the view empties its list on
                 // connecting, so the data model must take the re-sent device as new.
                 server.Stop();
+                // As in the window, discovery answers again only after the link was lost.
+                FieldInfo client = typeof(StatusCommsThread).GetField("statusClient", BindingFlags.Instance | BindingFlags.NonPublic);
+                for (int i = 0; i < 100 && ((ALRITRA.Library.Sockets.Connection.TcpClientSocket)client.GetValue(thread)).Socket != null; i++)
+                {
+                    Thread.Sleep(50);
+                }
                 port = TestPorts.Free();
                 server = StartStatusServer(port);
                 ((IStatusTalker)thread).DiscoveredServer(new NetworkDiscoveryResponseMessage { Server = "test", ServerAddress = "127.0.0.1", StatusPort = (ushort)port });
