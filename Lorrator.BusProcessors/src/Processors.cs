@@ -7,7 +7,8 @@ using Lorrator.MODTCPLibrary.DataEntites.Messages.LP;
 namespace UploadProcessor.MessageBusIF
 {
     /// <summary>
-    /// The upload service's place on the bus (files from drivers go to the configured path).
+    /// The upload service's place on the bus: it takes the bus test message; the upload service's
+    /// own code is not in these sources.
     /// </summary>
     public class UploadMessageBusSolder : BusPackage
     {
@@ -21,7 +22,8 @@ namespace UploadProcessor.MessageBusIF
 namespace Lorrator.UploadDiscoveryProcessor.MessageBusIF
 {
     /// <summary>
-    /// The upload discovery service's place on the bus.
+    /// The upload discovery service's place on the bus: it takes the bus test message; the
+    /// service's own code is not in these sources.
     /// </summary>
     public class UploadDiscoveryMessageBusSolder : BusPackage
     {
@@ -35,7 +37,8 @@ namespace Lorrator.UploadDiscoveryProcessor.MessageBusIF
 namespace Lorrator.MODTCP.LPService.MessageBusIF
 {
     /// <summary>
-    /// The LP service's place on the bus.
+    /// The LP service's place on the bus: it takes the bus test message; the LP service's own
+    /// code is not in these sources.
     /// </summary>
     public class LPServiceMessageBusSolder : BusPackage
     {
@@ -49,8 +52,9 @@ namespace Lorrator.MODTCP.LPService.MessageBusIF
 namespace Lorrator.MODTCP.LPProcessor.MessageBusIF
 {
     /// <summary>
-    /// The LP processor: told of the registers read and the links made and lost on the serial
-    /// devices, which it reports as debug events.
+    /// The LP processor's place on the bus: it takes the bus test message and the serial link's
+    /// events (registers read, links made and lost), which it reports as debug events; the LP
+    /// processor's own code is not in these sources.
     /// </summary>
     public class LPMessageBusSolder : BusPackage
     {

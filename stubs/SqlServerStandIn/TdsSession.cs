@@ -1,6 +1,5 @@
 // Stand-in for Microsoft SQL Server: one TDS 7.4 client connection, its requests run on MariaDB.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
@@ -10,7 +9,7 @@ namespace SqlServerStandIn
 {
     /// <summary>
     /// Handles PRELOGIN, LOGIN7 (SQL or integrated NTLM login, any credentials accepted), SQL
-    /// batches, sp_executesql RPCs, transaction manager requests and attention.
+    /// batches and attention.
     /// </summary>
     internal class TdsSession
     {
@@ -19,7 +18,6 @@ namespace SqlServerStandIn
         private int packetSize = 4096;
         private MySqlConnection db;
         private string database;
-        private long transactionId;
 
         public TdsSession(TcpClient client)
         {
@@ -40,8 +38,6 @@ namespace SqlServerStandIn
                         case 0x12: PreLogin(); break;
                         case 0x10: if (!Login(payload)) return; break;
                         case 0x01: SqlBatch(payload); break;
-                        case 0x03: Rpc(payload); break;
-                        case 0x0E: TransactionManager(payload); break;
                         case 0x06: Send(w => w.Done(0xFD, TokenWriter.DoneAttention, 0, 0)); break;
                         default: return;
                     }
@@ -252,90 +248,10 @@ namespace SqlServerStandIn
             else
             {
                 long affected;
-                if (Execute(Translator.Translate(text), null, writer, 0xFD, out affected))
+                if (Execute(Translator.Translate(text), writer, out affected))
                     writer.Done(0xFD, affected >= 0 ? TokenWriter.DoneCount : 0, TokenWriter.CmdInsert, Math.Max(affected, 0));
                 else
                     writer.Done(0xFD, TokenWriter.DoneError, 0, 0);
-            }
-            Send(writer.ToArray());
-        }
-
-        /// <summary>
-        /// Only sp_executesql (proc id 10): @stmt, @params declarations, then the named values.
-        /// </summary>
-        private void Rpc(byte[] payload)
-        {
-            Reader reader = new Reader(payload, SkipHeaders(payload));
-            TokenWriter writer = new TokenWriter();
-
-            int nameLength = reader.UShort();
-            bool executeSql = nameLength == 0xFFFF
-                ? reader.UShort() == 10
-                : string.Compare(reader.Text(nameLength), "sp_executesql", true) == 0;
-            reader.UShort();    // option flags
-
-            List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
-            try
-            {
-                while (!reader.AtEnd)
-                {
-                    string name = reader.Text(reader.Byte());
-                    reader.Byte();  // status flags
-                    parameters.Add(new KeyValuePair<string, object>(name, reader.Value()));
-                }
-            }
-            catch (NotSupportedException ex)
-            {
-                writer.Error(8009, 16, ex.Message);
-                parameters = null;
-            }
-
-            long affected;
-            if (parameters == null || !executeSql || parameters.Count == 0 || !(parameters[0].Value is string))
-            {
-                if (parameters != null)
-                    writer.Error(2812, 16, "Only sp_executesql is supported.");
-                writer.Done(0xFE, TokenWriter.DoneError, 0, 0);
-            }
-            else if (Execute(Translator.Translate((string)parameters[0].Value), parameters.GetRange(Math.Min(2, parameters.Count), Math.Max(0, parameters.Count - 2)), writer, 0xFF, out affected))
-            {
-                writer.Done(0xFF, affected >= 0 ? TokenWriter.DoneCount : 0, TokenWriter.CmdInsert, Math.Max(affected, 0));
-                writer.Byte(0x79);  // RETURNSTATUS
-                writer.Int(0);
-                writer.Done(0xFE, 0, 0, 0);
-            }
-            else
-            {
-                writer.Done(0xFE, TokenWriter.DoneError, 0, 0);
-            }
-            Send(writer.ToArray());
-        }
-
-        /// <summary>
-        /// Begin (5), commit (7) and rollback (8) map to MariaDB's own transaction statements.
-        /// </summary>
-        private void TransactionManager(byte[] payload)
-        {
-            int request = BitConverter.ToUInt16(payload, SkipHeaders(payload));
-            TokenWriter writer = new TokenWriter();
-            long affected;
-            string sql = request == 5 ? "START TRANSACTION" : request == 7 ? "COMMIT" : request == 8 ? "ROLLBACK" : null;
-            if (sql == null)
-            {
-                writer.Error(8009, 16, "Transaction request " + request + " is not supported.");
-                writer.Done(0xFD, TokenWriter.DoneError, 0, 0);
-            }
-            else if (Execute(sql, null, writer, 0xFD, out affected))
-            {
-                if (request == 5)
-                    writer.EnvChange(8, BitConverter.GetBytes(++transactionId), new byte[0]);
-                else
-                    writer.EnvChange(request == 7 ? 9 : 10, new byte[0], BitConverter.GetBytes(transactionId));
-                writer.Done(0xFD, 0, 0, 0);
-            }
-            else
-            {
-                writer.Done(0xFD, TokenWriter.DoneError, 0, 0);
             }
             Send(writer.ToArray());
         }
@@ -350,7 +266,7 @@ namespace SqlServerStandIn
         /// Runs the translated SQL and writes each result set (DONE with MORE after each). False
         /// after a MariaDB error, which is written as an ERROR token.
         /// </summary>
-        private bool Execute(string sql, List<KeyValuePair<string, object>> parameters, TokenWriter writer, int doneToken, out long affected)
+        private bool Execute(string sql, TokenWriter writer, out long affected)
         {
             affected = -1;
             try
@@ -358,11 +274,6 @@ namespace SqlServerStandIn
                 using (MySqlCommand command = new MySqlCommand(sql, db))
                 {
                     command.CommandTimeout = 0;
-                    if (parameters != null)
-                    {
-                        foreach (KeyValuePair<string, object> parameter in parameters)
-                            command.Parameters.AddWithValue(parameter.Key, parameter.Value ?? DBNull.Value);
-                    }
 
                     using (MySqlDataReader reader = command.ExecuteReader())
                     {
@@ -396,7 +307,7 @@ namespace SqlServerStandIn
                                 writer.Row(values, types, scales);
                                 rows++;
                             }
-                            writer.Done(doneToken, TokenWriter.DoneMore | TokenWriter.DoneCount, TokenWriter.CmdSelect, rows);
+                            writer.Done(0xFD, TokenWriter.DoneMore | TokenWriter.DoneCount, TokenWriter.CmdSelect, rows);
                         }
                         while (reader.NextResult());
 
@@ -415,155 +326,5 @@ namespace SqlServerStandIn
         }
 
         #endregion
-
-        /// <summary>
-        /// Reads RPC parameter values by their TYPE_INFO.
-        /// </summary>
-        private class Reader
-        {
-            private readonly byte[] data;
-            private int position;
-
-            public Reader(byte[] data, int position)
-            {
-                this.data = data;
-                this.position = position;
-            }
-
-            public bool AtEnd
-            {
-                get { return position >= data.Length; }
-            }
-
-            public int Byte()
-            {
-                return data[position++];
-            }
-
-            public int UShort()
-            {
-                position += 2;
-                return BitConverter.ToUInt16(data, position - 2);
-            }
-
-            public byte[] Bytes(int length)
-            {
-                byte[] bytes = new byte[length];
-                Array.Copy(data, position, bytes, 0, length);
-                position += length;
-                return bytes;
-            }
-
-            public string Text(int characters)
-            {
-                return Encoding.Unicode.GetString(Bytes(2 * characters));
-            }
-
-            /// <summary>
-            /// Partially length-prefixed: 8-byte total (all ones = null), then chunks up to a 0 length.
-            /// </summary>
-            private byte[] Plp()
-            {
-                if (BitConverter.ToInt64(Bytes(8), 0) == -1)
-                    return null;
-                MemoryStream value = new MemoryStream();
-                int chunk;
-                while ((chunk = BitConverter.ToInt32(Bytes(4), 0)) > 0)
-                    value.Write(Bytes(chunk), 0, chunk);
-                return value.ToArray();
-            }
-
-            public object Value()
-            {
-                int type = Byte();
-                switch (type)
-                {
-                    case 0xE7:  // nvarchar
-                    case 0xA5:  // varbinary
-                    {
-                        int maxLength = UShort();
-                        if (type == 0xE7)
-                            Bytes(5);   // collation
-                        byte[] bytes;
-                        if (maxLength == 0xFFFF)
-                        {
-                            bytes = Plp();
-                        }
-                        else
-                        {
-                            int length = UShort();
-                            bytes = length == 0xFFFF ? null : Bytes(length);
-                        }
-                        if (bytes == null)
-                            return null;
-                        return type == 0xE7 ? (object)Encoding.Unicode.GetString(bytes) : bytes;
-                    }
-                    case 0x2A:  // datetime2(scale)
-                    {
-                        int scale = Byte();
-                        int length = Byte();
-                        if (length == 0)
-                            return null;
-                        byte[] bytes = Bytes(length);
-                        long time = 0;
-                        for (int i = length - 4; i >= 0; i--)
-                            time = (time << 8) | bytes[i];
-                        for (int i = scale; i < 7; i++)
-                            time *= 10;
-                        int days = bytes[length - 3] | (bytes[length - 2] << 8) | (bytes[length - 1] << 16);
-                        return new DateTime(days * TimeSpan.TicksPerDay + time);
-                    }
-                    case 0x6A:  // decimal
-                    case 0x6C:  // numeric
-                    {
-                        Byte();
-                        Byte();     // precision
-                        int scale = Byte();
-                        int length = Byte();
-                        if (length == 0)
-                            return null;
-                        byte[] bytes = Bytes(length);
-                        int[] parts = new int[3];
-                        for (int i = 1; i < length && i <= 12; i++)
-                            parts[(i - 1) / 4] |= bytes[i] << (8 * ((i - 1) % 4));
-                        return new decimal(parts[0], parts[1], parts[2], bytes[0] == 0, (byte)scale);
-                    }
-                    case 0x26:  // intN
-                    case 0x68:  // bitN
-                    case 0x6D:  // floatN
-                    case 0x24:  // uniqueidentifier
-                    case 0x6F:  // datetimeN
-                    {
-                        Byte();     // max length
-                        int length = Byte();
-                        if (length == 0)
-                            return null;
-                        byte[] bytes = Bytes(length);
-                        if (type == 0x68)
-                            return bytes[0] != 0;
-                        if (type == 0x24)
-                            return new Guid(bytes);
-                        if (type == 0x6D)
-                            return length == 4 ? (object)BitConverter.ToSingle(bytes, 0) : BitConverter.ToDouble(bytes, 0);
-                        if (type == 0x6F)
-                        {
-                            DateTime day = new DateTime(1900, 1, 1);
-                            if (length == 4)
-                                return day.AddDays(BitConverter.ToUInt16(bytes, 0)).AddMinutes(BitConverter.ToUInt16(bytes, 2));
-                            return day.AddDays(BitConverter.ToInt32(bytes, 0)).AddTicks((long)Math.Round(BitConverter.ToUInt32(bytes, 4) * (TimeSpan.TicksPerSecond / 300.0)));
-                        }
-                        switch (length)
-                        {
-                            case 1: return bytes[0];
-                            case 2: return BitConverter.ToInt16(bytes, 0);
-                            case 4: return BitConverter.ToInt32(bytes, 0);
-                            default: return BitConverter.ToInt64(bytes, 0);
-                        }
-                    }
-                    default:
-                        throw new NotSupportedException(string.Format("Parameter type 0x{0:X2} is not supported.", type));
-                }
-            }
-        }
     }
 }

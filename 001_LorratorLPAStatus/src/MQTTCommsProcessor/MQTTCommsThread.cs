@@ -307,12 +307,30 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor
         {
             if (use == null)
             {
-                string warning;
-                use = MQTTParameters.SSL(protocol, out warning);
+                use = MqttSslProtocols.TLSv1_2;
 
-                if (warning != null)
+                if (!String.IsNullOrEmpty(protocol))
                 {
-                    System.Diagnostics.Trace.WriteLine(String.Format("MQTT warning: {0}", warning));
+                    string type = protocol;
+
+                    switch (type)
+                    {
+                        case "None":
+                            use = MqttSslProtocols.None;
+                            break;
+                        case "SSLv3":
+                            use = MqttSslProtocols.SSLv3;
+                            break;
+                        case "TLS1.0":
+                            use = MqttSslProtocols.TLSv1_0;
+                            break;
+                        case "TLS1.1":
+                            use = MqttSslProtocols.TLSv1_1;
+                            break;
+                        case "TLS1.2":
+                            use = MqttSslProtocols.TLSv1_2;
+                            break;
+                    }
                 }
             }
 

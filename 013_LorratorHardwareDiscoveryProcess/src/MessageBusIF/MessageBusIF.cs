@@ -164,8 +164,8 @@ namespace Lorrator.HardwareDiscoveryProcessor.MessageBusIF
                                 hardwareDevice.DeviceType = DeviceType.LAN_RTU;
                                 hardwareDevicesFound.Add(hardwareDevice);
                                 break;
-                            // Any unrecognised type code is still reported, as a generic
-                            // binary-protocol device.
+                            // Any unrecognised type code is still reported, as a LAN_RTU
+                            // device over RTU.
                             default:
                                 hardwareDevice.Protocol = ProtocolType.RTU;
                                 hardwareDevice.DeviceType = DeviceType.LAN_RTU;

@@ -355,7 +355,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 		{
 			UpdateValidSoftwareFromDevice();
 
-			// Idle reads only the settings and serial; Test and Pausing also read test number,
+			// Ready reads only the settings and serial; Waiting and Testing also read test number,
 			// reference, date, flags and timestamp. Other states read nothing beyond the software
 			// version.
 			switch( CurrentInfo.Status)
@@ -789,7 +789,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 				{
 					int regStartPos = regPos;
 					int regEndPos = regPos;
-					// The scan for the last changed register stops at TestCommandArgument, so a
+					// The scan for the last changed register stops at LastWriteRegister, so a
 					// change above that offset is never sent even if it was the first one found.
 					while( regPos <= (int)Library.Hardware.HardwareLayout.RegisterOffset.LastWriteRegister)
 					{

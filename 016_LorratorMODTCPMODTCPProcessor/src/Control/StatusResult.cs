@@ -42,8 +42,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             }
         }
         /// <summary>
-        /// Tests only the ResultAvailable bit, so other flags set at the same time do not change
-        /// the answer.
+        /// Tests only the Complete bit, so other flags set at the same time do not change the answer.
         /// </summary>
         internal bool CanReadResult
         {
