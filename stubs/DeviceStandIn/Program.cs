@@ -6,7 +6,7 @@ using System.Threading;
 namespace DeviceStandIn
 {
     /// <summary>
-    /// Usage: DeviceStandIn.exe [-modbus 502] [-rtu 10001] [-serial /dev/ttyS51002]
+    /// Usage: DeviceStandIn.exe [-modbus 502] [-rtu 10001] [-simulator 0] [-serial /dev/ttyS51002]
     /// [-discovery 30718] [-mac 02:00:00:00:CC:01] [-firmware 3020] [-serialnumber 12345]
     /// [-duration 10] [-interval 15] [-logged 3] [-clockoffset 0]. A port of 0 leaves that link out.
     /// </summary>
@@ -23,6 +23,7 @@ namespace DeviceStandIn
                 {
                     case "modbus": standIn.ModbusPort = int.Parse(value); break;
                     case "rtu": standIn.RtuPort = int.Parse(value); break;
+                    case "simulator": standIn.SimulatorPort = int.Parse(value); break;
                     case "serial": standIn.SerialPort = value; break;
                     case "discovery": standIn.DiscoveryPort = int.Parse(value); break;
                     case "mac": standIn.Mac = value; break;
@@ -37,8 +38,8 @@ namespace DeviceStandIn
             }
 
             standIn.Start();
-            Console.WriteLine("Device stand-in: unit 204, serial number {0}, firmware {1}; MODBUS TCP {2}, RTU over TCP {3} on 127.0.0.1; serial {4}; discovery UDP {5}",
-                device.SerialNumber, device.Firmware, standIn.ModbusPort, standIn.RtuPort, standIn.SerialPort ?? "none", standIn.DiscoveryPort);
+            Console.WriteLine("Device stand-in: unit 204, serial number {0}, firmware {1}; MODBUS TCP {2}, RTU over TCP {3}, simulator {4} on 127.0.0.1; serial {5}; discovery UDP {6}",
+                device.SerialNumber, device.Firmware, standIn.ModbusPort, standIn.RtuPort, standIn.SimulatorPort, standIn.SerialPort ?? "none", standIn.DiscoveryPort);
             ManualResetEvent stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
             stop.WaitOne();

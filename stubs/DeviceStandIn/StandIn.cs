@@ -11,20 +11,22 @@ namespace DeviceStandIn
     {
         public int ModbusPort = 502;
         public int RtuPort = 10001;
+        public int SimulatorPort;
         public int DiscoveryPort = 30718;
         public string SerialPort;
         public string Mac = "02:00:00:00:CC:01";
         public Device Device { get; } = new Device();
 
-        private TcpLink modbus, rtu;
+        private TcpLink modbus, rtu, simulator;
         private SerialLink serial;
         private Discovery discovery;
 
         public void Start()
         {
             Device.PowerUp();
-            modbus = ModbusPort == 0 ? null : new TcpLink(Device, ModbusPort, false);
-            rtu = RtuPort == 0 ? null : new TcpLink(Device, RtuPort, true);
+            modbus = ModbusPort == 0 ? null : new TcpLink(Device, ModbusPort, TcpLink.Mbap);
+            rtu = RtuPort == 0 ? null : new TcpLink(Device, RtuPort, Rtu.Serve);
+            simulator = SimulatorPort == 0 ? null : new TcpLink(Device, SimulatorPort, Simulator.Serve);
             serial = string.IsNullOrEmpty(SerialPort) ? null : new SerialLink(Device, SerialPort);
             discovery = DiscoveryPort == 0 ? null : new Discovery(DiscoveryPort, Mac.Split(':').Select(b => Convert.ToByte(b, 16)).ToArray());
         }
@@ -33,6 +35,7 @@ namespace DeviceStandIn
         {
             modbus?.Stop();
             rtu?.Stop();
+            simulator?.Stop();
             serial?.Stop();
             discovery?.Stop();
         }

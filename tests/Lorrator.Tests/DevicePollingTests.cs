@@ -24,7 +24,7 @@ namespace Lorrator.Tests
 {
     /// <summary>
     /// Device polling (016) on a bus as 015 joins it, against the device stand-in (unit 204 on
-    /// 127.0.0.1:502 and :10001, or a socat pty pair). The controller is one per process, so each
+    /// 127.0.0.1:502 and :10001, MODBUS TCP, RTU or simulator, or a socat pty pair). The controller is one per process, so each
     /// test starts it afresh as a new program would.
     /// </summary>
     public class DevicePollingTests
@@ -90,6 +90,13 @@ namespace Lorrator.Tests
         {
             LoggedResultsArrive(new StandIn { ModbusPort = 0, DiscoveryPort = 0 },
                 new MODTCPConfiguration { RTUReadTimeout = 1000, DeviceList = new List<NetworkDeviceInfo> { Device(DeviceProtocol.ProtocolType.RTU) } });
+        }
+
+        [Fact]
+        public void SimulatorLinkDeliversTheLoggedResults()
+        {
+            LoggedResultsArrive(new StandIn { ModbusPort = 0, RtuPort = 0, SimulatorPort = 10001, DiscoveryPort = 0 },
+                new MODTCPConfiguration { RTUReadTimeout = 1000, DeviceList = new List<NetworkDeviceInfo> { Device(DeviceProtocol.ProtocolType.Simulator) } });
         }
 
         /// <summary>
