@@ -148,8 +148,9 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 // seconds. Integer arithmetic, so duration 3 adds 4.
                 var checkfterTime = waitForTimeInSeconds + (this.StateParams.DeviceInfo.TestDuration * 15) / 10;
 
-                // With a battery alarm and no previous time, this Value access throws.
-                var readAfterTime = this.StateParams.DeviceInfo.LastResultDateTimeProcessed.Value + new TimeSpan(0, 0, checkfterTime);
+                // With a battery alarm and no previous time, the time counts as long past, so the
+                // logs are read.
+                var readAfterTime = this.StateParams.DeviceInfo.LastResultDateTimeProcessed.GetValueOrDefault() + new TimeSpan(0, 0, checkfterTime);
                 // Past this point a result may have been missed, so a log read is used rather than
                 // the registers.
                 if (DateTime.UtcNow >= readAfterTime)
