@@ -25,10 +25,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 
 		private ReadState readState;
 		private List<byte> fullPacket = new List<byte>();
+		// Set from the function code in the header and kept for the CRC stage.
+		private bool readRequest;
 
 		internal object ProcessData(byte[] receiveBuffer, int blockLength, IProtocolWaiting waitingInterface)
 		{
-			bool readRequest;
 			object retVal;
 
 			for (int copy = 0; copy < blockLength; copy++)
@@ -36,7 +37,6 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 				fullPacket.Add(receiveBuffer[copy]);
 			}
 
-			readRequest = true;
 			retVal = null;
 
 			switch (readState)
@@ -89,12 +89,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 									readState = ReadState.LastBlock;
 									break;
 								case 0x7:
-									// no associated data
-									AmountRequired = 0;
-									readState = ReadState.LastBlock;
+									// The one byte of output data came with the header; just the CRC
+									AmountRequired = 2;
+									readState = ReadState.CRC;
 									break;
 								case 0xC:
-									AmountRequired = receiveBuffer[2] - 6;
+									AmountRequired = receiveBuffer[2];
 									readState = ReadState.LastBlock;
 									break;
 								default:
@@ -158,6 +158,16 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 						readState = ReadState.Header;
 					}
 					break;
+				case ReadState.Error:
+					{
+						readState = ReadState.ErrorComplete;
+						retVal = new MalformedMODBusResponse
+							{
+								Received = fullPacket.ToArray(),
+								ReadRequest = readRequest
+							};
+					}
+					break;
 			}
 			return retVal;
 		}
@@ -193,6 +203,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 					break;
 				case ReadState.ErrorComplete:
 					{
+						readState = ReadState.Header;
 						break;
 					}
 			}
