@@ -278,15 +278,17 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                         }
                         else 
                         {
+                            // The cache keeps the device's own timestamp, so the next download
+                            // knows the result again.
+                            uint deviceTimeStamp = newResult.TimeStamp;
                             if (!TimestampHelper.IsValidTimestamp(newResult.TimeStamp))
                             {
-                                // The converted current time is discarded, so an invalid timestamp
-                                // is still stored unchanged below.
-                                TimestampHelper.Convert(DateTime.UtcNow);
+                                // An invalid timestamp is replaced by the current time.
+                                newResult.TimeStamp = TimestampHelper.Convert(DateTime.UtcNow);
                             }
 
                             // Add item to current download cache
-                            StateParams.DeviceInfo.CurrentDownloadCache.Add(newResult.TimeStamp, newResult.LogInfo.TestNumber);
+                            StateParams.DeviceInfo.CurrentDownloadCache.Add(deviceTimeStamp, newResult.LogInfo.TestNumber);
 
                             // Update the latest results so the latest result is kept up to date in case of loss of connection
                             StateParams.DeviceInfo.UpdateLatestDownloadedTimeStampAndTestNumber(newResult.TimeStamp, newResult.LogInfo.TestNumber);
