@@ -74,7 +74,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 							}
 							else
 							{
-								bodyBuffer = new byte[6 + request.Values.Count];
+								bodyBuffer = new byte[6 + ((request.Values.Count + 7) / 8)];
 								bodyBuffer[0] = (byte)(15);
 								FillInBuffer(bodyBuffer, 1, request.Start, request.Values, true);
 							}
@@ -142,10 +142,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 			}
 			else
 			{
-				bodyBuffer[index++] = (byte)(values.Count);
-				foreach (ushort value in values)
+				// Eight coils a byte, the first coil in the lowest bit
+				bodyBuffer[index++] = (byte)((values.Count + 7) / 8);
+				for (int coil = 0; coil < values.Count; coil++)
 				{
-					bodyBuffer[index++] = (byte)(value & 0xFF);
+					if (values[coil] != 0)
+						bodyBuffer[index + (coil / 8)] |= (byte)(1 << (coil % 8));
 				}
 			}
 		}
