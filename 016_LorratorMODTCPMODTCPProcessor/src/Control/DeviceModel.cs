@@ -267,11 +267,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 			if ( values != null
 				&& values.Length > 0)
 			{
-				var regEnd = (int) start;
+				var regEnd = (int) start + count - 1;
 				var readEnd = (int)count - 1;
-				// The block is applied only when both the start offset and count - 1 are below the
-				// length of the values array; otherwise the whole read is ignored.
-				if ( regEnd < values.Length
+				// The block is applied only when its last register is in the register table and
+				// count - 1 is below the length of the values array; otherwise the whole read is
+				// ignored.
+				if ( regEnd < HWRegisters.Length
 					&& readEnd < values.Length)
 				{  
 					// Values are indexed relative to start, so values[0] lands in register start.
