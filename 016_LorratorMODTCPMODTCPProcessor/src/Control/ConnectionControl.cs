@@ -73,8 +73,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         }
 
         /// <summary>
-        /// Reports Connected to listeners even when success is false, and only after that passes
-        /// the result to the state.
+        /// Reports Connected, or Disconnected when success is false, to listeners, and only after
+        /// that passes the result to the state.
         /// </summary>
         public void Connect(DateTime now, bool success, string reason)
         {
@@ -87,7 +87,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                         Identifier = null,
                         HardwareAddress = StateParams.ConnectionInfo.HardwareAddress,
                         Address = StateParams.ConnectionInfo.Address,
-                        State = DeviceState.ConnectionState.Connected,
+                        State = success ? DeviceState.ConnectionState.Connected : DeviceState.ConnectionState.Disconnected,
                         Connection = DeviceProtocol.PrototcolToConnectionType(StateParams.ConnectionInfo.Protocol),
                         DeviceType = DeviceTypeHelper.TypeToString(StateParams.ConnectionInfo.DeviceType),
                     };
