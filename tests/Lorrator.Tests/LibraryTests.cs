@@ -9,6 +9,7 @@ using Lorrator.Library.Helpers;
 using Lorrator.Library.Interfaces.Bus;
 using Lorrator.Library.MessageBus;
 using Lorrator.Library.MQTT;
+using Lorrator.MODTCPLibrary.DataEntites.Configuration;
 using Lorrator.MODTCPLibrary.DataEntites.Messages.BusAddresses;
 using Lorrator.MODTCPLibrary.MessageBus;
 using Xunit;
@@ -80,6 +81,19 @@ namespace Lorrator.Tests
             uint now = TimestampHelper.Convert(new DateTime(2026, 12, 13, 10, 0, 0, DateTimeKind.Utc));
             Assert.True(TimestampHelper.IsValidTimestamp(now));
             Assert.Equal(new DateTime(2026, 12, 13, 10, 0, 0, DateTimeKind.Utc), TimestampHelper.Convert(now));
+        }
+
+        [Fact]
+        public void SettingsSetBeforeTheFirstReadAreKept()
+        {
+            var settings = new AppSettings();
+            settings.NetworkDiscoveryPort = 50105;
+            settings.UpLoadPort = 50110;
+            settings.UpLoadPath = "/tmp/upload";
+
+            Assert.Equal(50105, settings.NetworkDiscoveryPort);
+            Assert.Equal((ushort?)50110, settings.UpLoadPort);
+            Assert.Equal("/tmp/upload", settings.UpLoadPath);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace Lorrator.MODTCPLibrary.DataEntites.Configuration
         private ushort? serverPort;
         /// <summary>UDP port used to discover network equipment.</summary>
         private UInt16 networkDiscoveryPort;
-        /// <summary>Flag that indicates whether the NetworkDiscoveryPort key has yet been read.</summary>
+        /// <summary>Flag that indicates whether the NetworkDiscoveryPort key has yet been read or the port set.</summary>
         private bool networkDiscoveryPortRead;
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace Lorrator.MODTCPLibrary.DataEntites.Configuration
         /// This allows us to exlude... Property used by DataService
         /// </remarks>
         private ushort? upLoadPort;
-        /// <summary>Flag that indicates whether the UpLoadPort has been read.</summary>
+        /// <summary>Flag that indicates whether the UpLoadPort has been read or set.</summary>
         private bool upLoadPortRead;
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace Lorrator.MODTCPLibrary.DataEntites.Configuration
         private int? rtuTimeout;
         /// <summary>Upload path used by DataService.</summary>
         private string upLoadPath;
-        /// <summary>Flag that indicates whether the UpLoadPath has been read.</summary>
+        /// <summary>Flag that indicates whether the UpLoadPath has been read or set.</summary>
         private bool upLoadPathRead;
 
         private string folderScan;
@@ -197,6 +197,7 @@ namespace Lorrator.MODTCPLibrary.DataEntites.Configuration
             set
             {
                 networkDiscoveryPort = value;
+                networkDiscoveryPortRead = true;
             }
         }
 
@@ -226,6 +227,7 @@ namespace Lorrator.MODTCPLibrary.DataEntites.Configuration
             set
             {
                 upLoadPort = value;
+                upLoadPortRead = true;
             }
         }
 
@@ -254,6 +256,7 @@ namespace Lorrator.MODTCPLibrary.DataEntites.Configuration
             set
             {
                 upLoadPath = value;
+                upLoadPathRead = true;
             }
         }
 
