@@ -9,6 +9,8 @@ using Lorrator.Library.Helpers;
 using Lorrator.Library.Interfaces.Bus;
 using Lorrator.Library.MessageBus;
 using Lorrator.Library.MQTT;
+using Lorrator.LPAUI.Helpers;
+using Lorrator.LPAUI.Models.DatabaseEntities;
 using Lorrator.MODTCPLibrary.DataEntites.Configuration;
 using Lorrator.MODTCPLibrary.DataEntites.Messages.BusAddresses;
 using Lorrator.MODTCPLibrary.MessageBus;
@@ -94,6 +96,15 @@ namespace Lorrator.Tests
             Assert.Equal(50105, settings.NetworkDiscoveryPort);
             Assert.Equal((ushort?)50110, settings.UpLoadPort);
             Assert.Equal("/tmp/upload", settings.UpLoadPath);
+        }
+
+        [Fact]
+        public void IsoCodesTakeTheFourMicronClassFromTheFirstCount()
+        {
+            uint[] counts = { 2000, 250, 16, 0, 0, 0, 0, 0 };
+
+            Assert.Equal("11", ResultHelper.Format(ResultHelper.ResultFormat.ISO4, new CountInfo { Values = counts }));
+            Assert.Equal("11/8/4", ResultHelper.Format(ResultHelper.ResultFormat.ISO4406_1999, new CountInfo { Values = counts }));
         }
     }
 }

@@ -56,7 +56,7 @@ namespace Lorrator.LPAUI.Helpers
                     case ResultFormat.ISO4:
                         if (!item.ISO4.HasValue)
                         {
-                            item.ISO4 = ISO(val[1]);
+                            item.ISO4 = ISO(val[0]);
                         }
                         countString = item.ISO4.ToString();
                         break;
@@ -87,7 +87,7 @@ namespace Lorrator.LPAUI.Helpers
                     default:
                         if (!item.ISO4.HasValue)
                         {
-                            item.ISO4 = ISO(val[1]);
+                            item.ISO4 = ISO(val[0]);
                         }
                         if (!item.ISO6.HasValue)
                         {
