@@ -233,7 +233,7 @@ namespace Lorrator.LPAUI.ViewModels
                     {
                         Color color = (Color)value;
                         int width = bmpi.PixelWidth;
-                        int height = (int)(bmpi.Height + 0.5);
+                        int height = bmpi.PixelHeight;
                         // Four bytes per pixel, with no padding between rows.
                         int stride = width * 4;
                         byte[] pixels = new byte[stride * height];
@@ -250,8 +250,8 @@ namespace Lorrator.LPAUI.ViewModels
 
                         byte[] transparent = new byte[4];
 
-                        // This is computed from the first pixel that is neither white nor zero,
-                        // and that same value is then written to every later pixel of that kind.
+                        // This is computed afresh for each pixel that is neither white nor
+                        // transparent.
                         byte[] shade = null;
                         // The offset advances by 4 for every pixel and does not depend on x or y,
                         // so together the two loops simply walk the whole buffer once.
@@ -259,11 +259,11 @@ namespace Lorrator.LPAUI.ViewModels
                         {
                             for (int y = 0; y < height; y++)
                             {
-                                if (pixels[offset] != 0)
+                                if (pixels[offset + 3] != 0)
                                 {
-                                    byte blue = pixels[offset + 1];
-                                    byte green = pixels[offset + 2];
-                                    byte red = pixels[offset + 3];
+                                    byte blue = pixels[offset];
+                                    byte green = pixels[offset + 1];
+                                    byte red = pixels[offset + 2];
                                     if (blue == 255 && green == 255 && red == 255)
                                     {
                                         // White replaced with highlight
@@ -272,16 +272,13 @@ namespace Lorrator.LPAUI.ViewModels
                                     else
                                     {
                                         // Everything else a percentage of highlight
-                                        if (shade == null)
-                                        {
-                                            shade = new byte[4];
-                                            shade[0] = Percentage(red, highlight[0]);
-                                            shade[1] = Percentage(green, highlight[1]);
-                                            shade[2] = Percentage(blue, highlight[2]);
-                                            // Shaded pixels are always fully opaque, whatever
-                                            // alpha the highlight has.
-                                            shade[3] = 255;
-                                        }
+                                        shade = new byte[4];
+                                        shade[0] = Percentage(blue, highlight[0]);
+                                        shade[1] = Percentage(green, highlight[1]);
+                                        shade[2] = Percentage(red, highlight[2]);
+                                        // Shaded pixels are always fully opaque, whatever
+                                        // alpha the highlight has.
+                                        shade[3] = 255;
                                         System.Array.Copy(shade, 0, pixels, offset, 4);
                                     }
                                 }
