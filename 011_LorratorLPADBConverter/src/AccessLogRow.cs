@@ -1550,7 +1550,7 @@ namespace Lorrator.LPADBConverter
         /// </summary>
         public static string FullColumnName(ColumnIndex column)
         {
-            return string.Format("[{0}].[{1}]", tableName, column.ToString());
+            return string.Format("{0}.[{1}]", tableName, column.ToString());
         }
 
         /// <summary>
