@@ -77,6 +77,63 @@ namespace Lorrator.Tests
         }
 
         [Fact]
+        public void DeviceStatusAndResultsMidTestKeepTheProgress()
+        {
+            int port = TestPorts.Free();
+            string id = port.ToString();
+            var bus = Start(port, new StatusMessageBusSolder(new StatusConfiguration { Port = (ushort)port }));
+            try
+            {
+                using (var client = new TestClient(port, new StatusProtocolHandler()))
+                {
+                    Assert.NotNull(Next<MessageClientStatus>(client, s => true));
+                    bus.RouteMessage(new GenericMessage { Destination = new StatusAddress(), Payload = new DeviceStatus { Identifier = id, Address = id, CreateNewDevice = true } });
+                    bus.RouteMessage(new GenericMessage { Destination = new StatusAddress(), Payload = new DeviceTesting { Identifier = id, Address = id, PercentageComplete = 50 } });
+                    Assert.NotNull(Next<DeviceInformation>(client, d => d.FullInfo.ID == id && d.FullInfo.PercentageComplete == 50));
+
+                    bus.RouteMessage(new GenericMessage { Destination = new StatusAddress(), Payload = new DeviceStatus { Identifier = id, Address = id, Counts = new[] { 1 } } });
+                    var results = new List<StatusResult> { new StatusResult { TestNumber = 1, Count = new[] { 1 } } };
+                    bus.RouteMessage(new GenericMessage { Destination = new StatusAddress(), Payload = new StatusCollection { Identifier = id, Address = id, Results = results } });
+                    Assert.NotNull(Next<StatusCollection>(client, c => c.Identifier == id));
+                }
+
+                using (var later = new TestClient(port, new StatusProtocolHandler()))
+                {
+                    Assert.Equal(50, Next<DeviceInformation>(later, d => d.FullInfo.ID == id).FullInfo.PercentageComplete);
+                }
+            }
+            finally
+            {
+                bus.Stop();
+            }
+        }
+
+        [Fact]
+        public void DisconnectedStateWithoutIdentifierSetsTheDisconnectTime()
+        {
+            int port = TestPorts.Free();
+            string id = port.ToString();
+            var bus = Start(port, new StatusMessageBusSolder(new StatusConfiguration { Port = (ushort)port }));
+            try
+            {
+                using (var client = new TestClient(port, new StatusProtocolHandler()))
+                {
+                    Assert.NotNull(Next<MessageClientStatus>(client, s => true));
+                    bus.RouteMessage(new GenericMessage { Destination = new StatusAddress(), Payload = new DeviceStatus { Identifier = id, Address = id, CreateNewDevice = true } });
+                    Assert.NotNull(Next<DeviceInformation>(client, d => d.FullInfo.ID == id));
+
+                    // The MODBUS processor reports connection states by address, without the identifier.
+                    bus.RouteMessage(new GenericMessage { Destination = new StatusAddress(), Payload = new DeviceState { Address = id, State = DeviceState.ConnectionState.Disconnected } });
+                    Assert.NotNull(Next<DeviceInformation>(client, d => d.FullInfo.ID == id && d.FullInfo.State == DeviceState.ConnectionState.Disconnected).DisconnectedTime);
+                }
+            }
+            finally
+            {
+                bus.Stop();
+            }
+        }
+
+        [Fact]
         public void ClosedClientIsDroppedFromTheConnectionList()
         {
             int port = TestPorts.Free();

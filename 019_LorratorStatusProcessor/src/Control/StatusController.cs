@@ -145,8 +145,7 @@ namespace Lorrator.StatusProcessor.Control
         /// <summary>
         /// Matches an event to a known device. Devices that do not yet have an ID are matched by
         /// hardware address, then by address, and take the event's identifier. Otherwise the match
-        /// needs both ID and address. Any match under a non-empty identifier has its progress reset
-        /// to zero, so a lookup has side effects.
+        /// needs both ID and address.
         /// </summary>
         private ControllerDeviceInformation Find(DeviceID identifier)
         {
@@ -174,11 +173,6 @@ namespace Lorrator.StatusProcessor.Control
                     // Reached only when no unidentified device matched; both ID and address must
                     // agree, so a known ID at a new address is not found here.
                     device = deviceList.FirstOrDefault(x => x.DeviceInformation.FullInfo.ID == identifier.Identifier && x.DeviceInformation.FullInfo.Address == identifier.Address);
-                }
-
-                if (device != null)
-                {
-                    device.DeviceInformation.FullInfo.PercentageComplete = 0.0;
                 }
             }
             else
@@ -289,7 +283,7 @@ namespace Lorrator.StatusProcessor.Control
                             if (info.FullInfo.State != payload.State)
                             {
                                 info.FullInfo.State = payload.State;
-                                info.DisconnectedTime = null;
+                                info.DisconnectedTime = payload.State == DeviceState.ConnectionState.Disconnected ? DateTime.UtcNow : (DateTime?)null;
                                 info.FullInfo.PercentageComplete = 0.0;
                                 deviceInfo.PreviousTransmitPercentageComplete = null;
 
@@ -539,8 +533,7 @@ namespace Lorrator.StatusProcessor.Control
 
         internal void ProcessDeviceTesting(DeviceTesting payload)
         {
-            // When no device matches, the progress is discarded. Find also resets progress to zero
-            // before it is overwritten here.
+            // When no device matches, the progress is discarded.
             ControllerDeviceInformation device = Find(payload);
             if (device != null)
             {
