@@ -324,8 +324,7 @@ namespace Lorrator.StatusProcessor.Control
             }
             else
             {
-                // Exceptions thrown while merging a closed event are swallowed, so the event can
-                // be dropped silently.
+                // An exception while merging a closed event is reported as an error event.
                 try
                 {
                     List<ControllerDeviceInformation> deviceList = FindAll(payload);
@@ -377,8 +376,12 @@ namespace Lorrator.StatusProcessor.Control
                         TransmitSingleStatus(device);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    if (EventListener != null)
+                    {
+                        EventListener.ProcessError(new Library.DataEntities.Messages.Events.EventErrorMessage() { Text = "Status failed to process a closed connection: " + ex.Message });
+                    }
                 }
             }
         }
