@@ -268,11 +268,12 @@ namespace Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor
 
         void ICommsTalker.Send(ServiceDiscoveryRequestMessage message)
         {
+            UdpClient client = null;
             try
             {
                 // A new client is made for each send and closed in the completion callback, so
                 // sends never share a socket.
-                UdpClient client = new UdpClient();
+                client = new UdpClient();
                 client.EnableBroadcast = true;
 
                 // The request carries the listen port so the server knows where to send its
@@ -281,12 +282,15 @@ namespace Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor
 
                 IPEndPoint ep = new IPEndPoint(message.Destination, message.Port);
 
-                // If BeginSend throws, the client is never closed; only the message is traced.
                 client.BeginSend(payload, payload.Length, ep, SendCompleteCallback, client);
             }
             catch (Exception ex)
             {
                 Trace.WriteLine(ex.Message);
+                if (client != null)
+                {
+                    client.Close();
+                }
             }
         }
 
