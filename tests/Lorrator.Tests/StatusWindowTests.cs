@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -103,6 +105,35 @@ namespace Lorrator.Tests
             }
         }
 
+        [Fact]
+        public void SecureMqttLinkWithoutCertificateFilesStartsWithTls()
+        {
+            // A listener in the broker's place reads the first byte the window sends.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var thread = new MQTTCommsThread(new MQTTStatusClientConfiguration { ConnectionInformation = new MQTTConnectionInformation { Broker = "127.0.0.1", Port = (uint)((IPEndPoint)listener.LocalEndpoint).Port, Secure = true } });
+            thread.Start();
+            try
+            {
+                for (int i = 0; i < 200 && !listener.Pending(); i++)
+                {
+                    Thread.Sleep(50);
+                }
+                Assert.True(listener.Pending(), "connect");
+                using (TcpClient connection = listener.AcceptTcpClient())
+                {
+                    connection.ReceiveTimeout = 5000;
+                    // 0x16 opens a TLS handshake; 0x10 would be an MQTT CONNECT in clear text.
+                    Assert.Equal(0x16, connection.GetStream().ReadByte());
+                }
+            }
+            finally
+            {
+                listener.Stop();
+                thread.Stop();
+            }
+        }
+
         private static MessageContextSwitch StartStatusServer(int port)
         {
             var events = new EventCollector();
@@ -153,5 +184,6 @@ namespace Lorrator.Tests
                 server.Stop();
             }
         }
+
     }
 }

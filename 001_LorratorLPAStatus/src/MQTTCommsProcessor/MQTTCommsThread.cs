@@ -183,8 +183,7 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor
                     if (nonConnectedClient == null && information != null)
                     {
                         // Port 0 means the library's default port without TLS. Any other port uses
-                        // TLS only when a certificate file is set, with Secure taken from the
-                        // configuration.
+                        // TLS when Secure is set in the configuration.
                         if (information.Port == 0)
                         {
                             nonConnectedClient = new MqttClient(configuration.ConnectionInformation.Broker);
@@ -204,7 +203,7 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor
                                 clientCert = new System.Security.Cryptography.X509Certificates.X509Certificate(information.ClientCertificateFile);
                             }
 
-                            if (caCert == null && clientCert == null)
+                            if (caCert == null && clientCert == null && !information.Secure)
                             {
                                 nonConnectedClient = new MqttClient(information.Broker, (int)information.Port, false, null, null, MqttSslProtocols.None);
                             }

@@ -324,9 +324,8 @@ namespace Lorrator.MQTTProcessor.MessageBusIF
                             if (!string.IsNullOrEmpty(info.ClientCertificateFile))
                                 clientCertificate = new X509Certificate(info.ClientCertificateFile);
 
-                            // With a port but no certificate files, TLS is off regardless of
-                            // info.Secure.
-                            if (CACertificate == null && clientCertificate == null)
+                            // With a port but no certificate files and no Secure, TLS is off.
+                            if (CACertificate == null && clientCertificate == null && !info.Secure)
                             {
                                 nonConnectedClient = new MqttClient(info.Broker, (int)info.Port, false, null, null, MqttSslProtocols.None);
                             }
