@@ -7,6 +7,8 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using ALRITRA.Library.Helpers;
+using ALRITRA.Library.Threading;
+using ALRITRA.Library.Threading.Sockets;
 using Lorrator.Library.DataEntities.Messages.Bus;
 using Lorrator.Library.DataEntities.Messages.BusAddresses;
 using Lorrator.Library.Discovery.Protocols;
@@ -185,5 +187,49 @@ namespace Lorrator.Tests
             }
         }
 
+        [Fact]
+        public void CloseOfTheOldLinkQueuedBehindANewServerKeepsTheNewLink()
+        {
+            string id = "status-window-" + Guid.NewGuid().ToString("N");
+            int port = TestPorts.Free();
+            MessageContextSwitch server = StartStatusServer(port);
+            server.RouteMessage(new GenericMessage { Destination = new StatusAddress(), Payload = new DeviceAddress { Identifier = id, Address = "127.0.0.1", HardwareAddress = "00:11:22:33:44:55", TestDuration = 60 } });
+
+            DataModelLocator.CreateInstance();
+            StatusCommsThread thread = DataModelLocator.ServiceStatusDataModel.StatusCommsThread;
+            thread.Start();
+            MessageContextSwitch next = null;
+            try
+            {
+                ((IStatusTalker)thread).DiscoveredServer(new NetworkDiscoveryResponseMessage { Server = "test", ServerAddress = "127.0.0.1", StatusPort = (ushort)port });
+                DeviceInformation first = WaitForDevice(id);
+                Assert.NotNull(first);
+
+                int nextPort = TestPorts.Free();
+                next = StartStatusServer(nextPort);
+                next.RouteMessage(new GenericMessage { Destination = new StatusAddress(), Payload = new DeviceAddress { Identifier = id, Address = "127.0.0.1", HardwareAddress = "00:11:22:33:44:55", TestDuration = 60 } });
+
+                // While the status thread is busy, the old link closes and discovery hands over
+                // the new server, so the thread connects before it reads the old link's close.
+                var messageThread = (MessageThread)typeof(StatusCommsThread).GetField("thread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(thread);
+                var socketQueue = (ThreadQueue<SocketMessage>)typeof(StatusCommsThread).GetField("socketQueue", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(thread);
+                messageThread.Invoke(new Action(() =>
+                {
+                    server.Stop();
+                    for (int i = 0; i < 100 && socketQueue.Count == 0; i++)
+                    {
+                        Thread.Sleep(50);
+                    }
+                    ((IStatusTalker)thread).DiscoveredServer(new NetworkDiscoveryResponseMessage { Server = "test", ServerAddress = "127.0.0.1", StatusPort = (ushort)nextPort });
+                }));
+                Assert.NotNull(WaitForDevice(id, d => d != first));
+            }
+            finally
+            {
+                thread.Stop();
+                server.Stop();
+                next?.Stop();
+            }
+        }
     }
 }

@@ -128,7 +128,9 @@ namespace Lorrator.LPAStatus.StatusCommsProcessor
 
             while (socketMessage != null)
             {
-                if (socketMessage is StatusSocketMessage)
+                // A status message from an earlier client is dropped, so it cannot close the
+                // current one.
+                if (socketMessage is StatusSocketMessage && (socketMessage as StatusSocketMessage).Socket == statusClient)
                 {
                     StatusSocketMessage statusMessage = socketMessage as StatusSocketMessage;
                     try
