@@ -136,6 +136,25 @@ namespace Lorrator.Tests
             }
         }
 
+        [Fact]
+        public void FailedWriteOfEncryptedCredentialsLeavesTheBrokerUnused()
+        {
+            string folder = Path.GetDirectoryName(typeof(DataModelLocator).Assembly.Location);
+            string configuration = Path.Combine(folder, "MQTTStatusClientConfiguration.xml");
+            // The file to write the encrypted credentials to is in a folder that does not exist.
+            XmlHelper.Write(configuration, new MQTTStatusClientConfiguration { ConnectionInformation = new MQTTConnectionInformation { Broker = "127.0.0.1", Port = 1883, User = "user", Password = "secret", EncryptFilename = Path.Combine(folder, "missing", "MQTTStatusClientConfiguration.xml") } });
+            try
+            {
+                DataModelLocator.CreateInstance();
+            }
+            finally
+            {
+                File.Delete(configuration);
+            }
+            // As with a file that cannot be read, the window finds the server by discovery.
+            Assert.NotNull(DataModelLocator.ServiceStatusDataModel.StatusCommsThread);
+        }
+
         private static MessageContextSwitch StartStatusServer(int port)
         {
             var events = new EventCollector();

@@ -58,6 +58,7 @@ namespace Lorrator.LPAStatus.DataModel
 			}
 			catch
             {
+                configuration = null;
             }
 			if (configuration == null)
 			{
