@@ -155,7 +155,7 @@ namespace Lorrator.LPAStatus.DataModel
 			{
 				DeviceInformation deviceInformation = new DeviceInformation()
 				{
-					FullInfo = new FullDeviceInfo() { ID = identifier, HardwareAddress = statusCollection.HardwareAddress },
+					FullInfo = new FullDeviceInfo() { ID = identifier, Address = statusCollection.Address, HardwareAddress = statusCollection.HardwareAddress },
 					PreviousResults = new List<StatusResult>(),
 				};
 
