@@ -831,9 +831,9 @@ namespace Lorrator.LPAStatus.ViewModel
         /// <summary>
         /// Matches an incoming report to a listed device. The key is the reported ID, or the
         /// network address while the ID is null. text returns that key and usedAddress says which
-        /// one was used. For types that can change address, a hardware-address match wins, and the
-        /// entry's stored address is then overwritten with the reported one. Removals and updates
-        /// therefore refresh the address too.
+        /// one was used. For types that can change address, a match on a reported hardware address
+        /// wins, and the entry's stored address is then overwritten with the reported one. Removals
+        /// and updates therefore refresh the address too.
         /// </summary>
         private DeviceViewModel Find(DeviceInformation status, out string text, out bool usedAddress)
         {
@@ -854,7 +854,7 @@ namespace Lorrator.LPAStatus.ViewModel
 
             DeviceViewModel deviceViewModel = null;
 
-            if (DeviceTypeHelper.CanChangeIPAddress(status.FullInfo.DeviceType))
+            if (DeviceTypeHelper.CanChangeIPAddress(status.FullInfo.DeviceType) && !String.IsNullOrEmpty(status.FullInfo.HardwareAddress))
             {
                 // Find the device based on Hardware address first
                 deviceViewModel = devices.FirstOrDefault(x => x.HardwareAddress == status.FullInfo.HardwareAddress);
@@ -979,7 +979,7 @@ namespace Lorrator.LPAStatus.ViewModel
 
                 DeviceViewModel deviceViewModel = null;
 
-                if (DeviceTypeHelper.CanChangeIPAddress(status.FullInfo.DeviceType))
+                if (DeviceTypeHelper.CanChangeIPAddress(status.FullInfo.DeviceType) && !String.IsNullOrEmpty(status.FullInfo.HardwareAddress))
                 {
                     // Find the device based on Hardware address first
                     deviceViewModel = devices.FirstOrDefault(x => x.HardwareAddress == status.FullInfo.HardwareAddress);
