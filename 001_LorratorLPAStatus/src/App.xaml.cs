@@ -108,8 +108,9 @@ namespace Lorrator.LPAStatus
 
         DataModelLocator.MQTTStatusDataModel?.MQTTCommsThread.Start ();
       }
-      catch (Exception)
+      catch (Exception ex)
       {
+        MessageBox.Show ( ex.Message );
       }
     }
 
