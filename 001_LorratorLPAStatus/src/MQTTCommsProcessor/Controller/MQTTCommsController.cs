@@ -212,7 +212,7 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Controller
 			{
 				ChangeState(ServerConnectionState.Starting);
 			}
-			string receivedMessage = Encoding.ASCII.GetString(message);
+			string receivedMessage = Encoding.UTF8.GetString(message);
 
 			// An empty payload throws here and is dropped by the caller's catch.
 			if (receivedMessage[0]=='{')
@@ -328,7 +328,7 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Controller
 		}
 
 		/// <summary>
-		/// Any deserialisation or parse failure silently discards the message.
+		/// Any deserialisation or parse failure is traced and discards the message.
 		/// </summary>
 		private void CreateFromJSON(string topic, string resultLine)
 		{
@@ -417,8 +417,9 @@ namespace Lorrator.LPAStatus.MQTTCommsProcessor.Controller
 					DataModelLocator.ServiceStatusDataModel.Update(status, ID);
 				}
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				Trace.WriteLine("MQTT receive error:" + e.Message);
 			}
 		}
 
