@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
 using ALRITRA.Library.Helpers;
+using ALRITRA.Library.Threading;
+using ALRITRA.Library.Threading.Sockets;
 using Lorrator.Library.DataEntities.Messages.Bus;
 using Lorrator.Library.DataEntities.Messages.BusAddresses;
 using Lorrator.Library.Discovery.Protocols;
@@ -103,6 +107,54 @@ namespace Lorrator.Tests
             }
         }
 
+        [Fact]
+        public void SecureMqttLinkWithoutCertificateFilesStartsWithTls()
+        {
+            // A listener in the broker's place reads the first byte the window sends.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var thread = new MQTTCommsThread(new MQTTStatusClientConfiguration { ConnectionInformation = new MQTTConnectionInformation { Broker = "127.0.0.1", Port = (uint)((IPEndPoint)listener.LocalEndpoint).Port, Secure = true } });
+            thread.Start();
+            try
+            {
+                for (int i = 0; i < 200 && !listener.Pending(); i++)
+                {
+                    Thread.Sleep(50);
+                }
+                Assert.True(listener.Pending(), "connect");
+                using (TcpClient connection = listener.AcceptTcpClient())
+                {
+                    connection.ReceiveTimeout = 5000;
+                    // 0x16 opens a TLS handshake; 0x10 would be an MQTT CONNECT in clear text.
+                    Assert.Equal(0x16, connection.GetStream().ReadByte());
+                }
+            }
+            finally
+            {
+                listener.Stop();
+                thread.Stop();
+            }
+        }
+
+        [Fact]
+        public void FailedWriteOfEncryptedCredentialsLeavesTheBrokerUnused()
+        {
+            string folder = Path.GetDirectoryName(typeof(DataModelLocator).Assembly.Location);
+            string configuration = Path.Combine(folder, "MQTTStatusClientConfiguration.xml");
+            // The file to write the encrypted credentials to is in a folder that does not exist.
+            XmlHelper.Write(configuration, new MQTTStatusClientConfiguration { ConnectionInformation = new MQTTConnectionInformation { Broker = "127.0.0.1", Port = 1883, User = "user", Password = "secret", EncryptFilename = Path.Combine(folder, "missing", "MQTTStatusClientConfiguration.xml") } });
+            try
+            {
+                DataModelLocator.CreateInstance();
+            }
+            finally
+            {
+                File.Delete(configuration);
+            }
+            // As with a file that cannot be read, the window finds the server by discovery.
+            Assert.NotNull(DataModelLocator.ServiceStatusDataModel.StatusCommsThread);
+        }
+
         private static MessageContextSwitch StartStatusServer(int port)
         {
             var events = new EventCollector();
@@ -151,6 +203,51 @@ namespace Lorrator.Tests
             {
                 thread.Stop();
                 server.Stop();
+            }
+        }
+
+        [Fact]
+        public void CloseOfTheOldLinkQueuedBehindANewServerKeepsTheNewLink()
+        {
+            string id = "status-window-" + Guid.NewGuid().ToString("N");
+            int port = TestPorts.Free();
+            MessageContextSwitch server = StartStatusServer(port);
+            server.RouteMessage(new GenericMessage { Destination = new StatusAddress(), Payload = new DeviceAddress { Identifier = id, Address = "127.0.0.1", HardwareAddress = "00:11:22:33:44:55", TestDuration = 60 } });
+
+            DataModelLocator.CreateInstance();
+            StatusCommsThread thread = DataModelLocator.ServiceStatusDataModel.StatusCommsThread;
+            thread.Start();
+            MessageContextSwitch next = null;
+            try
+            {
+                ((IStatusTalker)thread).DiscoveredServer(new NetworkDiscoveryResponseMessage { Server = "test", ServerAddress = "127.0.0.1", StatusPort = (ushort)port });
+                DeviceInformation first = WaitForDevice(id);
+                Assert.NotNull(first);
+
+                int nextPort = TestPorts.Free();
+                next = StartStatusServer(nextPort);
+                next.RouteMessage(new GenericMessage { Destination = new StatusAddress(), Payload = new DeviceAddress { Identifier = id, Address = "127.0.0.1", HardwareAddress = "00:11:22:33:44:55", TestDuration = 60 } });
+
+                // While the status thread is busy, the old link closes and discovery hands over
+                // the new server, so the thread connects before it reads the old link's close.
+                var messageThread = (MessageThread)typeof(StatusCommsThread).GetField("thread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(thread);
+                var socketQueue = (ThreadQueue<SocketMessage>)typeof(StatusCommsThread).GetField("socketQueue", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(thread);
+                messageThread.Invoke(new Action(() =>
+                {
+                    server.Stop();
+                    for (int i = 0; i < 100 && socketQueue.Count == 0; i++)
+                    {
+                        Thread.Sleep(50);
+                    }
+                    ((IStatusTalker)thread).DiscoveredServer(new NetworkDiscoveryResponseMessage { Server = "test", ServerAddress = "127.0.0.1", StatusPort = (ushort)nextPort });
+                }));
+                Assert.NotNull(WaitForDevice(id, d => d != first));
+            }
+            finally
+            {
+                thread.Stop();
+                server.Stop();
+                next?.Stop();
             }
         }
     }
