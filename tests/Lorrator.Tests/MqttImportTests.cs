@@ -86,6 +86,31 @@ namespace Lorrator.Tests
             }
         }
 
+        /// <summary>
+        /// The host runs in UTC, so the test runs under another zone and restores it after.
+        /// </summary>
+        [Fact]
+        public void OffsetTestTimeIsStoredAsUtcAwayFromUtc()
+        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                StartProcessor();
+                Publish(Json.Replace("2024-05-01T12:00:00", "2024-05-01T12:00:00+02:00"));
+                Assert.True(database.WaitFor<DatabaseNewResults>(r => r.Length >= 1));
+                var result = Assert.Single(database.All<DatabaseNewResults>()[0].Results);
+                Assert.Equal(TimestampHelper.Convert(new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc)), result.TimeStamp);
+            }
+            finally
+            {
+                bus.Stop();
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
         [Fact]
         public void RetainedResultIsRoutedOnce()
         {

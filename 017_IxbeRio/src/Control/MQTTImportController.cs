@@ -170,9 +170,9 @@ namespace IxbeRio.Control
                         json = new DataContractJsonSerializer(typeof(MQTTJSON)).ReadObject(ms) as MQTTJSON;
                         ms.Close();
 
-                        DateTime testTime = System.DateTime.Parse(json.TestDateTime);
-                        // The parsed fields are labelled UTC without any conversion, and the
-                        // sub-second part is dropped.
+                        DateTime testTime = System.DateTime.Parse(json.TestDateTime, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
+                        // A time with a UTC or offset marker is converted to UTC, one without is
+                        // taken as UTC, and the sub-second part is dropped.
                         utcTestTime = new DateTime(testTime.Year, testTime.Month, testTime.Day, testTime.Hour, testTime.Minute, testTime.Second, DateTimeKind.Utc);
                     }
 
