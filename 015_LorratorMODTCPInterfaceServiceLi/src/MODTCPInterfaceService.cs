@@ -107,8 +107,8 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
         }
 
         /// <summary>
-        /// Exceptions here are swallowed, so a startup failure in service mode leaves the service
-        /// running with no components.
+        /// A startup failure in service mode is reported to the listener as a fatal error, as the
+        /// console reports its own.
         /// </summary>
         private void ThreadRun(object parameterObject)
         {
@@ -122,7 +122,13 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
                     threadParam.NetworkConfiguration,
                     threadParam.EventListener);
             }
-            catch (Exception) { }
+            catch (Exception e)
+            {
+                if (threadParam.EventListener != null)
+                {
+                    threadParam.EventListener.ProcessMessage(new GenericMessage() { Destination = new EvtAddress(), Payload = new EventErrorMessage() { Text = "Cannot Start Service: " + e.Message, Fatal = true } });
+                }
+            }
         }
 
         public void StartProcessors(string startingDirectory, RunType runType, StartupParameters startupParameters, PLibConfiguration.NetworkConfiguration networkConfig, Lorrator.Library.Interfaces.Bus.IMessagePackage eventListener)
@@ -339,17 +345,20 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
         }
 
         /// <summary>
-        /// Stops the bus and clears it so Start can run again. The join waits at most 500 ms for
-        /// the service thread.
+        /// Stops the bus and clears it so Start can run again. It first waits for the service
+        /// thread, so a bus still being built is stopped too.
         /// </summary>
         public void Stop()
         {
-            messageContextSwitch.Stop();
-            messageContextSwitch = null;
             if (runThread != null)
             {
-                runThread.Join(500);
+                runThread.Join();
             }
+            if (messageContextSwitch != null)
+            {
+                messageContextSwitch.Stop();
+            }
+            messageContextSwitch = null;
         }
 
         /// <summary>

@@ -23,5 +23,23 @@ namespace Lorrator.Tests
                 service.Stop();
             }
         }
+
+        [Fact]
+        public void ServiceModeStartFailureIsReported()
+        {
+            var events = new EventCollector();
+            var service = new MODTCPInterfaceService();
+            service.Start(MODTCPInterfaceService.RunType.FromService, Startup.FromConfig(), events);
+            try
+            {
+                Assert.True(events.WaitFor("Database processor received test message: I'm alive"), "bus running");
+                service.Start(MODTCPInterfaceService.RunType.FromService, Startup.FromConfig(), events);
+                Assert.True(events.WaitFor("Cannot Start Service: Already Running"), "second start reported");
+            }
+            finally
+            {
+                service.Stop();
+            }
+        }
     }
 }
