@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using IxbeRio.MessageBusIF;
 using Lorrator.Library.DataEntities.Messages.Bus;
@@ -108,6 +110,37 @@ namespace Lorrator.Tests
                 bus.Stop();
                 Environment.SetEnvironmentVariable("TZ", zone);
                 TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
+        public void SecureImportWithoutCertificateFilesStartsWithTls()
+        {
+            // A listener in the broker's place reads the first byte the processor sends.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var info = new MQTTConnectionInformation { Broker = "127.0.0.1", Port = (uint)((IPEndPoint)listener.LocalEndpoint).Port, Root = root, Secure = true };
+            bus.Add(EvtAddress.Identifier, events);
+            bus.Add(MQTTImportAddress.Identifier, new MQTTImportMessageBusSolder(new MQTTImportConfiguration { ConnectionInformation = info }));
+            bus.Start();
+            try
+            {
+                for (int i = 0; i < 200 && !listener.Pending(); i++)
+                {
+                    Thread.Sleep(50);
+                }
+                Assert.True(listener.Pending(), "connect");
+                using (TcpClient connection = listener.AcceptTcpClient())
+                {
+                    connection.ReceiveTimeout = 5000;
+                    // 0x16 opens a TLS handshake; 0x10 would be an MQTT CONNECT in clear text.
+                    Assert.Equal(0x16, connection.GetStream().ReadByte());
+                }
+            }
+            finally
+            {
+                listener.Stop();
+                bus.Stop();
             }
         }
 

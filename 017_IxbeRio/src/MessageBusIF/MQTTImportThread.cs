@@ -259,10 +259,11 @@ namespace IxbeRio.MessageBusIF
                                 {
                                     clientCertificate = new X509Certificate(connectionInfo.ClientCertificateFile);
                                 }
-                                // No certificate files means a plain connection with no TLS on the
-                                // given port.
+                                // No certificate files and no Secure means a plain connection with
+                                // no TLS on the given port.
                                 if ((CACertificate == null)
-                                && (clientCertificate == null))
+                                && (clientCertificate == null)
+                                && !connectionInfo.Secure)
                                 {
                                     nonConnectedClient = new MqttClient(connectionInfo.Broker, (int)connectionInfo.Port, false, null, null, MqttSslProtocols.None);
                                 }
