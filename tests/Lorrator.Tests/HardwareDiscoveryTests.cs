@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -83,6 +84,38 @@ namespace Lorrator.Tests
                 Assert.True(events.WaitFor("discovered device : 02:00:00:00:00:A3/127.0.0.1/204"));
                 Assert.DoesNotContain(events.Texts, t => t != null && (t.Contains("00:A1") || t.Contains("00:A2")));
             });
+        }
+
+        /// <summary>
+        /// A device listed in NetworkDevices.xml with its hardware address and device ID is known:
+        /// its reply is not reported as a new device.
+        /// </summary>
+        [Fact]
+        public void ListedDeviceIsNotDiscoveredAgain()
+        {
+            string file = Path.Combine(Path.GetDirectoryName(typeof(HardwareDiscoveryMessageBusSolder).Assembly.Location), "NetworkDevices.xml");
+            File.WriteAllText(file, "<IPAddresses><IPAddressList><IPAddressInfo><Hardware><Address>127.0.0.1</Address><HardwareAddress>02:00:00:00:00:B1</HardwareAddress>"
+                + "<DeviceID>204</DeviceID><Protocol>RTU</Protocol></Hardware></IPAddressInfo></IPAddressList></IPAddresses>");
+            try
+            {
+                Discover((events, modtcp) =>
+                {
+                    Assert.True(events.WaitFor("Connection for UDP discovery: Connected"));
+                    using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                    {
+                        foreach (byte[] reply in new[] { Reply(30, 0, 0xB1), Reply(30, 0, 0xB2) })
+                        {
+                            udp.Send(reply, reply.Length, new IPEndPoint(IPAddress.Loopback, 28672));
+                        }
+                    }
+                    Assert.True(events.WaitFor("discovered device : 02:00:00:00:00:B2/127.0.0.1/204"));
+                    Assert.DoesNotContain(events.Texts, t => t != null && t.Contains("00:B1/"));
+                });
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         /// <summary>

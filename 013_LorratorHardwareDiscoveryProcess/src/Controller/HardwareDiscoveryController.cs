@@ -172,6 +172,8 @@ namespace Lorrator.HardwareDiscoveryProcessor.Controller
                         MODBusConnectRequest device = new MODBusConnectRequest()
                         {
                             Address = info.Hardware.Address,
+                            HardwareAddress = info.Hardware.HardwareAddress,
+                            DeviceID = info.Hardware.DeviceID,
                             Protocol = info.Hardware.Protocol,
                             AutoDetected = false,
                             SubstituteID = info.SubstituteID
