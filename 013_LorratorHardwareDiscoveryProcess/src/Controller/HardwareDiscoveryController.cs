@@ -455,17 +455,19 @@ namespace Lorrator.HardwareDiscoveryProcessor.Controller
                                  message = new HardwareDiscoveryMessage()
                                  {
                                      Content = new byte[] { 0x00, 0x00, 0x00, 0xe2 },
-                                     Port = 0x77fe
+                                     Port = 0x77fe,
+                                     Broadcast = currentNIC
                                  };
                                 transmitState = DiscoverTxState.InitialMessage;
-                                // Swapping the lists refills broadcasts for the next pass;
-                                // currentNIC is kept, so the last packet below still goes to that
-                                // adapter.
+                                // Swapping the lists refills broadcasts for the next pass; the
+                                // last packet keeps its adapter, and currentNIC is cleared so the
+                                // next pass starts on the first adapter.
                                 if (broadcasts.Count == 0)
                                 {
                                     // They were all sent ok
                                     broadcasts = processedBroadcasts;
                                     processedBroadcasts = new List<IPAddress>();
+                                    currentNIC = null;
 
                                     // After the third pass devices are reported and periodic mode
                                     // starts; before that, the next pass starts after 1000 ms.
@@ -476,9 +478,6 @@ namespace Lorrator.HardwareDiscoveryProcessor.Controller
                                     }
                                     else
                                     {
-                                        // currentNIC is still set here, so the next pass starts on
-                                        // the adapter that was sent to last instead of the first
-                                        // one.
                                         timerCountDown = 1000;
                                     }
                                 }
@@ -494,7 +493,7 @@ namespace Lorrator.HardwareDiscoveryProcessor.Controller
                         // was built for.
                         if (message != null)
                         {
-                            message.Broadcast = currentNIC;
+                            message.Broadcast = currentNIC ?? message.Broadcast;
                             CommsTalker.Send(message);
                         }
                     }
