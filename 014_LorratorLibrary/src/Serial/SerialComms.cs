@@ -154,6 +154,9 @@ namespace Lorrator.Library.Serial
 					{
 						Trace.WriteLine("Error opening com port: " + e.Message);
 						ex = e;
+						// A port that did not open is not kept, so the next Connect opens a new one.
+						serialPort.Dispose();
+						serialPort = null;
 					}
 				}
 			}
