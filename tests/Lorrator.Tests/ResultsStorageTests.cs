@@ -140,6 +140,27 @@ namespace Lorrator.Tests
             Assert.Contains("Removed 3/3 items in a full download from 9102", events.Texts);
         }
 
+        /// <summary>
+        /// A count row's update, read and delete statements name the Count_Table columns its insert
+        /// uses.
+        /// </summary>
+        [Fact]
+        public void CountRowIsUpdatedReadAndDeleted()
+        {
+            IDatabaseInterface db = LPADatabaseFactory.OpenDatabase(Name, 5, true);
+            var row = new CountRow { LogID = Guid.NewGuid(), CountIndex = 4, CountValue = 800 };
+            db.ExecuteCommand(row.AddRowSQL(db));
+            row.CountValue = 900;
+            db.ExecuteCommand(row.UpdateRowSQL(db));
+
+            var read = new CountRow(row.CountID);
+            Assert.True(read.ReadRow(db));
+            Assert.Equal(row.LogID, read.LogID);
+            Assert.Equal(900, read.CountValue);
+            db.ExecuteCommand(row.DeleteRowSQL(db));
+            Assert.False(new CountRow(row.CountID).ReadRow(db));
+        }
+
         [Fact]
         public void ThirdPartyStatementsAreUsedWhenConfigured()
         {
