@@ -235,18 +235,24 @@ namespace Lorrator.Library.Database
             if (reader != null)
             {
                 logRows = new List<LogRow>();
-                while (reader.Read())
+                try
                 {
-                    LogRow logRow = new LogRow();
+                    while (reader.Read())
+                    {
+                        LogRow logRow = new LogRow();
 
-                    if (reader.IsDBNull(0)) logRow.TestDateTime = null;
-                    else logRow.TestDateTime = reader.GetDateTime(0);
-                    if (reader.IsDBNull(1)) logRow.TestNumber = null;
-                    else logRow.TestNumber = reader.GetInt32(1);
+                        if (reader.IsDBNull(0)) logRow.TestDateTime = null;
+                        else logRow.TestDateTime = reader.GetDateTime(0);
+                        if (reader.IsDBNull(1)) logRow.TestNumber = null;
+                        else logRow.TestNumber = reader.GetInt32(1);
 
-                    logRows.Add(logRow);
+                        logRows.Add(logRow);
+                    }
                 }
-                reader.Dispose();
+                finally
+                {
+                    reader.Dispose();
+                }
             }
 
             return logRows;

@@ -102,17 +102,23 @@ namespace Lorrator.Library.Database
             machineToRow = new Dictionary<string,MachineRow>();
             if (reader != null)
             {
-                while (reader.Read())
+                try
                 {
-                    MachineRow machineRow = new MachineRow();
-                    machineRow.MachineID = reader.GetGuid(0);
-                    machineRow.Machine = reader.GetString(1);
-                    if (!reader.IsDBNull(2))
-                        machineRow.MachineDescription = reader.GetString(2);
-                    machineToRow.Add(machineRow.Machine, machineRow);
+                    while (reader.Read())
+                    {
+                        MachineRow machineRow = new MachineRow();
+                        machineRow.MachineID = reader.GetGuid(0);
+                        machineRow.Machine = reader.GetString(1);
+                        if (!reader.IsDBNull(2))
+                            machineRow.MachineDescription = reader.GetString(2);
+                        machineToRow.Add(machineRow.Machine, machineRow);
+                    }
                 }
-                reader.Close();
-                reader.Dispose();
+                finally
+                {
+                    reader.Close();
+                    reader.Dispose();
+                }
             }
             readAllRows = true;
         }

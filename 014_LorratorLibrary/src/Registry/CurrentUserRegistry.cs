@@ -25,6 +25,7 @@ namespace Lorrator.Library.Registry
 				if (key != null)
 				{
 					result = key.GetValue(setting) as string;
+					key.Close();
 				}
 			}
 
@@ -58,6 +59,7 @@ namespace Lorrator.Library.Registry
 				if (key != null)
 				{
 					object findValue = key.GetValue(setting);
+					key.Close();
 
 					if (findValue is int)
 					{
@@ -97,6 +99,7 @@ namespace Lorrator.Library.Registry
 				if (key != null)
 				{
 					object findValue = key.GetValue(setting);
+					key.Close();
 
 					if (findValue is int)
 					{

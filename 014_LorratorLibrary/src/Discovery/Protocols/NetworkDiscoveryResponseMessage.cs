@@ -91,7 +91,8 @@ namespace Lorrator.Library.Discovery.Protocols
                     }
                     catch
                     {
-                        // ignore all exceptions
+                        // A response whose XML does not read is passed on as an invalid request.
+                        ReceivedData = new DataEntities.Messages.Discovery.NetworkDiscoveryInvalidRequestMessage { Received = ReceivedData };
                     }
                 }
                 else

@@ -32,19 +32,21 @@ namespace Lorrator.Library.DataEntities.Messages.BusAddresses
         /// <returns>List of Type</returns>
         public static List<Type> Derived()
         {
-            // The lazy fill is not locked, so two threads calling at once may each build the list.
+            // The lazy fill is not locked, so two threads calling at once may each build the list;
+            // it is shared only once filled.
             if (derived == null)
             {
-                derived = new List<Type>();
+                List<Type> found = new List<Type>();
                 // Only types in this assembly are scanned; subclasses defined elsewhere are not
                 // found.
                 foreach (Type type in Assembly.GetExecutingAssembly().GetTypes())
                 {
                     if (type.IsSubclassOf(typeof(Address)))
                     {
-                        derived.Add(type);
+                        found.Add(type);
                     }
                 }
+                derived = found;
             }
 
             return derived;
