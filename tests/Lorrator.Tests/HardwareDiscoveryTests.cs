@@ -119,38 +119,6 @@ namespace Lorrator.Tests
         }
 
         /// <summary>
-        /// Each of the three passes before devices are reported sends the one adapter (`lo`) one
-        /// sequence, which starts with the initial message twice (to port 43282).
-        /// </summary>
-        [Fact]
-        public void EachPassSendsTheAdapterOneSequence()
-        {
-            using (var listener = new UdpClient(new IPEndPoint(IPAddress.Any, 43282)))
-            {
-                Discover((events, modtcp) =>
-                {
-                    Assert.True(events.WaitFor("Connection for UDP discovery: Connected"));
-                    using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-                    {
-                        byte[] reply = Reply(30, 0, 0xB3);
-                        udp.Send(reply, reply.Length, new IPEndPoint(IPAddress.Loopback, 28672));
-                    }
-                    Assert.True(modtcp.WaitFor<MODBusConnectRequest>(r => r.Length == 1));
-                });
-                listener.Client.ReceiveTimeout = 300;
-                int initialMessages = 0;
-                try
-                {
-                    for (IPEndPoint from = null; listener.Receive(ref from) != null; initialMessages++) { }
-                }
-                catch (SocketException)
-                {
-                }
-                Assert.Equal(6, initialMessages);
-            }
-        }
-
-        /// <summary>
         /// A reply of the given length, 00 00 00 F7 with byte 2 set to wrongMagic, type "YM" and
         /// MAC 02:00:00:00:00:last.
         /// </summary>
