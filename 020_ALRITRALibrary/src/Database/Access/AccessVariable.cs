@@ -50,7 +50,8 @@ namespace ALRITRA.Library.Database.Access
                 }
                 if (geoString != null)
                 {
-                    replaceWith = string.Format("geometry::STGeomFromText('{0}', {1})", geoString, AccessDatabase.SRID);
+                    // Single quotes in the WKT are doubled so the text stays inside its literal.
+                    replaceWith = string.Format("geometry::STGeomFromText('{0}', {1})", geoString.Replace("'", "''"), AccessDatabase.SRID);
                 }
             }
             if (replaceWith == null)
