@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using ALRITRA.Library.ProtocolHandlers;
 using ALRITRA.Library.Sockets;
 using ALRITRA.Library.Sockets.Connection;
@@ -34,6 +35,57 @@ namespace Lorrator.Tests
             {
                 thread.Stop();
             }
+        }
+
+        [Fact]
+        public void MessageThreadRunsOnAfterATimerIsRemovedDuringAnInvoke()
+        {
+            var thread = new MessageThread("test");
+            var inside = new ManualResetEvent(false);
+            var release = new ManualResetEvent(false);
+            var later = new ManualResetEvent(false);
+            var called = new ManualResetEvent(false);
+            thread.AddTimer(60000, 1, id => { });
+            thread.AddEventCallback(later, 2, id => { later.Reset(); called.Set(); });
+            thread.Start();
+            try
+            {
+                Task invoke = Task.Run(() => thread.Invoke(new Action(() => { inside.Set(); release.WaitOne(5000); })));
+                Assert.True(inside.WaitOne(5000));
+                thread.RemoveTimer(1);
+                release.Set();
+                Assert.True(invoke.Wait(5000));
+                later.Set();
+                Assert.True(called.WaitOne(5000), "callbacks still run");
+            }
+            finally
+            {
+                thread.Stop();
+            }
+        }
+
+        [Fact]
+        public void InvokeWaitingWhenTheMessageThreadStopsGetsItsResult()
+        {
+            var thread = new MessageThread("test");
+            var busy = new ManualResetEvent(false);
+            var inside = new ManualResetEvent(false);
+            var release = new ManualResetEvent(false);
+            thread.AddEventCallback(busy, 1, id => { busy.Reset(); inside.Set(); release.WaitOne(5000); });
+            thread.Start();
+            busy.Set();
+            Assert.True(inside.WaitOne(5000));
+            object result = null;
+            var caller = new Thread(() => result = thread.Invoke(new Func<int>(() => 5))) { IsBackground = true };
+            caller.Start();
+            Assert.True(SpinWait.SpinUntil(() => (caller.ThreadState & ThreadState.WaitSleepJoin) != 0, 5000));
+            ManualResetEvent stopEvent = thread.StopEvent;
+            Task stop = Task.Run(() => thread.Stop());
+            Assert.True(SpinWait.SpinUntil(() => stopEvent.WaitOne(0), 5000));
+            release.Set();
+            Assert.True(caller.Join(5000), "Invoke returned");
+            Assert.Equal(5, result);
+            Assert.True(stop.Wait(5000));
         }
 
         public class Sample

@@ -227,13 +227,28 @@ namespace ALRITRA.Library.Threading
             while (running)
             {
                 // wait for some event to trigger...
-                int index = WaitHandle.WaitAny(waitHandles);
+                int index;
+                try
+                {
+                    index = WaitHandle.WaitAny(waitHandles);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // A timer removed on another thread was closed after this list was built;
+                    // rebuild the list without it.
+                    index = 2;
+                }
                 try
                 {
                     switch (index)
                     {
                         case 0: // stopEvent
                             running = false;
+                            // An Invoke caller already waiting still gets its delegate run.
+                            if (delegateAvailableEvent.WaitOne(0))
+                            {
+                                ExecuteInvokedDelegate();
+                            }
                             break;
                         case 1: // Invoked Delegate Run in this thread
                             ExecuteInvokedDelegate();
