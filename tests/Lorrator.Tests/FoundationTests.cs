@@ -1,10 +1,12 @@
 using System;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using ALRITRA.Library.ProtocolHandlers;
 using ALRITRA.Library.Sockets;
 using ALRITRA.Library.Sockets.Connection;
+using ALRITRA.Library.Sockets.Connectionless;
 using ALRITRA.Library.Threading;
 using Lorrator.LPParticles;
 using Xunit;
@@ -149,6 +151,42 @@ namespace Lorrator.Tests
             {
                 socket.Close();
                 listener.StopListeningV4();
+            }
+        }
+
+        /// <summary>
+        /// Sends each byte array to the given loopback port.
+        /// </summary>
+        private class ToPort : UdpProtocolHandler
+        {
+            public int Port;
+
+            public override void Send(object obj, IProtocolHandlerSend socket, AsyncCallback callback, object socketState)
+            {
+                base.Send(obj, socket, callback, new ConnectionLessInfo { EndPoint = new IPEndPoint(IPAddress.Loopback, Port), SocketState = socketState });
+            }
+        }
+
+        [Fact]
+        public void UdpServerCloseWithATimeoutSendsWhatIsQueued()
+        {
+            using (var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                receiver.Client.ReceiveTimeout = 2000;
+                var server = new UdpServer("test") { DataProtocolHandler = new ToPort { Port = ((IPEndPoint)receiver.Client.LocalEndPoint).Port } };
+                server.Open(0);
+                server.StartProcessing();
+                for (int i = 0; i < 50; i++)
+                {
+                    server.Send(new byte[] { (byte)i });
+                }
+                server.Close(true, 5000);
+
+                IPEndPoint from = null;
+                for (int i = 0; i < 50; i++)
+                {
+                    Assert.Equal(new byte[] { (byte)i }, receiver.Receive(ref from));
+                }
             }
         }
 

@@ -15,7 +15,7 @@ namespace ALRITRA.Library.Sockets.Connectionless
 	{
 		private SocketState<BaseUdpSocket> socketState;
 
-		private ManualResetEvent canSendEvent = new ManualResetEvent(false);
+		private ManualResetEvent canSendEvent = new ManualResetEvent(true);
 
 		private AsyncCallback sendCallback;
 
@@ -78,6 +78,10 @@ namespace ALRITRA.Library.Sockets.Connectionless
 			clearSendQueueOnShutdown = clearSendQueue;
 			socketState.ShuttingDown = true;
 
+			// Returns at once if the last send finished, otherwise waits up to timeout for the
+			// queue to empty, before the sockets are closed under it.
+			canSendEvent.WaitOne(timeout);
+
 			// The UdpClient is closed first; it may own the same socket as ActualSocket.
 			if (socketWrapper.Client != null)
 			{
@@ -87,10 +91,6 @@ namespace ALRITRA.Library.Sockets.Connectionless
 
 			if (ActualSocket != null)
 			{
-				// Returns at once if the last send finished, otherwise waits up to timeout for the
-				// queue to empty.
-				canSendEvent.WaitOne(timeout);
-
 				if (ActualSocket.Connected)
 				{
 					ActualSocket.Shutdown(SocketShutdown.Both);
@@ -98,10 +98,10 @@ namespace ALRITRA.Library.Sockets.Connectionless
 
 				ActualSocket.Close();
 				ActualSocket = null;
-
-				// Anything still queued after the wait is discarded.
-				SendQueue.Clear();
 			}
+
+			// Anything still queued after the wait is discarded.
+			SendQueue.Clear();
 		}
 
 		public override void StartProcessing()
