@@ -18,10 +18,10 @@ namespace ALRITRA.Library.Sockets.Connection
 		private SocketState<BaseTcpSocket> socketState;
 
 		/// <summary>
-		/// Starts unset; Send resets it before a send begins and SendCallback sets it once the
-		/// queue runs dry, so Close can wait for pending data to drain.
+		/// Starts set, as nothing is pending; Send resets it before a send begins and SendCallback
+		/// sets it once the queue runs dry, so Close can wait for pending data to drain.
 		/// </summary>
-		private ManualResetEvent canSendEvent = new ManualResetEvent(false);
+		private ManualResetEvent canSendEvent = new ManualResetEvent(true);
 
 		private AsyncCallback sendCallback;
 
@@ -105,8 +105,7 @@ namespace ALRITRA.Library.Sockets.Connection
 
 			if (ActualSocket != null)
 			{
-				// Waits only if a send has run; if canSendEvent was never set, the wait takes the
-				// full timeout.
+				// Returns at once unless a send is still pending.
 				canSendEvent.WaitOne(timeout);
 
 				if (ActualSocket.Connected)
