@@ -70,6 +70,10 @@ namespace ALRITRA.Library.Sockets.Connection
 			}
 			catch
 			{
+				if (socketV6 != null)
+				{
+					socketV6.Close();
+				}
 				socketV6 = null;
 			}
 		}
