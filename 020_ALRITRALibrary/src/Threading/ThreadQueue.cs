@@ -237,9 +237,9 @@ namespace ALRITRA.Library.Threading
         public void Clear()
         {
             mutex.WaitOne();
-            // Only the normal lane is cleared. Out-of-band items and any pending loss report
-            // survive, even though the events now report the queue as empty.
             messageQueue.Clear();
+            messageQueueOOB.Clear();
+            lostItems = null;
             dataAvailableEvent.Reset();     // if there are no items left then reset the available flag
             queueEmptyEvent.Set();          // Queue is empty now
             mutex.ReleaseMutex();
