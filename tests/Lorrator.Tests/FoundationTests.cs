@@ -1,8 +1,11 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using ALRITRA.Library.Database.Access;
+using ALRITRA.Library.Database.Sql;
 using ALRITRA.Library.ProtocolHandlers;
 using ALRITRA.Library.Sockets;
 using ALRITRA.Library.Sockets.Connection;
@@ -187,6 +190,22 @@ namespace Lorrator.Tests
                 {
                     Assert.Equal(new byte[] { (byte)i }, receiver.Receive(ref from));
                 }
+            }
+        }
+
+        [Fact]
+        public void SqlTextIsTheSameWhateverTheThreadCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("45.5, 2.5, 0.30000000000000004, ''''", AccessFormat.Format("{0}, {1}, {2}, {3}", 45.5, 2.5m, 0.1 + 0.2, '\''));
+                Assert.Equal("2.5, 0.30000000000000004", SqlFormat.Format("{0}, {1}", 2.5m, 0.1 + 0.2));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 

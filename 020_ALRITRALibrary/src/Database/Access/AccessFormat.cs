@@ -117,8 +117,9 @@ namespace ALRITRA.Library.Database.Access
             }
             else if ( input is double )
             {
-                // Uses the current culture, so a decimal comma can appear. NaN is written as NULL.
-                result = input.ToString();
+                // Round-trip digits in the invariant culture, so no decimal comma appears. NaN is
+                // written as NULL.
+                result = ((double)input).ToString("R", CultureInfo.InvariantCulture);
                 if (result == "NaN")
                 {
                     result = "NULL";
@@ -155,7 +156,7 @@ namespace ALRITRA.Library.Database.Access
             }
             else
             {
-                result = input.ToString();
+                result = Convert.ToString(input, CultureInfo.InvariantCulture);
             }
             return result;
         }

@@ -121,7 +121,7 @@ namespace ALRITRA.Library.Database.Access
 
         internal static string Char(char input)
         {
-            return "'" + input + "'";
+            return "'" + input.ToString().Replace("'", "''") + "'";
         }
 
         internal static string ByteArray(byte[] input)

@@ -117,7 +117,7 @@ namespace ALRITRA.Library.Database.Sql
             else if (input is double)
             {
                 // NaN cannot be stored in SQL Server, so it is written as NULL.
-                output = ((double)input).ToString(CultureInfo.InvariantCulture);
+                output = ((double)input).ToString("R", CultureInfo.InvariantCulture);
                 if (output == "NaN")
                     output = "NULL";
             }
@@ -153,9 +153,9 @@ namespace ALRITRA.Library.Database.Sql
             }
             else
             {   // Any object
-                // The fallback puts ToString output in the SQL unquoted, so this suits numbers and
-                // types that already render as SQL text.
-                output = input.ToString();
+                // The fallback puts the invariant-culture text in the SQL unquoted, so this suits
+                // numbers and types that already render as SQL text.
+                output = Convert.ToString(input, CultureInfo.InvariantCulture);
             }
             return output;
         }
