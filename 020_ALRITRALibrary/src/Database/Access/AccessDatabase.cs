@@ -322,6 +322,11 @@ namespace ALRITRA.Library.Database.Access
                     }
                 }
             }
+            else if (openConnection == null)
+            {
+                // The connection opened above is not handed to a reader, so it is closed here.
+                connection.Close();
+            }
 
             return result;
         }
@@ -372,25 +377,21 @@ namespace ALRITRA.Library.Database.Access
         bool IDatabaseInterface.ViewExists(string viewName)
         {
             bool result = false;
-            // Single quotes are doubled so the name stays inside the N'...' literal.
-            string escapedViewName = viewName == null ? null : viewName.Replace("'", "''");
-            string commandText = string.Format("SELECT type, name FROM sys.views WHERE object_id = OBJECT_ID(N'[dbo].[{0}]')", escapedViewName);
+            // Jet has no catalog views, so the provider's schema rowset of views is asked for the
+            // name, which must match exactly.
             using (OleDbConnection connection = Open() as OleDbConnection)
             {
-                using (IDataReader dataReader = ExecuteReader(commandText, true, 10, connection))
+                using (DataTable views = connection.GetOleDbSchemaTable(OleDbSchemaGuid.Views, new object[] { null, null, viewName }))
                 {
-                    if (dataReader != null && dataReader.Read())
+                    if (views != null && views.Rows.Count > 0)
                     {
-                        string type = dataReader.GetString(0);
-                        // The type column is compared with "V " including the trailing space, and
-                        // the name must match exactly.
-                        result = dataReader.GetString(1) == viewName && type == "V ";
+                        result = (string)views.Rows[0]["TABLE_NAME"] == viewName;
                     }
                 }
             }
             if((loggingOptions & GlobalDatabaseLogging.DatabaseLoggingOptions.ViewExists)== GlobalDatabaseLogging.DatabaseLoggingOptions.ViewExists)
             {
-                LogFormat("ViewExists {0}", commandText);
+                LogFormat("ViewExists {0}", viewName);
             }
             return result;
         }

@@ -331,6 +331,10 @@ namespace ALRITRA.Library.Database.Sql
                     }
                 }
             }
+            else if (openConnection == null)
+            {   // the connection opened above is not handed to a reader, so close it here
+                connection.Close();
+            }
 
             return dataTable;
         }
