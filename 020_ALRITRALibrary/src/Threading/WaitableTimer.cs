@@ -51,7 +51,8 @@ namespace ALRITRA.Library.Threading
                 long interval = -1;          // negative value used to select relative time => safe from system time changes (/day light saving)
                 if (managedEvent != null)
                 {
-                    managedTimer = new Timer(state => managedEvent.Set(), null, 0, period);
+                    // A tick already under way when the timer is closed finds the event closed.
+                    managedTimer = new Timer(state => { try { managedEvent.Set(); } catch (ObjectDisposedException) { } }, null, 0, period);
                 }
                 else
                 {
