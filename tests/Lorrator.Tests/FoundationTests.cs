@@ -1,9 +1,15 @@
 using System;
+using System.Globalization;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
+using ALRITRA.Library.Database.Access;
+using ALRITRA.Library.Database.Sql;
 using ALRITRA.Library.ProtocolHandlers;
 using ALRITRA.Library.Sockets;
 using ALRITRA.Library.Sockets.Connection;
+using ALRITRA.Library.Sockets.Connectionless;
 using ALRITRA.Library.Threading;
 using Lorrator.LPParticles;
 using Xunit;
@@ -34,6 +40,57 @@ namespace Lorrator.Tests
             {
                 thread.Stop();
             }
+        }
+
+        [Fact]
+        public void MessageThreadRunsOnAfterATimerIsRemovedDuringAnInvoke()
+        {
+            var thread = new MessageThread("test");
+            var inside = new ManualResetEvent(false);
+            var release = new ManualResetEvent(false);
+            var later = new ManualResetEvent(false);
+            var called = new ManualResetEvent(false);
+            thread.AddTimer(60000, 1, id => { });
+            thread.AddEventCallback(later, 2, id => { later.Reset(); called.Set(); });
+            thread.Start();
+            try
+            {
+                Task invoke = Task.Run(() => thread.Invoke(new Action(() => { inside.Set(); release.WaitOne(5000); })));
+                Assert.True(inside.WaitOne(5000));
+                thread.RemoveTimer(1);
+                release.Set();
+                Assert.True(invoke.Wait(5000));
+                later.Set();
+                Assert.True(called.WaitOne(5000), "callbacks still run");
+            }
+            finally
+            {
+                thread.Stop();
+            }
+        }
+
+        [Fact]
+        public void InvokeWaitingWhenTheMessageThreadStopsGetsItsResult()
+        {
+            var thread = new MessageThread("test");
+            var busy = new ManualResetEvent(false);
+            var inside = new ManualResetEvent(false);
+            var release = new ManualResetEvent(false);
+            thread.AddEventCallback(busy, 1, id => { busy.Reset(); inside.Set(); release.WaitOne(5000); });
+            thread.Start();
+            busy.Set();
+            Assert.True(inside.WaitOne(5000));
+            object result = null;
+            var caller = new Thread(() => result = thread.Invoke(new Func<int>(() => 5))) { IsBackground = true };
+            caller.Start();
+            Assert.True(SpinWait.SpinUntil(() => (caller.ThreadState & ThreadState.WaitSleepJoin) != 0, 5000));
+            ManualResetEvent stopEvent = thread.StopEvent;
+            Task stop = Task.Run(() => thread.Stop());
+            Assert.True(SpinWait.SpinUntil(() => stopEvent.WaitOne(0), 5000));
+            release.Set();
+            Assert.True(caller.Join(5000), "Invoke returned");
+            Assert.Equal(5, result);
+            Assert.True(stop.Wait(5000));
         }
 
         public class Sample
@@ -97,6 +154,58 @@ namespace Lorrator.Tests
             {
                 socket.Close();
                 listener.StopListeningV4();
+            }
+        }
+
+        /// <summary>
+        /// Sends each byte array to the given loopback port.
+        /// </summary>
+        private class ToPort : UdpProtocolHandler
+        {
+            public int Port;
+
+            public override void Send(object obj, IProtocolHandlerSend socket, AsyncCallback callback, object socketState)
+            {
+                base.Send(obj, socket, callback, new ConnectionLessInfo { EndPoint = new IPEndPoint(IPAddress.Loopback, Port), SocketState = socketState });
+            }
+        }
+
+        [Fact]
+        public void UdpServerCloseWithATimeoutSendsWhatIsQueued()
+        {
+            using (var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                receiver.Client.ReceiveTimeout = 2000;
+                var server = new UdpServer("test") { DataProtocolHandler = new ToPort { Port = ((IPEndPoint)receiver.Client.LocalEndPoint).Port } };
+                server.Open(0);
+                server.StartProcessing();
+                for (int i = 0; i < 50; i++)
+                {
+                    server.Send(new byte[] { (byte)i });
+                }
+                server.Close(true, 5000);
+
+                IPEndPoint from = null;
+                for (int i = 0; i < 50; i++)
+                {
+                    Assert.Equal(new byte[] { (byte)i }, receiver.Receive(ref from));
+                }
+            }
+        }
+
+        [Fact]
+        public void SqlTextIsTheSameWhateverTheThreadCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("45.5, 2.5, 0.30000000000000004, ''''", AccessFormat.Format("{0}, {1}, {2}, {3}", 45.5, 2.5m, 0.1 + 0.2, '\''));
+                Assert.Equal("2.5, 0.30000000000000004", SqlFormat.Format("{0}, {1}", 2.5m, 0.1 + 0.2));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 
