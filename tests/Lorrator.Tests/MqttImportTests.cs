@@ -125,17 +125,8 @@ namespace Lorrator.Tests
             bus.Start();
             try
             {
-                for (int i = 0; i < 200 && !listener.Pending(); i++)
-                {
-                    Thread.Sleep(50);
-                }
-                Assert.True(listener.Pending(), "connect");
-                using (TcpClient connection = listener.AcceptTcpClient())
-                {
-                    connection.ReceiveTimeout = 5000;
-                    // 0x16 opens a TLS handshake; 0x10 would be an MQTT CONNECT in clear text.
-                    Assert.Equal(0x16, connection.GetStream().ReadByte());
-                }
+                // 0x16 opens a TLS handshake; 0x10 would be an MQTT CONNECT in clear text.
+                Assert.Equal(0x16, TestPorts.FirstByteSent(listener));
             }
             finally
             {
